@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace GrepoBot.Client.Pages.SettingsPage.Farming;
+
+public partial class FarmingSettingsView : UserControl
+{
+    public FarmingSettingsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,28 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using GrepoBot.Client.Services;
+using GrepoBot.Engine.Services;
+using GrepoBot.Lang.Locale;
+using GrepoBot.Models.BusinessModels;
+using GrepoBot.Models.DataModels;
+using GrepoBot.Models.GameAssets;
+using Material.Icons.Avalonia;
+using ReactiveUI;
+using SukiUI.Controls;
+using System.Reactive;
+using System.Reactive.Linq;
+
+namespace GrepoBot.Client.Pages.WorldPage;
+
+/// <summary>
+/// Interaction logic for WorldDataView.xaml
+/// </summary>
+public partial class WorldDataView : UserControl
+{
+    public WorldDataView()
+    {
+        // Builds the controls declared in the paired AXAML file; named elements stay null until
+        // this call completes.
+        InitializeComponent();
+    }
+}
