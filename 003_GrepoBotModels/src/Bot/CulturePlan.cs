@@ -77,8 +77,11 @@ public record TownCulturePlan(
     bool HasOrpheus,
     IReadOnlyList<CelebrationSlot> Slots);
 
+/// <summary>
+/// A slot made without a status is the slot of a celebration type switched off in the configuration.
+/// </summary>
 public record CelebrationSlot(
     Town Town,
     CelebrationType Type,
-    CelebrationSlotStatus Status,
+    CelebrationSlotStatus Status = CelebrationSlotStatus.Disabled,
     DateTime? FinishedAt = null);

@@ -32,7 +32,7 @@ public static class PreinstalledScriptRegistry
             version: "4.39",
             author: "ScriptSmith77",
             resourceName: RESOURCE_PREFIX + "DioTools_v4.39",
-            isPinned: false
+            enabled: false
         ),
         new(
             id: GRCR_TOOLS_ID,
@@ -41,7 +41,7 @@ public static class PreinstalledScriptRegistry
             version: "5.4.4",
             author: "Varnel & Oskibo",
             resourceName: RESOURCE_PREFIX + "GRCR_v5.4.4",
-            isPinned: false
+            enabled: false
         ),
         new(
             id: GREPODATA_INDEXER_ID,
@@ -50,7 +50,7 @@ public static class PreinstalledScriptRegistry
             version: "2.0.0",
             author: "grepodata.com",
             resourceName: RESOURCE_PREFIX + "GrepoData_City_Indexer_v2.0.0",
-            isPinned: false
+            enabled: false
         ),
     ];
 

@@ -89,7 +89,7 @@ public class Island : ReactiveObject, IDisposable
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return HashCode.Combine(ID, X, Y);
     }
 
     public bool HasSameCoordinates(Island other)

@@ -1,0 +1,33 @@
+namespace GrepoBot.Models.Abstractions;
+
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using GrepoBot.Models.Bot;
+
+/// <summary>
+/// Storage of the current user's templates, scripts and history. Every call works on the user the
+/// player is logged in as.
+/// </summary>
+public interface IDatabaseManager
+{
+    Task AllotFarmedResourcesAsync(long farmedAmount);
+    Task AssignTemplateToTownsAsync(IEnumerable<int> townIds, int templateId);
+    Task<bool> DeleteBuildingTemplateAsync(int templateId);
+    Task<bool> DeleteCustomScriptAsync(int scriptId);
+    Task<(List<string>, List<int>)> GetBanditCampHistoryAggregatedAsync();
+
+    /// <summary>
+    /// Finds or creates the user for the player's name, server and world and sets the player's
+    /// UserID.
+    /// </summary>
+    Task GetCurrentUser();
+
+    Task<List<CustomScript>> GetEnabledCustomScriptsAsync();
+    Task InitializeAsync();
+    Task<List<BuildingTemplate>> LoadBuildingTemplatesAsync();
+    Task<List<CustomScript>> LoadCustomScriptsAsync();
+    Task<Dictionary<int, int>> LoadTownTemplateAssignmentsAsync();
+    Task<BuildingTemplate> SaveBuildingTemplateAsync(BuildingTemplate template);
+    Task<CustomScript> SaveCustomScriptAsync(CustomScript script);
+    Task UnassignTemplateFromTownsAsync(IEnumerable<int> townIds);
+}

@@ -1,0 +1,13 @@
+namespace GrepoBot.Models.Bot;
+
+/// <summary>
+/// Waiting covers a town whose silver is not yet above the minimum amount.
+/// </summary>
+public enum HideTownStatus
+{
+    NoHide,
+    Disabled,
+    Full,
+    Planned,
+    Waiting
+}

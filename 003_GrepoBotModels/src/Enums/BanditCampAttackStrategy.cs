@@ -1,0 +1,6 @@
+namespace GrepoBot.Models.Enums;
+
+public enum BanditCampAttackStrategy
+{
+    Default
+}

@@ -1,0 +1,6 @@
+namespace GrepoBot.Models.Enums;
+
+public enum BanditCampRewardHandling
+{
+    Default
+}

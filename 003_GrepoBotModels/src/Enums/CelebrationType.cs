@@ -1,0 +1,9 @@
+namespace GrepoBot.Models.Enums;
+
+public enum CelebrationType
+{
+    Party,
+    Games,
+    Triumph,
+    Theater
+}

@@ -1,0 +1,10 @@
+namespace GrepoBot.Models.Enums;
+
+public enum LoginAttemptResult
+{
+    Success,
+    InvalidCredentials,
+    InvalidWorld,
+    PlayerConquered,
+    PlayerDeleted
+}

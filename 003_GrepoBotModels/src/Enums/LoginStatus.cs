@@ -1,0 +1,9 @@
+namespace GrepoBot.Models.Enums;
+
+public enum LoginStatus
+{
+    OpeningPage,
+    LoggingIntoGame,
+    LoggingIntoWorld,
+    LoadingData
+}

@@ -1,0 +1,8 @@
+namespace GrepoBot.Models.Enums;
+
+public enum OrpheusFocus
+{
+    None,
+    Prioritize,
+    Required
+}

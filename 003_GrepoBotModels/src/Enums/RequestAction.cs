@@ -1,0 +1,15 @@
+namespace GrepoBot.Models.Enums;
+
+public enum RequestAction
+{
+    Execute,
+    Refetch,
+    Index,
+    GetFarmtownsForTown,
+    GetFarmtownsFromMultipleTowns,
+    ClaimLoadsMultiple,
+    GetChunks,
+    CultureOverview,
+    StartAllCelebrations,
+    StartCelebration
+}

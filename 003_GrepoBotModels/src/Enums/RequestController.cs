@@ -1,0 +1,10 @@
+namespace GrepoBot.Models.Enums;
+
+public enum RequestController
+{
+    FrontendBridge,
+    FarmTownOverviews,
+    MapData,
+    TownOverviews,
+    BuildingPlace
+}

@@ -1,0 +1,9 @@
+namespace GrepoBot.Models.Enums;
+
+public enum Research
+{
+    LootCaverns,
+    TradeAgreement,
+    DolabraPottery,
+    MasterColonists
+}

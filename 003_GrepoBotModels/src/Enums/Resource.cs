@@ -1,0 +1,8 @@
+namespace GrepoBot.Models.Enums;
+
+public enum Resource
+{
+    Wood,
+    Stone,
+    Iron
+}

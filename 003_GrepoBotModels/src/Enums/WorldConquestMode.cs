@@ -1,0 +1,7 @@
+namespace GrepoBot.Models.Enums;
+
+public enum WorldConquestMode
+{
+    Conquest,
+    RevoltDays
+}
