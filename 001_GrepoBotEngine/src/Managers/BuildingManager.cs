@@ -1,4 +1,5 @@
 using DynamicData;
+using GrepoBot.Engine.Interfaces;
 using GrepoBot.Engine.Utils;
 using GrepoBot.Lang;
 using GrepoBot.Models.Abstractions;
@@ -24,6 +25,26 @@ public class BuildingManager : ManagerBase, IBuildingManager
     private readonly Random _random;
     private int buildingsPlacedThisSession;
     private int buildingsPlacedToday;
+
+    #endregion
+
+    #region Constructors
+
+    public BuildingManager(
+        ILogger logger,
+        IGameDataManager gameDataManager,
+        IDatabaseManager databaseManager,
+        IConfigurationManager configurationManager,
+        Player player)
+        : base(logger)
+    {
+        this.gameDataManager = gameDataManager;
+        this.databaseManager = databaseManager;
+        this.configurationManager = configurationManager;
+        this.player = player;
+        _buildingTemplates = new();
+        _random = new();
+    }
 
     #endregion
 
@@ -453,7 +474,7 @@ public class BuildingManager : ManagerBase, IBuildingManager
             var order = new BuildingOrder
             {
                 Building = buildingType,
-                UpgradeType = UpgradeType.Build
+                UpgradeType = UpgradeType.Upgrade
             };
 
             BuildingProcessResult processResult = await TryToProcessOrderAsync(town, order, ct);
@@ -503,7 +524,7 @@ public class BuildingManager : ManagerBase, IBuildingManager
             var order = new BuildingOrder
             {
                 Building = buildingType,
-                UpgradeType = UpgradeType.TearDown
+                UpgradeType = UpgradeType.Downgrade
             };
 
             BuildingProcessResult processResult = await TryToProcessOrderAsync(town, order, ct);
@@ -531,7 +552,7 @@ public class BuildingManager : ManagerBase, IBuildingManager
         if (!town.Buildings.TryGetValue(order.Building, out Building building))
             return BuildingProcessResult.Blocked("Building not found");
 
-        bool isBuildUp = order.UpgradeType == UpgradeType.Build;
+        bool isBuildUp = order.UpgradeType == UpgradeType.Upgrade;
 
         if (isBuildUp)
         {
@@ -603,14 +624,14 @@ public class BuildingManager : ManagerBase, IBuildingManager
     }
 
     /// <summary>
-    /// The in-game queue holds 2 orders, or 7 while the Management adviser is active.
+    /// The in-game queue holds 2 orders, or 7 while the Administrator adviser is active.
     /// </summary>
     private int GetMaxBuildingQueueSize()
     {
         const int defaultMaxBuildingOrders = 2;
         const int maxBuildingOrdersWithQueueAdviser = 7;
 
-        if (!player.IsAdviserActive(PlayerAdviser.Management))
+        if (!player.IsAdviserActive(PlayerAdviser.Administrator))
             return defaultMaxBuildingOrders;
 
         return maxBuildingOrdersWithQueueAdviser;

@@ -42,6 +42,20 @@ namespace GrepoBot.Engine.Managers
         private int _startedCelebrations;
         private bool _usesCultureOverview;
 
+        public CultureManager(
+            ILogger logger,
+            IGameDataManager gameData,
+            IConfigurationManager config,
+            IVillageUpgradeManager villageUpgrade,
+            Player player)
+            : base(logger)
+        {
+            _gameData = gameData;
+            _config = config;
+            _villageUpgrade = villageUpgrade;
+            _player = player;
+        }
+
         protected override string CurrentAction { get; set; }
 
         public CulturePlan LastPlan
@@ -144,7 +158,7 @@ namespace GrepoBot.Engine.Managers
         {
             // Re-evaluated on every load. A failed overview request drops to per-town state for
             // this load only.
-            UsesCultureOverview = _player.IsAdviserActive(PlayerAdviser.Training);
+            UsesCultureOverview = _player.IsAdviserActive(PlayerAdviser.Administrator);
 
             if (UsesCultureOverview)
             {
@@ -257,7 +271,7 @@ namespace GrepoBot.Engine.Managers
                 // Progress spans all types. With 3 started earlier, 1 here and 10 planned, it
                 // shows item 5 of 10 at 40%.
                 int doneSoFar = alreadyStarted + started;
-                ReportActivity("Starting", string.Format(Resources.Culture_Status_Starting, doneSoFar + 1, totalCount), percentage: (int)(doneSoFar / (double)totalCount * 100));
+                ReportActivity("Starting", string.Format(Resources.Culture_Status_Starting, doneSoFar + 1, totalCount), progress: (int)(doneSoFar / (double)totalCount * 100));
 
                 CelebrationStartResult result = await _gameData.StartCelebrationAsync(slot.Town, slot.Type);
 
@@ -307,7 +321,7 @@ namespace GrepoBot.Engine.Managers
         /// </summary>
         private static string GetName(CelebrationType type) => type switch
         {
-            CelebrationType.City => "City festival",
+            CelebrationType.Party => "City festival",
             CelebrationType.Games => "Olympic games",
             CelebrationType.Triumph => "Victory procession",
             CelebrationType.Theater => "Theater plays",

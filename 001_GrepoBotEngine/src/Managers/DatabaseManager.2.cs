@@ -1,7 +1,6 @@
 using GrepoBot.Models.Abstractions;
 using GrepoBot.Dal.Models;
 using GrepoBot.Models.Entities;
-using GrepoBot.Models.Mapping;
 using GrepoBot.Dal;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
@@ -33,69 +32,12 @@ public partial class DatabaseManager : IDatabaseManager
     }
 
     /// <summary>
-    /// Applies the specified building template to multiple towns by assigning the template to each town identified in
-    /// the provided collection.
-    /// </summary>
-    /// <remarks>
-    /// Towns that already have an assignment are updated in place instead of receiving a second one. All changes are
-    /// persisted in a single batch operation for efficiency.
-    /// </remarks>
-    /// <param name="townIds">A collection of town identifiers to which the template should be assigned. Cannot be null.</param>
-    /// <param name="templateId">The identifier of the building template to assign to each town in townIds.</param>
-    /// <returns>A task that represents the asynchronous operation.</returns>
-    public async Task AssignTemplateToTowns(IEnumerable<int> townIds, int templateId)
-    {
-        // Materialized once so the query and the insert loop see the same ids, and the list can be
-        // used in the query's Contains filter.
-        List<int> townIdsList = [.. townIds];
-        // Empty input returns before any query or write, so nothing is saved.
-        if (townIdsList.Count == 0) return;
-
-        // Load all existing assignments in one query
-        List<TownTemplateAssignmentRecord> existing = await DbContext.TownTemplateAssignments
-            .Where(a => a.UserID == Player.UserID && townIdsList.Contains(a.TownID))
-            .ToListAsync();
-
-        // Update existing ones in memory
-        HashSet<int> existingTownIds = [];
-        foreach (TownTemplateAssignmentRecord record in existing)
-        {
-            // Records from the query are tracked, so this change is saved without an explicit
-            // Update call.
-            record.BuildingTemplateID = templateId;
-            existingTownIds.Add(record.TownID);
-        }
-
-        // Insert only new ones
-        List<TownTemplateAssignmentRecord> newRecords = [];
-        // For example, with town ids 3, 5 and 8, where only 5 already has an assignment, 5 is
-        // updated in place and 3 and 8 get new records.
-        foreach (int townId in townIdsList)
-        {
-            if (!existingTownIds.Contains(townId))
-                newRecords.Add(new TownTemplateAssignmentRecord
-                {
-                    UserID            = Player.UserID,
-                    TownID            = townId,
-                    BuildingTemplateID = templateId
-                });
-        }
-
-        if (newRecords.Count > 0)
-            await DbContext.TownTemplateAssignments.AddRangeAsync(newRecords);
-
-        // A single SaveChangesAsync commits the updates and inserts together, so they succeed or
-        // fail as one.
-        await DbContext.SaveChangesAsync(); // single batch write
-    }
-
-    /// <summary>
     /// Asynchronously deletes a building template that matches the specified identifier, together with its town assignments.
     /// </summary>
     /// <param name="templateId">The unique identifier of the building template to delete.</param>
     /// <returns>A task that represents the asynchronous operation. The task result contains <see langword="true"/> if the
     /// template was successfully deleted; otherwise, <see langword="false"/> if no matching template was found.</returns>
-    public async Task<bool> DeleteTemplateAsync(int templateId)
+    public async Task<bool> DeleteBuildingTemplateAsync(int templateId)
     {
         BuildingTemplateRecord? template = await DbContext.BuildingTemplates
             .FirstOrDefaultAsync(bt => bt.ID == templateId && bt.UserID == Player.UserID);

@@ -87,7 +87,7 @@ public partial class DatabaseManager : IDatabaseManager
         return result;
     }
     
-    public async Task<List<CustomScript>> GetCustomScriptsAsync()
+    public async Task<List<CustomScript>> LoadCustomScriptsAsync()
     {
         // Запрос через context
         var records = await DbContext.CustomScripts

@@ -11,17 +11,7 @@ namespace GrepoBot.Engine.Managers
 {
     public partial class DatabaseManager : IDatabaseManager
     {
-        /// <summary>
-        /// Keys are town IDs and values are template IDs; ToDictionaryAsync throws if the player
-        /// has two assignments for one town.
-        /// </summary>
-        public async Task<Dictionary<int, int>> GetTownTemplateAssignmentsAsync()
-            => await DbContext.TownTemplateAssignments
-                .Where(a => a.UserID == Player.UserID)
-                .AsNoTracking()
-                .ToDictionaryAsync(a => a.TownID, a => a.TemplateID);
-
-        public async Task<BuildingTemplate> SaveTemplateAsync(BuildingTemplate template)
+        public async Task<BuildingTemplate> SaveBuildingTemplateAsync(BuildingTemplate template)
         {
             string buildingLevelsJson = JsonSerializer.Serialize(template.BuildingLevels);
 

@@ -67,25 +67,5 @@ namespace GrepoBot.Engine.Managers
 
             await DbContext.SaveChangesAsync();
         }
-
-        public async Task ClearTownTemplates(IEnumerable<int> townIds)
-        {
-            // The IDs are copied into a list once, so the query's Contains reads a fixed list.
-            var townIdsList = townIds.ToList();
-            // Empty input returns without querying.
-            if (townIdsList.Count == 0)
-                return;
-
-            var list = await DbContext.TownTemplateAssignments
-                .Where(a => a.UserID == Player.UserID && townIdsList.Contains(a.TownID))
-                .ToListAsync();
-
-            // When nothing matched, the save is skipped.
-            if (list.Count > 0)
-            {
-                DbContext.TownTemplateAssignments.RemoveRange(list);
-                await DbContext.SaveChangesAsync();
-            }
-        }
     }
 }

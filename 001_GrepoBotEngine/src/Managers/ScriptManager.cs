@@ -26,7 +26,7 @@ public class ScriptManager : ManagerBase, IScriptManager
         IBrowserManager browserManager,
         IGameStateManager gameStateManager,
         IConfigurationManager configurationManager)
-        : base(logger, gameStateManager)
+        : base(logger)
     {
         _databaseManager = databaseManager;
         _browserManager = browserManager;

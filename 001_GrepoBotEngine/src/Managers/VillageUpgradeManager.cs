@@ -1,4 +1,4 @@
-using GrepoBot.Dal.Database;
+using GrepoBot.Engine.Interfaces;
 using GrepoBot.Engine.Utils;
 using GrepoBot.Lang;
 using GrepoBot.Models.Abstractions;
@@ -16,12 +16,10 @@ namespace GrepoBot.Engine.Managers;
 /// at the target level.
 /// </summary>
 public class VillageUpgradeManager(
-    IDataHolder dataHolder,
+    ILogger logger,
     IGameDataManager gameData,
-    IConfigurationManager configManager,
-    IGameWorkflow gameWorkflow,
-    IServiceProvider serviceProvider)
-    : ManagerBase(dataHolder, gameWorkflow, serviceProvider), IVillageUpgradeManager
+    IConfigurationManager configManager)
+    : ManagerBase(logger), IVillageUpgradeManager
 {
     private static readonly Random _random = new();
 

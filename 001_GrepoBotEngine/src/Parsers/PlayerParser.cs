@@ -118,10 +118,10 @@ public static class PlayerParser
     /// </summary>
     private static readonly IReadOnlyDictionary<PlayerAdviser, string> AdviserKeys = new Dictionary<PlayerAdviser, string>
     {
-        [PlayerAdviser.Curator] = "curator",
-        [PlayerAdviser.Gunther] = "trader",
-        [PlayerAdviser.Ophelia] = "priest",
-        [PlayerAdviser.Tactician] = "commander",
-        [PlayerAdviser.Emma] = "captain",
+        [PlayerAdviser.Administrator] = "curator",
+        [PlayerAdviser.Merchant] = "trader",
+        [PlayerAdviser.Priestess] = "priest",
+        [PlayerAdviser.Commander] = "commander",
+        [PlayerAdviser.Captain] = "captain",
     };
 }

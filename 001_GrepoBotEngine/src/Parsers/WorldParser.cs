@@ -21,9 +21,9 @@ public static class WorldParser
     public static void PopulateWorld(string json, World world)
     {
         JObject root = Parse(json);
-        JToken config = RequireToken(root, key: "game_config");
+        JToken config = root.RequireToken(key: "game_config");
 
-        world.Name = Require<string>(root, key: "name");
+        world.Name = root.Require<string>(key: "name");
         world.Description = root.Value<string>(key: "description")?.Trim();
         world.IsRecommended = root.Value<bool?>(key: "best").GetValueOrDefault();
         world.IsWorldMasters = root.Value<bool?>(key: "is_world_masters").GetValueOrDefault();
@@ -55,7 +55,7 @@ public static class WorldParser
             return null;
         }
 
-        return GetUnixTime(root, key, optional: false);
+        return root.GetUnixTime(key);
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ public static class WorldParser
     {
         if (config[key: "conquest_time_hours"] is not null)
         {
-            world.ConquestType = WorldConquestMode.Hours;
+            world.ConquestType = WorldConquestMode.Conquest;
             world.ConquestOrRevoltDurationHours = GetConfigLeadingNumber(config, key: "conquest_time_hours")
                 .GetValueOrDefault();
         }

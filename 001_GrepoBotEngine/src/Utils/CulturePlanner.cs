@@ -80,7 +80,7 @@ public static class CulturePlanner
 
         CelebrationSlotStatus status = type switch
         {
-            CelebrationType.City => TrySpendResources(resources, PartyResources),
+            CelebrationType.Party => TrySpendResources(resources, PartyResources),
             CelebrationType.Theater => TrySpendResources(resources, TheaterResources),
             CelebrationType.Triumph => budget.TrySpendBattlePoints(TRIUMPH_BATTLE_POINTS),
             CelebrationType.Games => budget.TrySpendGold(GAMES_GOLD),
@@ -92,7 +92,7 @@ public static class CulturePlanner
 
     private static bool MeetsBuildingRequirement(Town town, CelebrationType type) => type switch
     {
-        CelebrationType.City or CelebrationType.Games => GetBuildingLevel(town, BuildingType.Academy) >= ACADEMY_LEVEL,
+        CelebrationType.Party or CelebrationType.Games => GetBuildingLevel(town, BuildingType.Academy) >= ACADEMY_LEVEL,
         CelebrationType.Theater => GetBuildingLevel(town, BuildingType.Theater) >= 1,
         _ => true
     };
@@ -108,7 +108,7 @@ public static class CulturePlanner
         foreach (var (resource, amount) in cost)
             available[resource] -= amount;
         
-        return CelebrationSlotStatus.CanStart;
+        return CelebrationSlotStatus.Planned;
     }
 
     private sealed class Budget(int battlePoints, int gold)
@@ -122,7 +122,7 @@ public static class CulturePlanner
                 return CelebrationSlotStatus.InsufficientBudget;
             
             available -= amount;
-            return CelebrationSlotStatus.CanStart;
+            return CelebrationSlotStatus.Planned;
         }
     }
 }

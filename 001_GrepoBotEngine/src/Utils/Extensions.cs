@@ -18,4 +18,12 @@ public static class Extensions
             BuildingLevels = templateLevels ?? []
         };
     }
+
+    public static CustomScript ConvertToCustomScript(this CustomScriptRecord record)
+    {
+        return new CustomScript(record.Name, record.Filepath, record.AddedAt, record.Enabled, record.Description)
+        {
+            ID = record.ID
+        };
+    }
 }
