@@ -1,0 +1,73 @@
+using System.Runtime.CompilerServices;
+using GrepoBot.Dal;
+using GrepoBot.Engine.Logging;
+using GrepoBot.Models.Abstractions;
+using GrepoBot.Models.Bot;
+using GrepoBot.Models.DTOs;
+using GrepoBot.Models.Entities;
+using GrepoBot.Models.Enums;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace GrepoBot.Tests.Engine;
+
+/// <summary>
+/// Points the application data folders (AppPaths) at a temporary folder for the whole test run,
+/// so no test touches the user's own configuration, database or logs.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "grepobot-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        // The folders must exist: the system reports no application data folder otherwise.
+        foreach ((string variable, string folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+            Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(Root, folder)).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);
+    }
+
+    public static Logger CreateLogger() => new(Path.Combine(Root, "logs"));
+
+    /// <summary>
+    /// A context on a new SQLite file of its own.
+    /// </summary>
+    public static AppDbContext CreateDbContext(string file) =>
+        new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString()).Options);
+}
+
+/// <summary>
+/// Stands in for the game: refreshes do nothing, reads return what the test set.
+/// </summary>
+internal sealed class FakeGameData : IGameDataManager
+{
+    public Player Player { get; } = new();
+    public int OrderRefreshes { get; private set; }
+    public Exception? Failure { get; set; }
+
+    public Task UpdateBuildingOrdersAsync()
+    {
+        OrderRefreshes++;
+        return Failure is null ? Task.CompletedTask : Task.FromException(Failure);
+    }
+
+    public Task<bool> CompleteBuildingOrderForFreeAsync(Town town, BuildingOrder order) => Task.FromResult(true);
+    public Task<int?> GetAvailableBattlePointsAsync() => Task.FromResult<int?>(0);
+    public Task<CultureOverview> GetCultureOverviewAsync() => Task.FromResult(new CultureOverview());
+    public Task<CultureOverview> GetCultureStateAsync() => Task.FromResult(new CultureOverview());
+    public Task<int?> GetCurrentTownIdAsync() => Task.FromResult<int?>(null);
+    public Task<int?> GetGoldAsync() => Task.FromResult<int?>(0);
+    public Task ReloadGameAsync() => Task.CompletedTask;
+    public Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type) => throw new NotSupportedException();
+    public Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type) => throw new NotSupportedException();
+    public Task<VillageActionResult> UnlockVillageAsync(Village village, Town town) => throw new NotSupportedException();
+    public Task UpdateAllTownsResourcesAsync() => Task.CompletedTask;
+    public Task UpdateBuildingDataAsync(bool manualRefresh) => Task.CompletedTask;
+    public Task UpdateBuildingsAsync() => Task.CompletedTask;
+    public Task UpdateHeroesAsync() => Task.CompletedTask;
+    public Task UpdatePlayerTownsAsync() => Task.CompletedTask;
+    public Task UpdateVillagesAsync() => Task.CompletedTask;
+    public Task<bool> UpgradeBuildingAsync(Town town, Building building, UpgradeType upgradeType) => Task.FromResult(true);
+    public Task<VillageActionResult> UpgradeVillageAsync(Village village, Town town) => throw new NotSupportedException();
+}
