@@ -8,5 +8,5 @@ using GrepoBot.Models.Enums;
 /// </summary>
 public interface IGameStateManager : INotifyPropertyChanged
 {
-    GameState CurrentState { get; }
+    GameState CurrentState { get; set; }
 }

@@ -11,5 +11,9 @@ public enum RequestAction
     GetChunks,
     CultureOverview,
     StartAllCelebrations,
-    StartCelebration
+    StartCelebration,
+    Culture,
+    Build,
+    TearDown,
+    CompleteForFree
 }

@@ -6,5 +6,6 @@ public enum RequestController
     FarmTownOverviews,
     MapData,
     TownOverviews,
-    BuildingPlace
+    BuildingPlace,
+    BuildingMain
 }

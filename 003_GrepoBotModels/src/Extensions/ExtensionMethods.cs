@@ -193,10 +193,12 @@ public static class ExtensionMethods
                     jQuery.each(town.buildingOrders().models, function (j, bo) {
                         var orderData = bo.attributes;
                         var buildingOrder = {
+                            Id: orderData.id,
                             TownId: orderData.town_id,
                             OrderNumber: order_num,
                             Building: orderData.building_type,
-                            ToBeCompletedAt: orderData.to_be_completed_at
+                            ToBeCompletedAt: orderData.to_be_completed_at,
+                            TearDown: orderData.tear_down
                         }
 
                         order_num++;
@@ -283,6 +285,7 @@ public static class ExtensionMethods
         RequestController.MapData => "map_data",
         RequestController.TownOverviews => "town_overviews",
         RequestController.BuildingPlace => "building_place",
+        RequestController.BuildingMain => "building_main",
         _ => throw new NotImplementedException($"Request string for `{controller}` not implemented!")
     };
 
@@ -298,6 +301,10 @@ public static class ExtensionMethods
         RequestAction.CultureOverview => "culture_overview",
         RequestAction.StartAllCelebrations => "start_all_celebrations",
         RequestAction.StartCelebration => "start_celebration",
+        RequestAction.Culture => "culture",
+        RequestAction.Build => "build",
+        RequestAction.TearDown => "tear_down",
+        RequestAction.CompleteForFree => "complete_for_free",
         _ => throw new NotImplementedException($"Request string for `{action}` not implemented!")
     };
 
