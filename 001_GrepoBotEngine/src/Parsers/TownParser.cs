@@ -21,6 +21,29 @@ public static class TownParser
             .OfType<JSONTown>()
             .ToList();
 
+    /// <summary>
+    /// Reads the towns the GetPlayerTownsData script lists.
+    /// </summary>
+    public static List<JSONTown> ParsePlayerTowns(string json) =>
+        GameJson.ParseArray(json).ToObject<List<JSONTown>>() ?? [];
+
+    /// <summary>
+    /// Reads the islands of a map_data reply: <c>islands[]</c> with id, x, y, sea_id, type,
+    /// is_rock, res_rare and res_plenty.
+    /// </summary>
+    public static List<(int ID, int X, int Y, int SeaID, int Type, bool IsRock, Resource Rare, Resource Plenty)> ParseIslands(string json) =>
+        GameJson.RequireToken(GameJson.GetBody(GameJson.Parse(json)), "islands")
+            .Select(island => (
+                GameJson.Require<int>(island, "id"),
+                GameJson.Require<int>(island, "x"),
+                GameJson.Require<int>(island, "y"),
+                island.Value<int>("sea_id"),
+                island.Value<int>("type"),
+                island.Value<bool>("is_rock"),
+                Enum.TryParse(island.Value<string>("res_rare"), true, out Resource rare) ? rare : Resource.Wood,
+                Enum.TryParse(island.Value<string>("res_plenty"), true, out Resource plenty) ? plenty : Resource.Wood))
+            .ToList();
+
     public static TownStateUpdate ParseTownResources(string json, int townId)
     {
         var root = GameJson.Parse(json);
