@@ -7,7 +7,8 @@ the game requests the bot sends, from a small world loaded from world.json besid
 in memory; nothing is written back to the file. It listens on 127.0.0.1 only.
 
     python3 stubs/game/server.py [--port 8765] [--world stubs/game/world.json]
-    GREPOBOT_GAME_URL=http://127.0.0.1:8765      (login tester / secret, world en1)
+    GREPOBOT_GAME_URL=http://127.0.0.1:8765      (login tester / secret, world en1; the players
+                                                  conquered and deleted, password secret, show those cases)
 
 URLs
     GET  /                       login page: #app, the three login ids, `Login.worlds` ([] until login).
@@ -16,7 +17,8 @@ URLs
                                  #worlds (links to the game page).
     POST /login                  {"identifier", "password"} (JSON) -> {"worlds": [...]} or {"error"}.
     GET  /logout                 ends the session, back to /.
-    GET  /game?world=en1         game page of that world (needs the session; else back to /).
+    GET  /game?world=en1         game page of that world (needs the session; else back to /). A player
+                                 marked "deleted" in world.json is sent back to / as well.
     GET  /game/page_state        the player's current state as the game page reads it (see Page).
     GET|POST /game/{controller}?action={action}&town_id={id}&h={csrfToken}
                                  game request. Parameters: a JSON object in the form field `json`
@@ -248,7 +250,7 @@ class Game:
             "premium": {k: (None if p.get("premium", {}).get(k) is None else now + p["premium"][k]) for k in ADVISERS},
             "gods": dict({"fury": 0, "max_favor": 500, "max_fury": 1000, "favor": {}}, **p.get("gods", {})),
             "culture": dict({"level": 1, "points": 0}, **p.get("culture", {})),
-            "heroes": [], "celebrations": [], "towns": [], "relations": {}, "logged_in_at": None,
+            "heroes": [], "celebrations": [], "towns": [], "relations": {}, "logged_in_at": None, "deleted": p.get("deleted", False),
             "bandit": {"camp_id": f"{self.world['id']}-bandits-{p['id']}", "stage": 1, "pending_reward": None,
                        "stored_rewards": [], "day": day(), "stages_today": 0, "bp_today": 0},
         }
@@ -979,6 +981,8 @@ class Handler(BaseHTTPRequestHandler):
             g.tick()
             p = g.players[session["player_id"]]
             if url.path == "/game":
+                if p["deleted"]:
+                    return self.redirect("/")
                 if query.get("world", [""])[0] != g.world["id"]:
                     return self.send(404, "Unknown world", "text/plain; charset=utf-8")
                 game = {"player_id": p["id"], "player_name": p["name"], "world_id": g.world["id"], "csrfToken": session["csrf"],
