@@ -25,14 +25,14 @@ public static class AppPaths
     /// <c>storage.grepobot</c>, <c>islands.xml</c>, and <c>custom_scripts</c>.
     /// </summary>
     public static string DataDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), APP_DIRECTORY_NAME);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), APP_DIRECTORY_NAME);
 
     /// <summary>
     /// The local user-data root, under the OS local application data folder.
     /// Holds logs and the browser cache.
     /// </summary>
     public static string LocalDataDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), APP_DIRECTORY_NAME);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), APP_DIRECTORY_NAME);
 
     /// <summary>
     /// Alias retained for call-sites that predate the two-root split. Equivalent to

@@ -13,7 +13,7 @@ namespace GrepoBot.Client.Common.Controls
         /// <summary>
         /// Matches the default IsRunning of false.
         /// </summary>
-        private string _statusText = Resources.Common_Status_Off;
+        private string _statusText = GrepoBot.Lang.Resources.Common_Status_Off;
 
         public StatusPill()
         {
@@ -65,7 +65,7 @@ namespace GrepoBot.Client.Common.Controls
             this.PseudoClasses.Set(":running", isRunning);
 
             // Show text only (dot is the indicator)
-            StatusText = isRunning ? Resources.Common_Status_Running : Resources.Common_Status_Off;
+            StatusText = isRunning ? GrepoBot.Lang.Resources.Common_Status_Running : GrepoBot.Lang.Resources.Common_Status_Off;
         }
     }
 }

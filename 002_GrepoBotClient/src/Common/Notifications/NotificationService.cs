@@ -21,7 +21,7 @@ namespace GrepoBot.Client.Common.Notifications;
 public class NotificationService : INotificationService
 {
     private readonly ISukiToastManager _toastManager;
-    private readonly IBrowserManager _browserManager;
+    private readonly IBrowserManager? _browserManager;
 
     /// <summary>Maximum number of toasts visible at the same time.</summary>
     public const int MaxVisibleToasts = 5;
@@ -39,8 +39,9 @@ public class NotificationService : INotificationService
     /// Initializes the notification service.
     /// </summary>
     /// <param name="toastManager">SukiUI toast manager.</param>
-    /// <param name="browserManager">Browser manager, used to mirror notifications in-game.</param>
-    public NotificationService(ISukiToastManager toastManager, IBrowserManager browserManager)
+    /// <param name="browserManager">Browser manager, used to mirror notifications in-game; without one
+    /// (no browser registered) toasts are shown on the desktop only.</param>
+    public NotificationService(ISukiToastManager toastManager, IBrowserManager? browserManager = null)
     {
         _toastManager = toastManager;
         _browserManager = browserManager;
@@ -61,10 +62,11 @@ public class NotificationService : INotificationService
     /// <inheritdoc />
     public void ShowManagerNotification(NotificationCategory category, BotNotification notification)
     {
-        // Only success, warning and error reports map to a toast type; any other report type
-        // yields null and is dropped with no toast and no in-game message.
+        // Info, success, warning and error reports map to a toast type; state and progress
+        // notifications yield null and are dropped with no toast and no in-game message.
         NotificationType? mapped = notification.Type switch
         {
+            BotNotificationType.Info => NotificationType.Information,
             BotNotificationType.Success => NotificationType.Success,
             BotNotificationType.Warning => NotificationType.Warning,
             BotNotificationType.Error => NotificationType.Error,
@@ -151,7 +153,7 @@ public class NotificationService : INotificationService
         NotificationCategory.Building => MaterialIconKind.Hammer,
         NotificationCategory.AutoComplete => MaterialIconKind.SpeedometerSlow,
         NotificationCategory.BanditCamp => MaterialIconKind.Pirate,
-        NotificationCategory.Culture => MaterialIconKind.Drama,
+        NotificationCategory.Culture => MaterialIconKind.DramaMasks,
         NotificationCategory.Hide => MaterialIconKind.Ship,
         NotificationCategory.Scripts => MaterialIconKind.Script,
         NotificationCategory.World => MaterialIconKind.Web,
@@ -257,6 +259,6 @@ public class NotificationService : INotificationService
         // The colon is dropped when there is no message, e.g. "GrepoBot · Farming · Started"
         // versus "GrepoBot · Farming · Started: details".
         string text = string.IsNullOrWhiteSpace(message) ? $"GrepoBot · {title}" : $"GrepoBot · {title}: {message}";
-        _browserManager.ShowInGameMessage(messageType, text);
+        _browserManager?.ShowInGameMessage(messageType, text);
     }
 }

@@ -6,31 +6,36 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
-using GrepoBot.Lang;
-using GrepoBot.Models.Settings;
-using SukiUI.Dialogs;
-using SukiUI.Toasts;
 
 namespace GrepoBot.Client.Pages.ConsolePage;
 
 public partial class ConsoleView : UserControl
 {
     /// <summary>
-    /// This is the model currently wired to this view. It is kept so its handlers can be detached
-    /// when the DataContext changes.
+    /// This is the view model currently wired to this view. It is kept so its handlers can be
+    /// detached when the DataContext changes.
     /// </summary>
-    private ConsoleModel? _consoleModel;
+    private ConsoleViewModel? _consoleModel;
+
+    /// <summary>
+    /// True while the view shows the last entry, so new entries keep it there. Scrolling up clears
+    /// it and scrolling back down to the end sets it again.
+    /// </summary>
+    private bool IsAtBottom { get; set; } = true;
+
+    /// <summary>
+    /// The state the last scroll event left, so the first overflow (Empty to Scrolling) is told
+    /// apart from the user scrolling up.
+    /// </summary>
+    private ListBoxState _listBoxState = ListBoxState.Empty;
 
     public ConsoleView()
     {
         InitializeComponent();
         AttachedToVisualTree += OnAttachedToVisualTree;
         DataContextChanged += OnDataContextChanged;
-        ApplyViewModeLayout();
     }
 
     /// <summary>
@@ -38,8 +43,19 @@ public partial class ConsoleView : UserControl
     /// </summary>
     private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
     {
-        _consoleModel?.ScrollToTail();
+        ScrollToTail();
     }
+
+    /// <summary>
+    /// Scrolls to the last entry while auto-scroll is on and the user has not scrolled up.
+    /// </summary>
+    private void ScrollToTail()
+    {
+        if (_consoleModel is { IsAutoScrollEnabled: true } && IsAtBottom && ConsoleListBox.Scroll is ScrollViewer scrollViewer)
+            ScrollConsoleLogToEnd(scrollViewer);
+    }
+
+    private static void ScrollConsoleLogToEnd(ScrollViewer scrollViewer) => scrollViewer.ScrollToEnd();
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
@@ -50,24 +66,17 @@ public partial class ConsoleView : UserControl
         // drives this view.
         listBox.RemoveHandler(ScrollViewer.ScrollChangedEvent, ListBoxOnScrollChanged);
         if (_consoleModel is not null) _consoleModel.PropertyChanged -= OnModelPropertyChanged;
-        if (_consoleModel?.Entries is not null) _consoleModel.Entries.CollectionChanged -= OnEntriesCollectionChanged;
+        if (_consoleModel?.DisplayedEntries is INotifyCollectionChanged oldEntries) oldEntries.CollectionChanged -= OnEntriesCollectionChanged;
 
-        // A DataContext that is not a ConsoleModel yields null, and then nothing is attached.
-        _consoleModel = DataContext as ConsoleModel;
+        // A DataContext that is not a ConsoleViewModel yields null, and then nothing is attached.
+        _consoleModel = DataContext as ConsoleViewModel;
 
         if (this.FindControl<ListBox>("ConsoleListBox") is not { } filteredListBox) return;
         if (_consoleModel is null) return;
 
         _consoleModel.PropertyChanged += OnModelPropertyChanged;
 
-        StateManager.ControllerSettings.PropertyChanged += (_, evt) =>
-        {
-            if (evt.PropertyName == nameof(ApplicationStateModel.ViewMode)) ApplyViewModeLayout();
-        };
-
-        ApplyViewModeLayout();
-
-        if (_consoleModel.Entries is { } entries)
+        if (_consoleModel.DisplayedEntries is INotifyCollectionChanged entries)
             entries.CollectionChanged += OnEntriesCollectionChanged;
 
         filteredListBox.AddHandler(ScrollViewer.ScrollChangedEvent, ListBoxOnScrollChanged);
@@ -75,78 +84,24 @@ public partial class ConsoleView : UserControl
         // This is posted at Loaded priority so the scroll runs after layout has measured the new
         // items.
         Dispatcher.UIThread.Post(
-            () => _consoleModel.ScrollToTail(),
+            ScrollToTail,
             DispatcherPriority.Loaded);
-    }
-
-    private void ApplyViewModeLayout()
-    {
-        // The method returns unchanged unless the DataContext is an ApplicationStateModel whose
-        // ViewMode resolves to an application resource. That resource's string selects the case.
-        if (DataContext is ApplicationStateModel state == false ||
-            Avalonia.Application.Current!.TryGetResource(state.ViewMode, null, out var resource) == false) return;
-
-        var viewMode = resource?.ToString();
-
-        switch (viewMode)
-        {
-            case DashboardViewMode.Professional:
-                ButtonToggleAutoScroll.IsVisible =
-                    ButtonOpenLogsFolder.IsVisible =
-                    ButtonOpenLogFile.IsVisible = PanelHeaderActions.IsVisible = false;
-                ButtonCopyAll.IsVisible = ButtonClear.IsVisible = CategoryFilterComboBox.IsVisible =
-                    BorderConsoleIcon.IsVisible = false;
-                left =
-                    middle =
-                    right =
-                        "*";
-                break;
-            case DashboardViewMode.Hybrid:
-                ButtonToggleAutoScroll.IsVisible =
-                    ButtonOpenLogsFolder.IsVisible =
-                    ButtonOpenLogFile.IsVisible =
-                        PanelHeaderActions.IsVisible =
-                            ButtonCopyAll.IsVisible =
-                                ButtonClear.IsVisible =
-                                    CategoryFilterComboBox.IsVisible =
-                                        BorderConsoleIcon.IsVisible = true;
-                left = "Auto";
-                middle = "Auto";
-                right = "Auto";
-                break;
-            case DashboardViewMode.Advanced:
-            // Unknown or null view modes get the Advanced layout.
-            default:
-                ButtonToggleAutoScroll.IsVisible =
-                    ButtonOpenLogsFolder.IsVisible =
-                    ButtonOpenLogFile.IsVisible =
-                        PanelHeaderActions.IsVisible =
-                            ButtonCopyAll.IsVisible =
-                                ButtonClear.IsVisible =
-                                    CategoryFilterComboBox.IsVisible =
-                                        BorderConsoleIcon.IsVisible = true;
-                left = "*";
-                middle = "*";
-                right = "*";
-                break;
-        }
     }
 
     private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Only changes to AutoScrollEnabled trigger a scroll.
-        if (e.PropertyName is not nameof(ConsoleModel.AutoScrollEnabled)) return;
-        _consoleModel?.ScrollToTail();
+        // Only changes to IsAutoScrollEnabled trigger a scroll; turning it on jumps to the end
+        // even from a position the user scrolled up to.
+        if (e.PropertyName is not nameof(ConsoleViewModel.IsAutoScrollEnabled)) return;
+        IsAtBottom = true;
+        ScrollToTail();
     }
 
     private void OnEntriesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         // This is posted at Loaded priority so ScrollToTail runs after the ListBox has laid out
         // the changed items.
-        Dispatcher.UIThread.Post(() =>
-        {
-            _consoleModel?.ScrollToTail();
-        }, DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(ScrollToTail, DispatcherPriority.Loaded);
     }
 
     /// <summary>
@@ -171,12 +126,15 @@ public partial class ConsoleView : UserControl
 
 
         // A non-zero ExtentDelta means the content height changed, for example when entries are
-        // added or removed. The list jumps to the end and the counter badge pulses.
-        if (e.ExtentDelta != new Vector(0, 0))
+        // added or removed. The counter badge pulses, and the list jumps to the end if it follows
+        // the tail; that is decided now, before the deferred scroll runs.
+        var contentChanged = e.ExtentDelta != new Vector(0, 0);
+        if (contentChanged)
         {
+            var followTail = _consoleModel is { IsAutoScrollEnabled: true } && IsAtBottom;
             _ = Dispatcher.UIThread.InvokeAsync(() =>
             {
-                ScrollConsoleLogToEnd(scrollViewer);
+                if (followTail) ScrollConsoleLogToEnd(scrollViewer);
 
                 // The scales start at 2 and 3 and are set back to 1 only after the transitions are
                 // attached, so the shrink is animated. Only ScaleY has a transition, so ScaleX
@@ -220,9 +178,6 @@ public partial class ConsoleView : UserControl
         var atBottom = scrollViewer.Offset.Y + scrollViewer.Viewport.Height >=
                        scrollViewer.Extent.Height - 0.5;
 
-        // This is true whenever the content overflows and the view sits above the bottom.
-        var fromEmptyToScrolling = isEmpty is false && atBottom is false;
-
         ListBoxState newState;
 
         if (isEmpty)
@@ -232,8 +187,14 @@ public partial class ConsoleView : UserControl
         else
             newState = ListBoxState.Scrolling;
 
-        // That case is forced to Pinned, so the view is scrolled back to the end, inertia is
-        // turned off and the counter blinks.
+        // This is true only when the content first overflows the viewport, not when the user
+        // scrolls up later, and only while auto-scroll is on.
+        var fromEmptyToScrolling = _listBoxState == ListBoxState.Empty && newState == ListBoxState.Scrolling &&
+                                   _consoleModel is { IsAutoScrollEnabled: true };
+        _listBoxState = newState;
+
+        // That case is forced to Pinned, so the view is scrolled to the end, inertia is turned off
+        // and the counter blinks.
         if (fromEmptyToScrolling)
         {
             newState = ListBoxState.Pinned;
@@ -315,11 +276,12 @@ public partial class ConsoleView : UserControl
             });
         }
 
-        if (IsAtBottom && newState == ListBoxState.Pinned)
+        // New content alone moves nothing, so only a scroll by the user (or to the end) changes
+        // whether the list follows the tail. In the forced case newState is already Pinned, so
+        // IsAtBottom becomes true here before the deferred scroll runs.
+        if (contentChanged && newState != ListBoxState.Pinned)
             return;
 
-        // In the forced case newState is already Pinned, so IsAtBottom becomes true here before
-        // the deferred scroll runs.
-        IsAtBottom = newState == ListBoxState.Pinned;
+        IsAtBottom = newState != ListBoxState.Scrolling;
     }
 }

@@ -9,7 +9,7 @@ using GrepoBot.Lang;
 using GrepoBot.Models.Abstractions;
 using Material.Icons;
 using ReactiveUI;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -139,7 +139,7 @@ namespace GrepoBot.Client.Pages.ConsolePage
 			// CombineLatest needs a value from both streams. Each selection or search change
 			// rebuilds the predicate and re-evaluates every buffered entry.
 			var filterStream = filterOptionsStream.CombineLatest(searchStream,
-				(selection, search) => BuildFilter(selection.Item1, selection.Item2, search));
+				(selection, search) => BuildFilter(selection.Property1, selection.Property2, search));
 
 			// Flushes every 100 ms or after 50 entries, whichever comes first. Empty windows are
 			// dropped so idle ticks do not produce empty edits. Batches arrive on the task pool,

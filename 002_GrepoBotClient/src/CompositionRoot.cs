@@ -1,0 +1,72 @@
+using System.Globalization;
+using System.Reactive.Concurrency;
+using GrepoBot.Client.Common;
+using GrepoBot.Client.Common.Notifications;
+using GrepoBot.Client.Pages.ConsolePage;
+using GrepoBot.Client.Splash;
+using GrepoBot.Client.Updates;
+using GrepoBot.Engine.Interfaces;
+using GrepoBot.Engine.Logging;
+using GrepoBot.Engine.Managers;
+using GrepoBot.Lang;
+using GrepoBot.Models.Abstractions;
+using GrepoBot.Models.Entities;
+using GrepoBot.Models.Schedulers;
+using Material.Icons;
+using Microsoft.Extensions.DependencyInjection;
+using SukiUI.Dialogs;
+using SukiUI.Toasts;
+
+namespace GrepoBot.Client;
+
+/// <summary>
+/// Creates the program's services and view models, all singletons. A page joins with one AddPage
+/// line below (its view model and its navigation entry, in navigation order) and the registrations
+/// of the services its view model takes. A manager that should light the status bar's pill is also
+/// registered as <see cref="ManagerBase"/>, e.g.
+/// <c>services.AddSingleton&lt;ManagerBase&gt;(provider => provider.GetRequiredService&lt;BuildingManager&gt;())</c>.
+/// </summary>
+public static class CompositionRoot
+{
+    public static ServiceProvider Build()
+    {
+        var logger = new Logger();
+        var configurationManager = new ConfigurationManager(logger);
+        // x:Static texts are read once, so the language is set before any view model or view exists.
+        ApplyLanguage(configurationManager.Config.General.Language);
+
+        var services = new ServiceCollection();
+        services.AddSingleton<ILogger>(logger);
+        services.AddSingleton<ILogService>(logger);
+        services.AddSingleton<IConfigurationManager>(configurationManager);
+        services.AddSingleton<IScheduler>(AvaloniaDispatcherScheduler.Instance);
+        services.AddSingleton<Player>();
+        services.AddSingleton<ISukiDialogManager, SukiDialogManager>();
+        services.AddSingleton<ISukiToastManager, SukiToastManager>();
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<UpdateService>();
+        services.AddSingleton<SplashScreenViewModel>();
+        services.AddSingleton<MainWindowViewModel>();
+
+        AddPage<ConsoleViewModel>(services, Resources.Nav_Console, MaterialIconKind.ConsoleLine);
+
+        return services.BuildServiceProvider();
+    }
+
+    private static void AddPage<TViewModel>(IServiceCollection services, string title, MaterialIconKind icon)
+        where TViewModel : ViewModelBase
+    {
+        services.AddSingleton<TViewModel>();
+        services.AddSingleton(provider => new NavigationPage(title, icon, provider.GetRequiredService<TViewModel>()));
+    }
+
+    private static void ApplyLanguage(string languageCode)
+    {
+        var culture = new CultureInfo(languageCode);
+        CultureInfo.DefaultThreadCurrentCulture = culture;
+        CultureInfo.DefaultThreadCurrentUICulture = culture;
+        CultureInfo.CurrentCulture = culture;
+        CultureInfo.CurrentUICulture = culture;
+        Resources.Culture = culture;
+    }
+}

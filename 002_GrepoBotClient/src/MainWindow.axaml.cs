@@ -1,0 +1,11 @@
+using SukiUI.Controls;
+
+namespace GrepoBot.Client;
+
+public partial class MainWindow : SukiWindow
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}
