@@ -203,6 +203,54 @@ public class GameDataManager(ILogger logger, IBrowserManager browserManager, ISc
         ReadCelebrationStart(await SendRequestAsync(RequestController.BuildingPlace, RequestAction.StartCelebration,
             new { celebration_type = type.ToRequestString() }, town.ID));
 
+    public async Task<HideState> GetHideAsync(Town town) =>
+        HideParser.ParseHide(await SendRequestAsync(RequestController.BuildingHide, RequestAction.Index, townId: town.ID));
+
+    /// <summary>
+    /// Moves the amount of the town's iron into its hide.
+    /// </summary>
+    public async Task<bool> StoreSilverInHideAsync(Town town, int amount)
+    {
+        string reply = await SendRequestAsync(RequestController.BuildingHide, RequestAction.StoreIron, new { iron_to_store = amount }, town.ID);
+        return Succeeded(reply, $"Storing {amount} silver in the hide of [{town.Name}]");
+    }
+
+    /// <summary>
+    /// Reads the units at home in every town.
+    /// </summary>
+    public async Task UpdateUnitsAsync()
+    {
+        string reply = await RefetchAsync([InGameCollection.Units]);
+        foreach (Town town in Player.Towns.Items)
+        {
+            town.Units = TownParser.ParseHomeUnits(reply, town.ID) ?? [];
+        }
+    }
+
+    public async Task<BanditCampState> GetBanditCampAsync() =>
+        BanditCampParser.ParseBanditCamp(await SendRequestAsync(RequestController.BanditCamp, RequestAction.Index));
+
+    public async Task<BanditCampAttackResult> AttackBanditCampAsync(Town town, IReadOnlyDictionary<UnitType, int> units)
+    {
+        BanditCampAttackResult result = BanditCampParser.ParseAttack(await SendRequestAsync(RequestController.BanditCamp, RequestAction.Attack,
+            new { units = units.ToDictionary(unit => unit.Key.ToString(), unit => unit.Value) }, town.ID));
+        if (result.AvailableBattlePoints is int battlePoints)
+        {
+            Player.AvailableBattlePoints = battlePoints;
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Collects the pending reward into the town or stores it in the camp.
+    /// </summary>
+    public async Task<bool> ClaimBanditCampRewardAsync(Town town, BanditCampRewardHandling handling)
+    {
+        string reply = await SendRequestAsync(RequestController.BanditCamp, RequestAction.ClaimReward, new { mode = handling.ToString().ToLower() }, town.ID);
+        return Succeeded(reply, $"Claiming the bandit camp reward ({handling}) in [{town.Name}]");
+    }
+
     /// <summary>
     /// Reads the farm villages on the player's islands and the player's relation to each.
     /// </summary>

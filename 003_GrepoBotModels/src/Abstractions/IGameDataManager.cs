@@ -1,5 +1,6 @@
 namespace GrepoBot.Models.Abstractions;
 
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using GrepoBot.Models.Bot;
 using GrepoBot.Models.DTOs;
@@ -13,8 +14,11 @@ public interface IGameDataManager
 {
     Player Player { get; }
 
+    Task<BanditCampAttackResult> AttackBanditCampAsync(Town town, IReadOnlyDictionary<UnitType, int> units);
+    Task<bool> ClaimBanditCampRewardAsync(Town town, BanditCampRewardHandling handling);
     Task<bool> CompleteBuildingOrderForFreeAsync(Town town, BuildingOrder order);
     Task<int?> GetAvailableBattlePointsAsync();
+    Task<BanditCampState> GetBanditCampAsync();
     Task<CultureOverview> GetCultureOverviewAsync();
 
     /// <summary>
@@ -24,9 +28,11 @@ public interface IGameDataManager
 
     Task<int?> GetCurrentTownIdAsync();
     Task<int?> GetGoldAsync();
+    Task<HideState> GetHideAsync(Town town);
     Task ReloadGameAsync();
     Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type);
     Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type);
+    Task<bool> StoreSilverInHideAsync(Town town, int amount);
     Task<VillageActionResult> UnlockVillageAsync(Village village, Town town);
     Task UpdateAllTownsResourcesAsync();
 
@@ -39,6 +45,7 @@ public interface IGameDataManager
     Task UpdateBuildingsAsync();
     Task UpdateHeroesAsync();
     Task UpdatePlayerTownsAsync();
+    Task UpdateUnitsAsync();
     Task UpdateVillagesAsync();
     Task<bool> UpgradeBuildingAsync(Town town, Building building, UpgradeType upgradeType);
     Task<VillageActionResult> UpgradeVillageAsync(Village village, Town town);

@@ -1,6 +1,10 @@
 namespace GrepoBot.Models.Enums;
 
+/// <summary>
+/// What happens to a won stage's reward: collected into the attacking town, or stored in the camp.
+/// </summary>
 public enum BanditCampRewardHandling
 {
-    Default
+    Collect,
+    Store
 }

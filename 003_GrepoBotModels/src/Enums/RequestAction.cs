@@ -13,6 +13,9 @@ public enum RequestAction
     StartAllCelebrations,
     StartCelebration,
     Culture,
+    StoreIron,
+    Attack,
+    ClaimReward,
     Build,
     TearDown,
     CompleteForFree

@@ -7,5 +7,7 @@ public enum RequestController
     MapData,
     TownOverviews,
     BuildingPlace,
+    BuildingHide,
+    BanditCamp,
     BuildingMain
 }

@@ -285,6 +285,8 @@ public static class ExtensionMethods
         RequestController.MapData => "map_data",
         RequestController.TownOverviews => "town_overviews",
         RequestController.BuildingPlace => "building_place",
+        RequestController.BuildingHide => "building_hide",
+        RequestController.BanditCamp => "bandit_camp",
         RequestController.BuildingMain => "building_main",
         _ => throw new NotImplementedException($"Request string for `{controller}` not implemented!")
     };
@@ -302,6 +304,9 @@ public static class ExtensionMethods
         RequestAction.StartAllCelebrations => "start_all_celebrations",
         RequestAction.StartCelebration => "start_celebration",
         RequestAction.Culture => "culture",
+        RequestAction.StoreIron => "store_iron",
+        RequestAction.Attack => "attack",
+        RequestAction.ClaimReward => "claim_reward",
         RequestAction.Build => "build",
         RequestAction.TearDown => "tear_down",
         RequestAction.CompleteForFree => "complete_for_free",

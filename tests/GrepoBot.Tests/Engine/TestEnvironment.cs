@@ -52,6 +52,44 @@ internal sealed class FakeGameData : IGameDataManager
         return Failure is null ? Task.CompletedTask : Task.FromException(Failure);
     }
 
+    /// <summary>
+    /// Hides by town id and the bandit camp: a store moves the silver, a won attack moves the camp
+    /// to the next stage (cleared after LastBanditStage) with a reward pending, a refused one
+    /// answers BanditCampRefusal; attacks and claims are listed in BanditCampCalls.
+    /// </summary>
+    public Dictionary<int, HideState> Hides { get; } = [];
+    public BanditCampState BanditCamp { get; set; } = new(1, false, new Dictionary<UnitType, int> { [UnitType.Sword] = 20, [UnitType.Slinger] = 5 }, false, 0);
+    public int LastBanditStage { get; set; } = 100;
+    public string? BanditCampRefusal { get; set; }
+    public List<string> BanditCampCalls { get; } = [];
+
+    public Task<HideState> GetHideAsync(Town town) => Task.FromResult(Hides[town.ID]);
+    public Task<bool> StoreSilverInHideAsync(Town town, int amount)
+    {
+        Hides[town.ID] = Hides[town.ID] with { Stored = Hides[town.ID].Stored + amount, Silver = Hides[town.ID].Silver - amount };
+        return Task.FromResult(true);
+    }
+
+    public Task UpdateUnitsAsync() => Task.CompletedTask;
+    public Task<BanditCampState> GetBanditCampAsync() => Task.FromResult(BanditCamp);
+    public Task<BanditCampAttackResult> AttackBanditCampAsync(Town town, IReadOnlyDictionary<UnitType, int> units)
+    {
+        BanditCampCalls.Add($"attack {BanditCamp.Stage} from {town.ID} with {string.Join(" ", units.Select(unit => $"{unit.Value} {unit.Key}"))}");
+        if (BanditCampRefusal is not null)
+            return Task.FromResult(new BanditCampAttackResult(BanditCampRefusal, false, BanditCamp.Stage, 0));
+
+        int stage = BanditCamp.Stage;
+        BanditCamp = BanditCamp with { Stage = stage + 1, Completed = stage == LastBanditStage, HasPendingReward = true, BattlePointsToday = BanditCamp.BattlePointsToday + 10 * stage };
+        return Task.FromResult(new BanditCampAttackResult(null, true, stage + 1, 10 * stage, 1000 + 10 * stage));
+    }
+
+    public Task<bool> ClaimBanditCampRewardAsync(Town town, BanditCampRewardHandling handling)
+    {
+        BanditCampCalls.Add($"{handling} in {town.ID}");
+        BanditCamp = BanditCamp with { HasPendingReward = false };
+        return Task.FromResult(true);
+    }
+
     public Task<bool> CompleteBuildingOrderForFreeAsync(Town town, BuildingOrder order) => Task.FromResult(true);
     public Task<int?> GetAvailableBattlePointsAsync() => Task.FromResult<int?>(0);
     public Task<CultureOverview> GetCultureOverviewAsync() => Task.FromResult(new CultureOverview());
