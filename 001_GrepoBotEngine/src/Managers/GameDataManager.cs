@@ -295,6 +295,56 @@ public class GameDataManager(ILogger logger, IBrowserManager browserManager, ISc
 
     public Task<VillageActionResult> UpgradeVillageAsync(Village village, Town town) => SendVillageActionAsync(village, town, "upgrade");
 
+    public Task<VillageActionResult> ClaimVillageAsync(Village village, Town town, int option) => SendVillageActionAsync(village, town, "claim", new { option });
+
+    /// <summary>
+    /// The captain's overview: every town's resources, storage and free population.
+    /// </summary>
+    public async Task UpdateFarmingOverviewAsync()
+    {
+        foreach (TownStateUpdate update in FarmingParser.ParseFarmingOverview(await SendRequestAsync(RequestController.FarmTownOverviews, RequestAction.Index)))
+        {
+            Player.Towns.Lookup(update.TownId).IfHasValue(town => town.ApplyState(update));
+        }
+    }
+
+    /// <summary>
+    /// The loot per resource each town can claim now with the option (captain), by town id.
+    /// </summary>
+    public async Task<Dictionary<int, int>> GetFarmingLoadsAsync(IReadOnlyList<Town> towns, int option) =>
+        FarmingParser.ParseMultipleTownsLoads(await SendRequestAsync(RequestController.FarmTownOverviews, RequestAction.GetFarmtownsFromMultipleTowns,
+            new { town_ids = towns.Select(town => town.ID) }), option);
+
+    /// <summary>
+    /// Claims the ready villages of the towns' islands at once (captain) and applies the towns' new state.
+    /// </summary>
+    public async Task<bool> ClaimFarmingLoadsAsync(IReadOnlyList<Town> towns, int option)
+    {
+        string reply = await SendRequestAsync(RequestController.FarmTownOverviews, RequestAction.ClaimLoadsMultiple,
+            new { town_ids = towns.Select(town => town.ID), option });
+        if (!Succeeded(reply, "Claiming the farm villages' loot"))
+        {
+            return false;
+        }
+
+        foreach (TownStateUpdate update in FarmingParser.ParseClaimLoadsMultiple(reply))
+        {
+            Player.Towns.Lookup(update.TownId).IfHasValue(town => town.ApplyState(update));
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// The loot per resource the town can claim now with the option, and when the first village
+    /// on its island can be looted (owned villages come first).
+    /// </summary>
+    public async Task<(int Claimable, DateTime NextLootAt)> GetTownFarmVillagesAsync(Town town, int option)
+    {
+        string reply = await SendRequestAsync(RequestController.FarmTownOverviews, RequestAction.GetFarmtownsForTown, townId: town.ID);
+        return (FarmingParser.ParseClaimableResources(reply, option), FarmingParser.ParseNextLootTime(reply));
+    }
+
     /// <summary>
     /// Reloads the game page, waits for the towns and injects the enabled scripts again.
     /// </summary>
@@ -306,10 +356,10 @@ public class GameDataManager(ILogger logger, IBrowserManager browserManager, ISc
         await _scriptManager.InjectAllEnabledScriptsAsync();
     }
 
-    private async Task<VillageActionResult> SendVillageActionAsync(Village village, Town town, string action)
+    private async Task<VillageActionResult> SendVillageActionAsync(Village village, Town town, string action, object? arguments = null)
     {
         VillageActionResult result = FarmingParser.ParseVillageActionResponse(await SendRequestAsync(RequestController.FrontendBridge, RequestAction.Execute,
-            new { model_url = $"FarmTownPlayerRelation/{village.RelationID}", action_name = action, arguments = new { } }, town.ID));
+            new { model_url = $"FarmTownPlayerRelation/{village.RelationID}", action_name = action, arguments = arguments ?? new { } }, town.ID));
 
         foreach (VillageRelation relation in result.UpdatedRelations)
         {

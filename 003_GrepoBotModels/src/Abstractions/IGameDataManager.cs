@@ -1,5 +1,6 @@
 namespace GrepoBot.Models.Abstractions;
 
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using GrepoBot.Models.Bot;
@@ -16,6 +17,12 @@ public interface IGameDataManager
 
     Task<BanditCampAttackResult> AttackBanditCampAsync(Town town, IReadOnlyDictionary<UnitType, int> units);
     Task<bool> ClaimBanditCampRewardAsync(Town town, BanditCampRewardHandling handling);
+    /// <summary>
+    /// Claims with the captain for the towns at once; the towns' new state is applied.
+    /// </summary>
+    Task<bool> ClaimFarmingLoadsAsync(IReadOnlyList<Town> towns, int option);
+
+    Task<VillageActionResult> ClaimVillageAsync(Village village, Town town, int option);
     Task<bool> CompleteBuildingOrderForFreeAsync(Town town, BuildingOrder order);
     Task<int?> GetAvailableBattlePointsAsync();
     Task<BanditCampState> GetBanditCampAsync();
@@ -27,8 +34,20 @@ public interface IGameDataManager
     Task<CultureOverview> GetCultureStateAsync();
 
     Task<int?> GetCurrentTownIdAsync();
+
+    /// <summary>
+    /// The loot per resource each town can claim now (captain), by town id.
+    /// </summary>
+    Task<Dictionary<int, int>> GetFarmingLoadsAsync(IReadOnlyList<Town> towns, int option);
+
     Task<int?> GetGoldAsync();
     Task<HideState> GetHideAsync(Town town);
+
+    /// <summary>
+    /// The loot per resource the town can claim now and when the first of its island's villages can be looted.
+    /// </summary>
+    Task<(int Claimable, DateTime NextLootAt)> GetTownFarmVillagesAsync(Town town, int option);
+
     Task ReloadGameAsync();
     Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type);
     Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type);
@@ -43,6 +62,12 @@ public interface IGameDataManager
 
     Task UpdateBuildingOrdersAsync();
     Task UpdateBuildingsAsync();
+
+    /// <summary>
+    /// Reads every town's resources, storage and free population through the captain's overview.
+    /// </summary>
+    Task UpdateFarmingOverviewAsync();
+
     Task UpdateHeroesAsync();
     Task UpdatePlayerTownsAsync();
     Task UpdateUnitsAsync();

@@ -108,4 +108,29 @@ internal sealed class FakeGameData : IGameDataManager
     public Task UpdateVillagesAsync() => Task.CompletedTask;
     public Task<bool> UpgradeBuildingAsync(Town town, Building building, UpgradeType upgradeType) => Task.FromResult(true);
     public Task<VillageActionResult> UpgradeVillageAsync(Village village, Town town) => throw new NotSupportedException();
+
+    /// <summary>
+    /// Farming: the loot per resource each town can claim now (a claim takes it) and the next loot time.
+    /// </summary>
+    public Dictionary<int, int> Loot { get; } = [];
+    public DateTime NextLootAt { get; set; } = DateTime.Now;
+    public List<string> FarmingCalls { get; } = [];
+
+    public Task UpdateFarmingOverviewAsync() => Record("overview", Task.CompletedTask);
+    public Task<Dictionary<int, int>> GetFarmingLoadsAsync(IReadOnlyList<Town> towns, int option) =>
+        Record($"loads {string.Join(",", towns.Select(t => t.ID))} option {option}", Task.FromResult(towns.ToDictionary(t => t.ID, t => Loot.GetValueOrDefault(t.ID))));
+    public Task<bool> ClaimFarmingLoadsAsync(IReadOnlyList<Town> towns, int option) =>
+        Record($"claim {string.Join(",", towns.Select(t => t.ID))} option {option}", Task.FromResult(towns.All(t => Loot.Remove(t.ID))));
+    public Task<(int Claimable, DateTime NextLootAt)> GetTownFarmVillagesAsync(Town town, int option) => Task.FromResult((Loot.GetValueOrDefault(town.ID), NextLootAt));
+    public Task<VillageActionResult> ClaimVillageAsync(Village village, Town town, int option)
+    {
+        Loot.Remove(town.ID);
+        return Record($"claim village {village.ID} for {town.ID} option {option}", Task.FromResult(new VillageActionResult(null)));
+    }
+
+    private T Record<T>(string call, T result)
+    {
+        FarmingCalls.Add(call);
+        return result;
+    }
 }
