@@ -17,6 +17,7 @@ public interface IGameDataManager
 
     Task<BanditCampAttackResult> AttackBanditCampAsync(Town town, IReadOnlyDictionary<UnitType, int> units);
     Task<bool> ClaimBanditCampRewardAsync(Town town, BanditCampRewardHandling handling);
+
     /// <summary>
     /// Claims with the captain for the towns at once; the towns' new state is applied.
     /// </summary>
