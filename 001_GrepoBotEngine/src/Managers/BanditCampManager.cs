@@ -18,7 +18,7 @@ public class BanditCampManager(
     ILogger logger,
     IGameDataManager gameData,
     IConfigurationManager configManager,
-    DatabaseManager database)
+    IDatabaseManager database)
     : ManagerBase(logger), IBanditCampManager
 {
     private static readonly Random _random = new();
@@ -28,7 +28,7 @@ public class BanditCampManager(
 
     private readonly IGameDataManager _gameData = gameData;
     private readonly IConfigurationManager _configManager = configManager;
-    private readonly DatabaseManager _database = database;
+    private readonly IDatabaseManager _database = database;
 
     /// <summary>
     /// The player's available battle points.

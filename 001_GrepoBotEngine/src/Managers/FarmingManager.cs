@@ -25,10 +25,10 @@ public class FarmingManager : ManagerBase, IFarmingManager
 
     private readonly IGameDataManager _gameData;
     private readonly IConfigurationManager _configManager;
-    private readonly DatabaseManager _database;
+    private readonly IDatabaseManager _database;
     private readonly Player _player;
 
-    public FarmingManager(ILogger logger, IGameDataManager gameData, IConfigurationManager configManager, DatabaseManager database)
+    public FarmingManager(ILogger logger, IGameDataManager gameData, IConfigurationManager configManager, IDatabaseManager database)
         : base(logger)
     {
         _gameData = gameData;

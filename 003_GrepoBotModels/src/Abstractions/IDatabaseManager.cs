@@ -10,11 +10,13 @@ using GrepoBot.Models.Bot;
 /// </summary>
 public interface IDatabaseManager
 {
+    Task AddBanditCampStagesClearedForTodayAsync(int stagesCleared);
     Task AllotFarmedResourcesAsync(long farmedAmount);
     Task AssignTemplateToTownsAsync(IEnumerable<int> townIds, int templateId);
     Task<bool> DeleteBuildingTemplateAsync(int templateId);
     Task<bool> DeleteCustomScriptAsync(int scriptId);
     Task<(List<string>, List<int>)> GetBanditCampHistoryAggregatedAsync();
+    Task<int> GetBanditCampStagesClearedForTodayAsync();
 
     /// <summary>
     /// Finds or creates the user for the player's name, server and world and sets the player's
@@ -23,6 +25,9 @@ public interface IDatabaseManager
     Task GetCurrentUser();
 
     Task<List<CustomScript>> GetEnabledCustomScriptsAsync();
+    Task<(List<string>, List<long>)> GetFarmingHistoryAggregatedAsync();
+    Task<long> GetTotalFarmsSentByUserAsync();
+    Task<long> GetTotalFarmsSentByUserTodayAsync();
     Task InitializeAsync();
     Task<List<BuildingTemplate>> LoadBuildingTemplatesAsync();
     Task<List<CustomScript>> LoadCustomScriptsAsync();
