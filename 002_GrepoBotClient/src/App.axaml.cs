@@ -7,12 +7,14 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using GrepoBot.Client.Common.Theming;
+using GrepoBot.Client.Pages.SettingsPage;
 using GrepoBot.Client.Splash;
 using GrepoBot.Client.Updates;
 using GrepoBot.Models.Abstractions;
 using GrepoBot.Models.Configurations;
 using Microsoft.Extensions.DependencyInjection;
 using SukiUI;
+using SukiUI.Enums;
 
 namespace GrepoBot.Client;
 
@@ -77,7 +79,22 @@ public partial class App : Application
             return;
         }
 
-        var mainWindow = new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
+        var mainViewModel = services.GetRequiredService<MainWindowViewModel>();
+        var theme = services.GetRequiredService<IConfigurationManager>().Config.Theme;
+        Enum.TryParse(theme.BackgroundStyle, out SukiBackgroundStyle backgroundStyle);
+        var mainWindow = new MainWindow
+        {
+            DataContext = mainViewModel,
+            BackgroundAnimationEnabled = theme.BackgroundAnimationsEnabled,
+            BackgroundTransitionsEnabled = theme.BackgroundTransitionsEnabled,
+            BackgroundStyle = backgroundStyle
+        };
+        // The settings page's changes reach the window while the program runs.
+        var settings = services.GetRequiredService<SettingsViewModel>();
+        settings.IsStatusBarVisibleChanged += visible => mainViewModel.IsStatusBarVisible = visible;
+        settings.BackgroundAnimationsChanged += enabled => mainWindow.BackgroundAnimationEnabled = enabled;
+        settings.BackgroundTransitionsChanged += enabled => mainWindow.BackgroundTransitionsEnabled = enabled;
+        settings.BackgroundStyleChanged += style => mainWindow.BackgroundStyle = style;
         desktop.MainWindow = mainWindow;
         mainWindow.Show();
 

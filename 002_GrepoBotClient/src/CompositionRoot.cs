@@ -2,7 +2,10 @@ using System.Globalization;
 using System.Reactive.Concurrency;
 using GrepoBot.Client.Common;
 using GrepoBot.Client.Common.Notifications;
+using GrepoBot.Client.Pages.AttackPage;
 using GrepoBot.Client.Pages.ConsolePage;
+using GrepoBot.Client.Pages.SettingsPage;
+using GrepoBot.Client.Pages.WorldPage;
 using GrepoBot.Client.Splash;
 using GrepoBot.Client.Updates;
 using GrepoBot.Engine.Interfaces;
@@ -47,8 +50,12 @@ public static class CompositionRoot
         services.AddSingleton<UpdateService>();
         services.AddSingleton<SplashScreenViewModel>();
         services.AddSingleton<MainWindowViewModel>();
+        services.AddSingleton<IGameStateManager, GameStateManager>();
 
+        AddPage<WorldDataViewModel>(services, Resources.Nav_World, MaterialIconKind.Earth);
+        AddPage<AttackViewModel>(services, Resources.Menu_Attack, MaterialIconKind.Sword);
         AddPage<ConsoleViewModel>(services, Resources.Nav_Console, MaterialIconKind.ConsoleLine);
+        AddPage<SettingsViewModel>(services, Resources.Nav_Settings, MaterialIconKind.Cog);
 
         return services.BuildServiceProvider();
     }

@@ -18,7 +18,7 @@ namespace GrepoBot.Tests.Client;
 [Collection("AppData")]
 public class StartTests
 {
-    [Fact]
+    [AvaloniaFact]
     public void The_composition_root_builds_the_main_window_view_model_with_every_page()
     {
         using var services = CompositionRoot.Build();
@@ -33,12 +33,14 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public void The_main_window_opens_on_the_console_which_shows_the_run_s_log_lines()
+    public void The_main_window_s_console_page_shows_the_run_s_log_lines()
     {
         using var services = CompositionRoot.Build();
         services.GetRequiredService<ILogger>().Warn("Line from the headless start");
 
-        var window = new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
+        var main = services.GetRequiredService<MainWindowViewModel>();
+        main.SelectedPage = main.Pages.Single(page => page.ViewModel is ConsoleViewModel);
+        var window = new MainWindow { DataContext = main };
         window.Show();
 
         ListBox? lines = null;

@@ -16,27 +16,23 @@ namespace GrepoBot.Client.Pages.WorldPage
 {
     public partial class WorldDataView : UserControl
     {
-        /// <summary>
-        /// Icon kinds are cast from raw integers, so each one is whichever MaterialIconKind member
-        /// has that numeric value in the referenced package.
-        /// </summary>
-        private const MaterialIconKind WorldIconKind = (MaterialIconKind)4067;
-        private const MaterialIconKind WorldIdBadgeIconKind = (MaterialIconKind)2561;
-        private const MaterialIconKind RecommendedBadgeIconKind = (MaterialIconKind)6337;
-        private const MaterialIconKind WorldMastersBadgeIconKind = (MaterialIconKind)2240;
-        private const MaterialIconKind EndedBadgeIconKind = (MaterialIconKind)3038;
-        private const MaterialIconKind WorldStartIconKind = (MaterialIconKind)1271;
-        private const MaterialIconKind WorldAgeIconKind = (MaterialIconKind)6778;
-        private const MaterialIconKind GameSpeedIconKind = (MaterialIconKind)6283;
-        private const MaterialIconKind UnitSpeedIconKind = (MaterialIconKind)5812;
-        private const MaterialIconKind SystemIconKind = (MaterialIconKind)1561;
-        private const MaterialIconKind EndgameIconKind = (MaterialIconKind)6939;
-        private const MaterialIconKind EndgameSpeedIconKind = (MaterialIconKind)2797;
-        private const MaterialIconKind MoraleIconKind = (MaterialIconKind)2664;
-        private const MaterialIconKind ProtectionIconKind = (MaterialIconKind)5991;
-        private const MaterialIconKind NightBonusIconKind = (MaterialIconKind)7294;
-        private const MaterialIconKind AllianceIconKind = (MaterialIconKind)69;
-        private const MaterialIconKind StartingTownsIconKind = (MaterialIconKind)3798;
+        private const MaterialIconKind WorldIconKind = MaterialIconKind.Island;
+        private const MaterialIconKind WorldIdBadgeIconKind = MaterialIconKind.Earth;
+        private const MaterialIconKind RecommendedBadgeIconKind = MaterialIconKind.Star;
+        private const MaterialIconKind WorldMastersBadgeIconKind = MaterialIconKind.Crown;
+        private const MaterialIconKind EndedBadgeIconKind = MaterialIconKind.FlagCheckered;
+        private const MaterialIconKind WorldStartIconKind = MaterialIconKind.CalendarClock;
+        private const MaterialIconKind WorldAgeIconKind = MaterialIconKind.TimerSand;
+        private const MaterialIconKind GameSpeedIconKind = MaterialIconKind.Speedometer;
+        private const MaterialIconKind UnitSpeedIconKind = MaterialIconKind.RunFast;
+        private const MaterialIconKind SystemIconKind = MaterialIconKind.Castle;
+        private const MaterialIconKind EndgameIconKind = MaterialIconKind.Trophy;
+        private const MaterialIconKind EndgameSpeedIconKind = MaterialIconKind.FastForward;
+        private const MaterialIconKind MoraleIconKind = MaterialIconKind.EmoticonHappyOutline;
+        private const MaterialIconKind ProtectionIconKind = MaterialIconKind.ShieldAccount;
+        private const MaterialIconKind NightBonusIconKind = MaterialIconKind.WeatherNight;
+        private const MaterialIconKind AllianceIconKind = MaterialIconKind.AccountGroup;
+        private const MaterialIconKind StartingTownsIconKind = MaterialIconKind.HomeGroup;
 
         /// <summary>
         /// Builds the whole visual tree in code. Styles go in first, then the content, and the name
@@ -162,7 +158,7 @@ namespace GrepoBot.Client.Pages.WorldPage
         }
 
         /// <summary>
-        /// The card is visible only while IsPageReady is false. The loading header and hint are
+        /// The card is visible only while IsLoaded is false. The loading header and hint are
         /// fixed resource strings and are not bound.
         /// </summary>
         private static Control BuildLoadingCard(NameScope scope)
@@ -175,7 +171,7 @@ namespace GrepoBot.Client.Pages.WorldPage
             }, "LoadingGlassCard");
             // The leading "!" negates the bound value, which makes this the exact opposite of the
             // scroll viewer's visibility.
-            card.Bind(Visual.IsVisibleProperty, new Binding("!IsPageReady"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("!IsLoaded"));
 
             var panel = Register(scope, new StackPanel
             {
@@ -233,7 +229,7 @@ namespace GrepoBot.Client.Pages.WorldPage
         private static Control BuildMainScrollViewer(NameScope scope)
         {
             var scrollViewer = Register(scope, new ScrollViewer(), "MainScrollViewer");
-            scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("IsPageReady"));
+            scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("IsLoaded"));
 
             var mainStack = Register(scope, new StackPanel(), "MainStackPanel");
             mainStack.Classes.Add("PageStack");
@@ -311,8 +307,8 @@ namespace GrepoBot.Client.Pages.WorldPage
                 new TextBlock { Text = LangRes.World_Badge_WorldMasters }, "IsWorldMasters"));
 
             var endedLabel = new TextBlock();
-            endedLabel.Bind(TextBlock.TextProperty, new Binding("EndedText"));
-            badges.Children.Add(BuildBadge(scope, "Ended", EndedBadgeIconKind, endedLabel, "IsEnded"));
+            endedLabel.Bind(TextBlock.TextProperty, new Binding("EndedAt"));
+            badges.Children.Add(BuildBadge(scope, "Ended", EndedBadgeIconKind, endedLabel, "HasEnded"));
 
             var description = Register(scope, new TextBlock
             {
@@ -333,7 +329,7 @@ namespace GrepoBot.Client.Pages.WorldPage
                 FontSize = 12,
                 FontStyle = FontStyle.Italic
             }, "LabelLastLogin");
-            lastLogin.Bind(TextBlock.TextProperty, new Binding("LastLoginText"));
+            lastLogin.Bind(TextBlock.TextProperty, new Binding("LastLogin"));
             lastLogin.Bind(Visual.IsVisibleProperty, new Binding("HasLastLogin"));
             BindResource(lastLogin, TextBlock.ForegroundProperty, "SukiLowText");
             textPanel.Children.Add(lastLogin);
@@ -525,10 +521,10 @@ namespace GrepoBot.Client.Pages.WorldPage
 
         private static void BindResource(Control control, AvaloniaProperty property, string key)
         {
-            // GetResourceObservable looks the key up from this control's place in the tree. The
-            // observable pushes a new value whenever the resource changes, for example on a theme
-            // switch.
-            control.Bind(property, control.GetResourceObservable(key));
+            // Looks the key up from this control's place in the tree and follows later changes, for
+            // example on a theme switch. A Color resource is converted to the brush the property
+            // takes.
+            control.Bind(property, new DynamicResourceExtension(key));
         }
     }
 }

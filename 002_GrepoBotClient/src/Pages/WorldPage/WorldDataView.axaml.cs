@@ -1,11 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using GrepoBot.Client.Services;
-using GrepoBot.Engine.Services;
-using GrepoBot.Lang.Locale;
-using GrepoBot.Models.BusinessModels;
-using GrepoBot.Models.DataModels;
-using GrepoBot.Models.GameAssets;
 using Material.Icons.Avalonia;
 using ReactiveUI;
 using SukiUI.Controls;

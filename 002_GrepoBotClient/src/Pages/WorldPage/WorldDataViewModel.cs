@@ -3,6 +3,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using GrepoBot.Client.Common;
 using GrepoBot.Engine.Interfaces;
+using GrepoBot.Models.Abstractions;
 using GrepoBot.Models.Enums;
 using GrepoBot.Models.Entities;
 using GrepoBot.Lang;

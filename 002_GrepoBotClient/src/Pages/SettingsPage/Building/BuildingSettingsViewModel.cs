@@ -44,22 +44,23 @@ namespace GrepoBot.Client.Pages.SettingsPage.Building
 
         private void SaveTimings()
         {
-            // Both bounds must parse as integers. If either fails, the error dialog is shown and
-            // the stored config stays untouched.
-            if (!int.TryParse(IterationLowerBound, out int lowerBoundSeconds) || !int.TryParse(IterationUpperBound, out int upperBoundSeconds))
+            // Both bounds must parse as integers, the lower one at most the upper one. Otherwise the
+            // error dialog is shown and the stored config stays untouched.
+            if (!int.TryParse(IterationLowerBound, out int lowerBoundSeconds) || !int.TryParse(IterationUpperBound, out int upperBoundSeconds)
+                || lowerBoundSeconds > upperBoundSeconds)
             {
                 _dialogManager.CreateDialog().WithTitle(Lang.Resources.Common_Error_InvalidInput_Header).WithContent(Lang.Resources.Common_Error_InvalidInput_Msg)
                    .Dismiss().ByClickingBackground().OfType(Avalonia.Controls.Notifications.NotificationType.Error).WithActionButton(Lang.Resources.Common_Btn_Close, _ => { }, dismissOnClick: true).TryShow();
                 return;
             }
 
-            _logger.Info("Saving timings and wait durations for farming...");
+            _logger.Info("Saving timings and wait durations for building...");
             // For example, "300" and "3600" give a range from 5 minutes to 1 hour.
             TimeSpanRange waitFrom5MinutesToAnHour = new TimeSpanRange(TimeSpan.FromSeconds(lowerBoundSeconds), TimeSpan.FromSeconds(upperBoundSeconds));
             // Assigned before saving so that the persisted file includes the new range.
             _configurationManager.Config.Building.IterationWaitDuration = waitFrom5MinutesToAnHour;
             _configurationManager.SaveConfiguration();
-            _logger.Info("Saving timings and wait durations for building...");
+            _logger.Info("Saved timings and wait durations for building.");
         }
     }
 }

@@ -83,15 +83,13 @@ public class FarmingSettingsViewModel : SettingsPageViewModelBase
     /// </summary>
     private void SaveTimings()
     {
-        // All four entries must parse as whole numbers. The chain stops at the first failure. Only
-        // the number format is checked here; the values go to TimeSpanRange as entered.
-        bool areValid =
-            int.TryParse(IterationLowerBound, out int iterLower) &&
-            int.TryParse(IterationUpperBound, out int iterUpper) &&
-            int.TryParse(VillagesLowerBound, out int villLower) &&
-            int.TryParse(VillagesUpperBound, out int villUpper);
-
-        if (!areValid)
+        // All four entries must parse as whole numbers. The chain stops at the first failure. A
+        // lower bound above its upper bound is refused too, before anything is assigned.
+        if (!(int.TryParse(IterationLowerBound, out int iterLower) &&
+              int.TryParse(IterationUpperBound, out int iterUpper) &&
+              int.TryParse(VillagesLowerBound, out int villLower) &&
+              int.TryParse(VillagesUpperBound, out int villUpper))
+            || iterLower > iterUpper || villLower > villUpper)
         {
             // The error dialog can be closed with its button or by clicking the background.
             FluentSukiDialogBuilder.ByClickingBackground(FluentSukiDialogBuilder.Dismiss(FluentSukiDialogBuilder.WithActionButton(FluentSukiDialogBuilder.WithContent(FluentSukiDialogBuilder.WithTitle(FluentSukiDialogBuilder.OfType(FluentSukiDialogBuilder.CreateDialog(_dialogManager), Avalonia.Controls.Notifications.NotificationType.Error), Resources.Common_Error_InvalidInput_Header), Resources.Common_Error_InvalidInput_Msg), Resources.Common_Btn_Close, _ => { }, true))).TryShow();

@@ -106,9 +106,11 @@ namespace GrepoBot.Client.Pages.SettingsPage.General
                 .WithContent(Resources.Settings_General_Restart_Content)
                 .WithActionButton(Resources.Settings_General_Restart_Now, _ =>
                 {
-                    // Shutdown only closes the app. Nothing here starts it again.
+                    // Starts a new copy of the program, which reads the saved language, then
+                    // closes this one.
                     if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
                     {
+                        System.Diagnostics.Process.Start(Environment.ProcessPath!);
                         desktop.Shutdown();
                     }
                 }, true)

@@ -52,10 +52,11 @@ public class ThemingSettingsViewModel : SettingsPageViewModelBase
         UpdateSelectedColor(_theme.ActiveColorTheme);
         _theme.OnColorThemeChanged += UpdateSelectedColor;
         AvailableBackgroundStyles = new AvaloniaList<SukiBackgroundStyle>(System.Enum.GetValues<SukiBackgroundStyle>());
-        // Assigning through the property runs SwitchBaseTheme whenever the saved value is true,
-        // because the backing field starts false, so a light configuration is applied, logged,
-        // announced and written back at startup, while a dark one does nothing here.
-        IsLightTheme = _configurationManager.Config.Theme.IsLightTheme;
+        // The saved background choices go to the fields, so loading them raises no change event.
+        // The saved base theme is applied by App at start; IsLightTheme reads it from Config.
+        _backgroundAnimationsEnabled = Config.BackgroundAnimationsEnabled;
+        _backgroundTransitionsEnabled = Config.BackgroundTransitionsEnabled;
+        System.Enum.TryParse(Config.BackgroundStyle, out _backgroundStyle);
     }
 
     public IAvaloniaReadOnlyList<SukiBackgroundStyle> AvailableBackgroundStyles { get; }
@@ -71,6 +72,7 @@ public class ThemingSettingsViewModel : SettingsPageViewModelBase
             if (_backgroundAnimationsEnabled != value)
             {
                 this.RaiseAndSetIfChanged(ref _backgroundAnimationsEnabled, value);
+                Config.BackgroundAnimationsEnabled = value;
                 AnimationsEnabledChanged?.Invoke(value);
             }
         }
@@ -84,6 +86,7 @@ public class ThemingSettingsViewModel : SettingsPageViewModelBase
             if (_backgroundStyle != value)
             {
                 this.RaiseAndSetIfChanged(ref _backgroundStyle, value);
+                Config.BackgroundStyle = value.ToString();
                 BackgroundStyleChanged?.Invoke(value);
             }
         }
@@ -97,6 +100,7 @@ public class ThemingSettingsViewModel : SettingsPageViewModelBase
             if (_backgroundTransitionsEnabled != value)
             {
                 this.RaiseAndSetIfChanged(ref _backgroundTransitionsEnabled, value);
+                Config.BackgroundTransitionsEnabled = value;
                 TransitionsEnabledChanged?.Invoke(value);
             }
         }
@@ -106,15 +110,15 @@ public class ThemingSettingsViewModel : SettingsPageViewModelBase
 
     public bool IsLightTheme
     {
-        get => field;
+        get => Config.IsLightTheme;
         set
         {
             // Setting the current value again shows no notice and writes nothing to the
             // configuration.
-            if (field == value) return;
+            if (Config.IsLightTheme == value) return;
             
-            this.RaiseAndSetIfChanged(ref field, value);
             SwitchBaseTheme(value);
+            this.RaisePropertyChanged();
         }
     }
 
@@ -128,7 +132,8 @@ public class ThemingSettingsViewModel : SettingsPageViewModelBase
         _logger.Info($"Theme has changed to {targetTheme}.");
         _notificationService.Show(NotificationCategory.Settings, NotificationType.Information,
             Resources.Settings_Theming_Toast_ThemeChanged_Title,
-            string.Format(Resources.Settings_Theming_Toast_ThemeChanged_Msg, targetTheme));
+            string.Format(Resources.Settings_Theming_Toast_ThemeChanged_Msg,
+                setLightTheme ? Resources.Settings_Theming_Mode_Light : Resources.Settings_Theming_Mode_Dark));
 
         // The configuration is written only after the theme has changed and the notice has been
         // shown.
