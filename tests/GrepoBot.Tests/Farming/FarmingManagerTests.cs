@@ -36,6 +36,7 @@ public class FarmingManagerTests : IDisposable
         farming.FarmingOption = 2;
         farming.FarmingWithCaptain = true;
         farming.SkipFarmAllFull = true;
+        farming.StoreSilverInHide = false;
         farming.IterationWaitDuration = new TimeSpanRange(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(20));
         farming.VillagesWaitDuration = new TimeSpanRange(TimeSpan.Zero, TimeSpan.Zero);
 
