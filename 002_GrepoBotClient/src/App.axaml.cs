@@ -79,6 +79,9 @@ public partial class App : Application
             return;
         }
 
+        // The login reads and creates the player's user, so the database is brought up to date first.
+        await services.GetRequiredService<IDatabaseManager>().InitializeAsync();
+
         var mainViewModel = services.GetRequiredService<MainWindowViewModel>();
         var theme = services.GetRequiredService<IConfigurationManager>().Config.Theme;
         Enum.TryParse(theme.BackgroundStyle, out SukiBackgroundStyle backgroundStyle);

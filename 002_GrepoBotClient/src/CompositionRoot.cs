@@ -2,12 +2,15 @@ using System.Globalization;
 using System.Reactive.Concurrency;
 using GrepoBot.Client.Common;
 using GrepoBot.Client.Common.Notifications;
+using GrepoBot.Client.Login;
 using GrepoBot.Client.Pages.AttackPage;
+using GrepoBot.Client.Pages.BrowserPage;
 using GrepoBot.Client.Pages.ConsolePage;
 using GrepoBot.Client.Pages.SettingsPage;
 using GrepoBot.Client.Pages.WorldPage;
 using GrepoBot.Client.Splash;
 using GrepoBot.Client.Updates;
+using GrepoBot.Dal;
 using GrepoBot.Engine.Interfaces;
 using GrepoBot.Engine.Logging;
 using GrepoBot.Engine.Managers;
@@ -31,7 +34,9 @@ namespace GrepoBot.Client;
 /// </summary>
 public static class CompositionRoot
 {
-    public static ServiceProvider Build()
+    /// <param name="replace">Swaps registrations before the container is built (the last
+    /// registration of a type wins), e.g. a test's stand-in for the game.</param>
+    public static ServiceProvider Build(Action<IServiceCollection>? replace = null)
     {
         var logger = new Logger();
         var configurationManager = new ConfigurationManager(logger);
@@ -52,11 +57,24 @@ public static class CompositionRoot
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<IGameStateManager, GameStateManager>();
 
+        // The game: the browser (one instance under both names), the database and the managers
+        // the login and the pages share.
+        services.AddSingleton<BrowserManager>();
+        services.AddSingleton<IBrowserManager>(provider => provider.GetRequiredService<BrowserManager>());
+        services.AddSingleton<AppDbContext>();
+        services.AddSingleton<IDatabaseManager, DatabaseManager>();
+        services.AddSingleton<IGameDataManager, GameDataManager>();
+        services.AddSingleton<IScriptManager, ScriptManager>();
+        services.AddSingleton<ILoginManager, LoginManager>();
+        services.AddSingleton<LoginViewModel>();
+
         AddPage<WorldDataViewModel>(services, Resources.Nav_World, MaterialIconKind.Earth);
+        AddPage<BrowserViewModel>(services, Resources.Nav_Browser, MaterialIconKind.Web);
         AddPage<AttackViewModel>(services, Resources.Menu_Attack, MaterialIconKind.Sword);
         AddPage<ConsoleViewModel>(services, Resources.Nav_Console, MaterialIconKind.ConsoleLine);
         AddPage<SettingsViewModel>(services, Resources.Nav_Settings, MaterialIconKind.Cog);
 
+        replace?.Invoke(services);
         return services.BuildServiceProvider();
     }
 

@@ -3,10 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Threading.Tasks;
 using GrepoBot.Client.Common;
+using GrepoBot.Client.Login;
+using GrepoBot.Client.Pages.BrowserPage;
+using GrepoBot.Client.Updates;
+using GrepoBot.Engine.Interfaces;
 using GrepoBot.Engine.Managers;
 using GrepoBot.Models.Abstractions;
 using Material.Icons;
+using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using SukiUI.Dialogs;
 using SukiUI.Toasts;
@@ -14,10 +20,16 @@ using SukiUI.Toasts;
 namespace GrepoBot.Client;
 
 /// <summary>
-/// The main window: the pages' navigation, the dialog and toast hosts' managers and the status bar.
+/// The main window: the login first, then the pages' navigation; the dialog and toast hosts'
+/// managers and the status bar.
 /// </summary>
 public class MainWindowViewModel : ViewModelBase
 {
+    private readonly IScriptManager _scriptManager;
+    private readonly UpdateService _updateService;
+    private readonly IServiceProvider _services;
+    private readonly ILogger _logger;
+
     /// <summary>
     /// Raised once the game page and the player's data have loaded; the pages load their own data
     /// then.
@@ -30,8 +42,22 @@ public class MainWindowViewModel : ViewModelBase
         IConfigurationManager configurationManager,
         ISukiDialogManager dialogManager,
         ISukiToastManager toastManager,
-        IScheduler mainThreadScheduler)
+        IScheduler mainThreadScheduler,
+        LoginViewModel login,
+        BrowserViewModel browser,
+        IScriptManager scriptManager,
+        UpdateService updateService,
+        IServiceProvider services,
+        ILogger logger)
     {
+        Login = login;
+        Login.IsVisible = true;
+        Login.LoggedIn += async () => await LoadGameAsync();
+        Browser = browser;
+        _scriptManager = scriptManager;
+        _updateService = updateService;
+        _services = services;
+        _logger = logger;
         Pages = pages.ToList();
         SelectedPage = Pages.FirstOrDefault();
         DialogManager = dialogManager;
@@ -47,13 +73,30 @@ public class MainWindowViewModel : ViewModelBase
             .Subscribe(_ => IsRunning = managerList.Any(manager => manager.IsRunning));
     }
 
+    public LoginViewModel Login { get; }
+
+    public BrowserViewModel Browser { get; }
+
     public IReadOnlyList<NavigationPage> Pages { get; }
 
     public NavigationPage? SelectedPage
     {
         get => field;
-        set => this.RaiseAndSetIfChanged(ref field, value);
+        set
+        {
+            this.RaiseAndSetIfChanged(ref field, value);
+            this.RaisePropertyChanged(nameof(PageContent));
+            this.RaisePropertyChanged(nameof(IsBrowserSelected));
+        }
     }
+
+    /// <summary>
+    /// The selected page's view model, shown through the ViewLocator. The Browser page is left
+    /// out: its one view stays in the window for the whole run, as the login drives it.
+    /// </summary>
+    public ViewModelBase? PageContent => IsBrowserSelected ? null : SelectedPage?.ViewModel;
+
+    public bool IsBrowserSelected => SelectedPage?.ViewModel is BrowserViewModel;
 
     public ISukiDialogManager DialogManager { get; }
 
@@ -72,6 +115,31 @@ public class MainWindowViewModel : ViewModelBase
     {
         get => field;
         private set => this.RaiseAndSetIfChanged(ref field, value);
+    }
+
+    /// <summary>
+    /// After the login the scripts and the managers load their stored data; then the pages show,
+    /// GameFullyLoaded lets them load theirs and the update checks start.
+    /// </summary>
+    private async Task LoadGameAsync()
+    {
+        try
+        {
+            await _scriptManager.InitializeAsync();
+            await _scriptManager.InjectAllEnabledScriptsAsync();
+            if (_services.GetService<IBuildingManager>() is { } buildingManager)
+                await buildingManager.InitializeAsync();
+            if (_services.GetService<IBanditCampManager>() is { } banditCampManager)
+                await banditCampManager.InitializeAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.Error("Loading the stored data after the login failed.", ex);
+        }
+
+        Login.IsVisible = false;
+        GameFullyLoaded?.Invoke();
+        _updateService.StartPeriodicChecks();
     }
 }
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using GrepoBot.Client.Common;
 using GrepoBot.Engine.Interfaces;
+using GrepoBot.Engine.Utils;
 using GrepoBot.Lang;
 using GrepoBot.Models.Abstractions;
 using GrepoBot.Models.Entities;
@@ -19,22 +20,48 @@ namespace GrepoBot.Client.Login;
 /// Login screen state. It checks the input, signs in through ILoginManager, shows error dialogs and
 /// waiting text, and raises LoggedIn only after a successful sign-in.
 /// </summary>
-public class LoginViewModel(
-    IConfigurationManager configurationManager,
-    ILogger logger,
-    ILoginManager loginManager,
-    ISukiDialogManager dialogManager) :
+public class LoginViewModel :
     ViewModelBase
 {
-    private readonly IConfigurationManager _configurationManager = configurationManager;
-    private readonly ILogger _logger = logger;
-    private readonly ILoginManager _loginManager = loginManager;
+    private readonly IConfigurationManager _configurationManager;
+    private readonly ILogger _logger;
+    private readonly ILoginManager _loginManager;
     /// <summary>
     /// Quips rotate on this interval. The timer runs only while IsLoggingIn is true, because
     /// UpdateLoadingMessages starts and stops it.
     /// </summary>
     private readonly DispatcherTimer _quipTimer = new() { Interval = TimeSpan.FromSeconds(4) };
-    private ISukiDialogManager _dialogManager { get; } = dialogManager;
+    private ISukiDialogManager _dialogManager { get; }
+
+    /// <summary>
+    /// When the last successful login was saved with remember me, its name, server, world and
+    /// password fill the form.
+    /// </summary>
+    public LoginViewModel(
+        IConfigurationManager configurationManager,
+        ILogger logger,
+        ILoginManager loginManager,
+        ISukiDialogManager dialogManager)
+    {
+        _configurationManager = configurationManager;
+        _logger = logger;
+        _loginManager = loginManager;
+        _dialogManager = dialogManager;
+
+        LoginCommand = CreateCommand(logger, LogIn);
+        _quipTimer.Tick += QuipTimer_Tick;
+        _loginManager.StatusChanged += UpdateLoginStatus;
+
+        var login = configurationManager.Config.Login;
+        if (login.RememberMe)
+        {
+            Username = login.Username;
+            Password = Encryptor.Decrypt(login.PasswordHash);
+            SelectedGameServer = login.WorldServer;
+            GameWorldInput = login.WorldNumber.ToString();
+            IsRememberMeChecked = true;
+        }
+    }
 
     private string loginStatusText = Resources.Login_Status_Starting;
     public string LoginStatusText
@@ -50,14 +77,17 @@ public class LoginViewModel(
         set => this.RaiseAndSetIfChanged(ref loginQuipText, value);
     }
 
-    public List<string> GameServers { get; set; } = [];
+    /// <summary>
+    /// The game's server codes; a world id is the code followed by the world number, e.g. "en1".
+    /// </summary>
+    public List<string> GameServers { get; set; } = ["en", "us", "de", "fr", "es", "it", "nl", "pl", "cz", "gr", "br", "ru"];
 
     private string? gameWorldInput;
     public string? GameWorldInput
     {
         get => gameWorldInput;
         // Stores the trimmed text, so " 12 " is kept as "12".
-        set => this.RaiseAndSetIfChanged(ref gameWorldInput, value!.Trim());
+        set => this.RaiseAndSetIfChanged(ref gameWorldInput, value?.Trim());
     }
 
     private bool isLoggingIn;
@@ -87,7 +117,7 @@ public class LoginViewModel(
         set => this.RaiseAndSetIfChanged(ref isVisible, value);
     }
 
-    public ReactiveCommand<string, RxVoid>? LoginCommand { get; set; }
+    public ReactiveCommand<string, RxVoid> LoginCommand { get; }
 
     private string? password;
     public string? Password
@@ -167,9 +197,27 @@ public class LoginViewModel(
             return;
         }
 
-        // Username and Password are non-blank here because CheckInput passed.
-        var loginAttemptResult =
-            await _loginManager.TryToLogPlayerInAsync(Username!, Password!, world);
+        // Username and Password are non-blank here because CheckInput passed. A failing login
+        // call (no answer from the game page, no game address set) shows its message.
+        LoginAttemptResult loginAttemptResult;
+        try
+        {
+            loginAttemptResult = await _loginManager.TryToLogPlayerInAsync(Username!, Password!, world);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error("The login failed.", ex);
+            await _dialogManager.CreateDialog()
+                .OfType(Avalonia.Controls.Notifications.NotificationType.Error)
+                .WithTitle(Resources.Login_Error_Header)
+                .WithContent(ex.Message)
+                .WithActionButton(Resources.Common_Btn_Close, _ => { }, true)
+                .Dismiss().ByClickingBackground()
+                .TryShowAsync();
+
+            IsLoggingIn = false;
+            return;
+        }
 
         var errorHeader = Resources.Login_Error_Header;
         switch (loginAttemptResult)

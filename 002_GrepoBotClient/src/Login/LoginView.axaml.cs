@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace GrepoBot.Client.Login;
+
+public partial class LoginView : UserControl
+{
+    public LoginView()
+    {
+        InitializeComponent();
+    }
+}
