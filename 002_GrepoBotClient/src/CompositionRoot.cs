@@ -6,6 +6,7 @@ using GrepoBot.Client.Login;
 using GrepoBot.Client.Pages.AttackPage;
 using GrepoBot.Client.Pages.BrowserPage;
 using GrepoBot.Client.Pages.ConsolePage;
+using GrepoBot.Client.Pages.CulturePage;
 using GrepoBot.Client.Pages.SettingsPage;
 using GrepoBot.Client.Pages.WorldPage;
 using GrepoBot.Client.Splash;
@@ -67,7 +68,13 @@ public static class CompositionRoot
         services.AddSingleton<IScriptManager, ScriptManager>();
         services.AddSingleton<ILoginManager, LoginManager>();
         services.AddSingleton<LoginViewModel>();
+        services.AddSingleton<VillageUpgradeManager>();
+        services.AddSingleton<IVillageUpgradeManager>(provider => provider.GetRequiredService<VillageUpgradeManager>());
+        services.AddSingleton<CultureManager>();
+        services.AddSingleton<ICultureManager>(provider => provider.GetRequiredService<CultureManager>());
+        services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<CultureManager>());
 
+        AddPage<CultureViewModel>(services, Resources.Nav_Culture, MaterialIconKind.DramaMasks);
         AddPage<WorldDataViewModel>(services, Resources.Nav_World, MaterialIconKind.Earth);
         AddPage<BrowserViewModel>(services, Resources.Nav_Browser, MaterialIconKind.Web);
         AddPage<AttackViewModel>(services, Resources.Menu_Attack, MaterialIconKind.Sword);

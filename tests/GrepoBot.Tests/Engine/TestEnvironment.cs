@@ -91,14 +91,14 @@ internal sealed class FakeGameData : IGameDataManager
     }
 
     public Task<bool> CompleteBuildingOrderForFreeAsync(Town town, BuildingOrder order) => Task.FromResult(true);
-    public Task<int?> GetAvailableBattlePointsAsync() => Task.FromResult<int?>(0);
-    public Task<CultureOverview> GetCultureOverviewAsync() => Task.FromResult(new CultureOverview());
-    public Task<CultureOverview> GetCultureStateAsync() => Task.FromResult(new CultureOverview());
+    public Task<int?> GetAvailableBattlePointsAsync() => Task.FromResult(BattlePoints);
+    public Task<CultureOverview> GetCultureOverviewAsync() => Task.FromResult(Culture);
+    public Task<CultureOverview> GetCultureStateAsync() => Task.FromResult(Culture);
     public Task<int?> GetCurrentTownIdAsync() => Task.FromResult<int?>(null);
-    public Task<int?> GetGoldAsync() => Task.FromResult<int?>(0);
+    public Task<int?> GetGoldAsync() => Task.FromResult(Gold);
     public Task ReloadGameAsync() => Task.CompletedTask;
-    public Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type) => throw new NotSupportedException();
-    public Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type) => throw new NotSupportedException();
+    public Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type) => Celebrate($"{type} in all towns");
+    public Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type) => Celebrate($"{type} in {town.ID}");
     public Task<VillageActionResult> UnlockVillageAsync(Village village, Town town) => throw new NotSupportedException();
     public Task UpdateAllTownsResourcesAsync() => Task.CompletedTask;
     public Task UpdateBuildingDataAsync(bool manualRefresh) => Task.CompletedTask;
@@ -132,5 +132,20 @@ internal sealed class FakeGameData : IGameDataManager
     {
         FarmingCalls.Add(call);
         return result;
+    }
+
+    /// <summary>
+    /// Culture: the overview both culture reads return, battle points and gold; starts succeed and
+    /// are listed in CultureCalls.
+    /// </summary>
+    public CultureOverview Culture { get; set; } = new();
+    public int? BattlePoints { get; set; } = 0;
+    public int? Gold { get; set; } = 0;
+    public List<string> CultureCalls { get; } = [];
+
+    private Task<CelebrationStartResult> Celebrate(string call)
+    {
+        CultureCalls.Add(call);
+        return Task.FromResult(new CelebrationStartResult(null!, []));
     }
 }
