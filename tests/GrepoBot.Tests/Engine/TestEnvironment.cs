@@ -97,8 +97,9 @@ internal sealed class FakeGameData : IGameDataManager
     public Task<int?> GetCurrentTownIdAsync() => Task.FromResult<int?>(null);
     public Task<int?> GetGoldAsync() => Task.FromResult(Gold);
     public Task ReloadGameAsync() => Task.CompletedTask;
-    public Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type) => Celebrate($"{type} in all towns");
-    public Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type) => Celebrate($"{type} in {town.ID}");
+    public Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type) =>
+        Celebrate($"{type} in all towns", type, Culture.StartableCelebrations?.Where(town => town.Value.Contains(type)).Select(town => town.Key) ?? []);
+    public Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type) => Celebrate($"{type} in {town.ID}", type, [town.ID]);
     public Task<VillageActionResult> UnlockVillageAsync(Village village, Town town) => throw new NotSupportedException();
     public Task UpdateAllTownsResourcesAsync() => Task.CompletedTask;
     public Task UpdateBuildingDataAsync(bool manualRefresh) => Task.CompletedTask;
@@ -135,17 +136,22 @@ internal sealed class FakeGameData : IGameDataManager
     }
 
     /// <summary>
-    /// Culture: the overview both culture reads return, battle points and gold; starts succeed and
-    /// are listed in CultureCalls.
+    /// Culture: the overview both culture reads return, battle points and gold; starts succeed, run
+    /// for an hour in the overview and are listed in CultureCalls.
     /// </summary>
     public CultureOverview Culture { get; set; } = new();
     public int? BattlePoints { get; set; } = 0;
     public int? Gold { get; set; } = 0;
     public List<string> CultureCalls { get; } = [];
 
-    private Task<CelebrationStartResult> Celebrate(string call)
+    private Task<CelebrationStartResult> Celebrate(string call, CelebrationType type, IEnumerable<int> townIds)
     {
         CultureCalls.Add(call);
+        Culture = new CultureOverview
+        {
+            RunningCelebrations = [.. Culture.RunningCelebrations, .. townIds.Select(id => new RunningCelebration(id, type, DateTime.Now.AddHours(1)))],
+            StartableCelebrations = Culture.StartableCelebrations
+        };
         return Task.FromResult(new CelebrationStartResult(null!, []));
     }
 }
