@@ -45,11 +45,11 @@ public class CulturePageTests
         page.RefreshDataCommand.Execute("Refresh").Subscribe(_ => { });
         HeadlessApp.PumpUntil(() => Texts().Contains("Delphi"));
         Assert.Equal(8, page.Slots.Count);
-        Assert.Contains("City festival: to start", Texts());
-        Assert.Contains("City festival: not possible", Texts());
+        Assert.Contains("Festival: to start", Texts());
+        Assert.Contains("Festival: not possible", Texts());
 
         page.ToggleManagerCommand.Execute("Start").Subscribe(_ => { });
-        HeadlessApp.PumpUntil(() => Texts().Contains("City festival: Running"));
+        HeadlessApp.PumpUntil(() => Texts().Contains("Festival: Running"));
 
         Assert.Equal(new[] { "Party in 1" }, game.CultureCalls);
         Assert.Contains("1 running, 0 to start", Texts());

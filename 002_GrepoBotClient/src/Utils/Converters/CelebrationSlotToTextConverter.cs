@@ -8,7 +8,7 @@ using GrepoBot.Models.Enums;
 namespace GrepoBot.Client.Utils.Converters;
 
 /// <summary>
-/// A plan slot as "celebration: status", e.g. "City festival: to start".
+/// A plan slot as "celebration: status", e.g. "Festival: to start".
 /// </summary>
 public class CelebrationSlotToTextConverter : IValueConverter
 {
