@@ -17,6 +17,11 @@ public interface IScriptManager
     Task DeleteScriptAsync(CustomScript script);
 
     /// <summary>
+    /// Reads a script's code from its file inside the scripts folder; empty when there is none.
+    /// </summary>
+    Task<string> GetScriptCodeAsync(CustomScript script);
+
+    /// <summary>
     /// Loads the stored custom scripts.
     /// </summary>
     Task InitializeAsync();

@@ -8,7 +8,7 @@ using GrepoBot.Models.Abstractions;
 using GrepoBot.Models.Bot;
 using GrepoBot.Models.Extensions;
 using ReactiveUI;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using SukiUI.Dialogs;
 using System;
 using System.Collections.ObjectModel;
@@ -69,6 +69,8 @@ public class ScriptsViewModel : ViewModelBase
         EditScriptCommand = ReactiveCommand.CreateFromTask<CustomScript>(EditScriptAsync);
 
         DeleteScriptCommand = ReactiveCommand.CreateFromTask<CustomScript>(DeleteScriptAsync);
+
+        ShowErrorsOf(AddScriptCommand, ToggleInjectCommand, TogglePreinstalledScriptCommand, EditScriptCommand, DeleteScriptCommand);
 
         var searchObservable = this.WhenAnyValue(x => x.SearchText).Throttle(TimeSpan.FromMilliseconds(250), TaskPoolScheduler.Default);
 
@@ -187,8 +189,28 @@ public class ScriptsViewModel : ViewModelBase
     private void ShowAddScriptDialog() =>
         _dialogManager
             .CreateDialog()
-            .WithViewModel(d => new AddScriptDialogViewModel(_logger, d, _scriptManager, null, OnScriptAddedOrEdited, ""))
+            .WithViewModel(d => ShowErrorsOf(new AddScriptDialogViewModel(_logger, d, _scriptManager, null, OnScriptAddedOrEdited, "")))
             .TryShow();
+
+    /// <summary>
+    /// A failed command is logged and shown as an error toast instead of reaching ReactiveUI's
+    /// default handler, which would end the program.
+    /// </summary>
+    private void ShowErrorsOf(params IHandleObservableErrors[] commands) =>
+        commands.Select(command => command.ThrownExceptions).Merge().Subscribe(ex =>
+        {
+            _logger.Error("A script command failed.", ex, source: nameof(ScriptsViewModel));
+            _notificationService.Show(NotificationCategory.Scripts, Avalonia.Controls.Notifications.NotificationType.Error, Resources.Toast_Type_Error, ex.Message);
+        });
+
+    /// <summary>
+    /// The dialog stays open after a failed save, and the error is shown as for the page's commands.
+    /// </summary>
+    private AddScriptDialogViewModel ShowErrorsOf(AddScriptDialogViewModel dialog)
+    {
+        ShowErrorsOf(dialog.SaveCommand, dialog.SaveOnlyCommand);
+        return dialog;
+    }
 
     private void OnScriptAddedOrEdited(CustomScript script, bool isNew)
     {
@@ -273,7 +295,7 @@ public class ScriptsViewModel : ViewModelBase
         {
             _logger.Info($"Editing script {script.Name}", source: nameof(EditScriptAsync));
 
-            code = await script.GetCodeAsync();
+            code = await _scriptManager.GetScriptCodeAsync(script);
         }
         finally
         {
@@ -282,7 +304,7 @@ public class ScriptsViewModel : ViewModelBase
 
         await _dialogManager
             .CreateDialog()
-            .WithViewModel(d => new AddScriptDialogViewModel(_logger, d, _scriptManager, script, OnScriptAddedOrEdited, code))
+            .WithViewModel(d => ShowErrorsOf(new AddScriptDialogViewModel(_logger, d, _scriptManager, script, OnScriptAddedOrEdited, code)))
             .TryShowAsync();
     }
 

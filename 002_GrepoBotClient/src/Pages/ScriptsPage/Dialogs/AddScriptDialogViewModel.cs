@@ -2,7 +2,7 @@ using GrepoBot.Models.Bot;
 using GrepoBot.Engine.Interfaces;
 using GrepoBot.Models.Abstractions;
 using ReactiveUI;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using SukiUI.Dialogs;
 using System;
 using System.Threading.Tasks;

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace GrepoBot.Client.Pages.ScriptsPage;
+
+public partial class ScriptsView : UserControl
+{
+    public ScriptsView()
+    {
+        InitializeComponent();
+    }
+}
