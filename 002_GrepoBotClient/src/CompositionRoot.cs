@@ -7,6 +7,7 @@ using GrepoBot.Client.Pages.AttackPage;
 using GrepoBot.Client.Pages.BrowserPage;
 using GrepoBot.Client.Pages.ConsolePage;
 using GrepoBot.Client.Pages.CulturePage;
+using GrepoBot.Client.Pages.ScriptsPage;
 using GrepoBot.Client.Pages.SettingsPage;
 using GrepoBot.Client.Pages.WorldPage;
 using GrepoBot.Client.Splash;
@@ -75,6 +76,7 @@ public static class CompositionRoot
         services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<CultureManager>());
 
         AddPage<CultureViewModel>(services, Resources.Nav_Culture, MaterialIconKind.DramaMasks);
+        AddPage<ScriptsViewModel>(services, Resources.Nav_Scripts, MaterialIconKind.Script);
         AddPage<WorldDataViewModel>(services, Resources.Nav_World, MaterialIconKind.Earth);
         AddPage<BrowserViewModel>(services, Resources.Nav_Browser, MaterialIconKind.Web);
         AddPage<AttackViewModel>(services, Resources.Menu_Attack, MaterialIconKind.Sword);
