@@ -4,9 +4,11 @@ using GrepoBot.Client.Common;
 using GrepoBot.Client.Common.Notifications;
 using GrepoBot.Client.Login;
 using GrepoBot.Client.Pages.AttackPage;
+using GrepoBot.Client.Pages.BanditCampPage;
 using GrepoBot.Client.Pages.BrowserPage;
 using GrepoBot.Client.Pages.ConsolePage;
 using GrepoBot.Client.Pages.CulturePage;
+using GrepoBot.Client.Pages.HidePage;
 using GrepoBot.Client.Pages.ScriptsPage;
 using GrepoBot.Client.Pages.SettingsPage;
 using GrepoBot.Client.Pages.WorldPage;
@@ -75,7 +77,16 @@ public static class CompositionRoot
         services.AddSingleton<ICultureManager>(provider => provider.GetRequiredService<CultureManager>());
         services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<CultureManager>());
 
+        services.AddSingleton<HideManager>();
+        services.AddSingleton<IHideManager>(provider => provider.GetRequiredService<HideManager>());
+        services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<HideManager>());
+        services.AddSingleton<BanditCampManager>();
+        services.AddSingleton<IBanditCampManager>(provider => provider.GetRequiredService<BanditCampManager>());
+        services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<BanditCampManager>());
+
         AddPage<CultureViewModel>(services, Resources.Nav_Culture, MaterialIconKind.DramaMasks);
+        AddPage<HideViewModel>(services, Resources.Nav_Hide, MaterialIconKind.Safe);
+        AddPage<BanditCampViewModel>(services, Resources.Nav_Bandit, MaterialIconKind.SwordCross);
         AddPage<ScriptsViewModel>(services, Resources.Nav_Scripts, MaterialIconKind.Script);
         AddPage<WorldDataViewModel>(services, Resources.Nav_World, MaterialIconKind.Earth);
         AddPage<BrowserViewModel>(services, Resources.Nav_Browser, MaterialIconKind.Web);

@@ -1,10 +1,11 @@
 namespace GrepoBot.Models.Abstractions;
 
 using System;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using GrepoBot.Models.Utilities;
 
-public interface IBanditCampManager
+public interface IBanditCampManager : INotifyPropertyChanged
 {
     /// <summary>
     /// Unlike the other managers, these counters have public setters, so code outside the manager

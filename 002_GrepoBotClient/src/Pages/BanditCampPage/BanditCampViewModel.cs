@@ -8,7 +8,7 @@ using GrepoBot.Models.Extensions;
 using GrepoBot.Models.Utilities;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using SkiaSharp;
 using System.Collections.ObjectModel;
 using System.Reactive.Concurrency;
@@ -139,7 +139,7 @@ public class BanditCampViewModel : ProgressViewModelBase
     {
         switch (notification.Type)
         {
-            case BotNotificationType.StateChanged:
+            case BotNotificationType.State:
                 IsRunning = notification.IsRunning;
                 this.RaisePropertyChanged(nameof(StatusText));
 
@@ -149,43 +149,41 @@ public class BanditCampViewModel : ProgressViewModelBase
                 }
                 break;
 
-            case BotNotificationType.MessageUpdated:
-                ProgressMessage = notification.Message;
-                break;
-
-            case BotNotificationType.ProgressUpdated:
+            case BotNotificationType.Progress when notification.Progress < 100:
                 // NextIterationAt is read from the manager when the notification is handled, not
-                // taken from the notification.
-                OnProgressUpdated(false, notification.Progress, notification.Message, BanditCampManager.NextIterationAt);
+                // taken from the notification. Activity without a percentage (-1) shows an
+                // indeterminate bar.
+                OnProgressUpdated(false, Math.Max(notification.Progress, 0), notification.Message, BanditCampManager.NextIterationAt);
                 break;
 
-            case BotNotificationType.IterationPhaseChanged:
-                OnProgressUpdated(true, message: notification.Message, nextRunAt: BanditCampManager.NextIterationAt);
+            case BotNotificationType.Progress:
+                OnProgressUpdated(true, message: notification.Message, nextIterationAt: BanditCampManager.NextIterationAt);
 
-                // The chart is reloaded whenever a phase ends or a report arrives, so today's bar
+                // The chart is reloaded whenever an iteration ends or a report arrives, so today's bar
                 // keeps up with cleared stages.
                 InitializeChartsAsync().FireAndForget();
                 break;
 
-            case BotNotificationType.ToastReceived:
+            case BotNotificationType.Success:
                 OnProgressUpdated(true, message: notification.Report?.Message);
 
                 InitializeChartsAsync().FireAndForget();
                 _notificationService.ShowManagerNotification(NotificationCategory.BanditCamp, notification);
                 break;
 
-            case BotNotificationType.ErrorOccurred:
+            case BotNotificationType.Error:
                 // Only an error marked as stopped clears IsRunning. Other errors leave the run
                 // state unchanged.
                 if (notification.IsRunning == false)
                 {
                     IsRunning = false;
+                    this.RaisePropertyChanged(nameof(StatusText));
                 }
 
                 _notificationService.ShowManagerNotification(NotificationCategory.BanditCamp, notification);
                 break;
 
-            case BotNotificationType.LogMessage:
+            case BotNotificationType.Warning:
                 _notificationService.ShowManagerNotification(NotificationCategory.BanditCamp, notification);
                 break;
         }

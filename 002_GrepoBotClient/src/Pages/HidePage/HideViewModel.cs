@@ -19,8 +19,9 @@ using GrepoBot.Models.Utilities;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
+using LiveChartsCore.SkiaSharpView.Painting;
 using ReactiveUI;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using SkiaSharp;
 using ILogger = GrepoBot.Engine.Interfaces.ILogger;
 
@@ -147,7 +148,7 @@ public partial class HideViewModel : ProgressViewModelBase
     }
 
     /// <summary>
-    ///     The "Stored vs empty" bar chart per town.
+    ///     The stored silver per town as a bar chart.
     /// </summary>
     public IReadOnlyList<ISeries> StoredSeries
     {
@@ -193,8 +194,8 @@ public partial class HideViewModel : ProgressViewModelBase
     {
         switch (notification.Type)
         {
-            case BotNotificationType.Toggled:
-                // IsRunning is set only from Toggled notifications, never by the toggle command
+            case BotNotificationType.State:
+                // IsRunning is set only from State notifications, never by the toggle command
                 // itself.
                 IsRunning = notification.IsRunning;
                 if (!notification.IsRunning)
@@ -203,13 +204,13 @@ public partial class HideViewModel : ProgressViewModelBase
                 }
 
                 break;
-            case BotNotificationType.Progress:
+            case BotNotificationType.Progress when notification.Progress >= 0:
                 OnProgressUpdated(false, notification.Progress, notification.Message, HideManager.NextIterationAt);
                 break;
-            case BotNotificationType.IterationStarted:
+            case BotNotificationType.Progress:
                 OnProgressUpdated(true, null, notification.Message, HideManager.NextIterationAt);
                 break;
-            case BotNotificationType.IterationCompleted:
+            case BotNotificationType.Success:
                 // A completed iteration passes no next-run time, and its message comes from the
                 // report, which may be null.
                 OnProgressUpdated(true, null, notification.Report?.Message, null);
@@ -312,6 +313,17 @@ public partial class HideViewModel : ProgressViewModelBase
         }
 
         DistributionSeries = series;
+    }
+
+    /// <summary>
+    /// One silver column per town, in the plan's order, with the town names on the X axis.
+    /// </summary>
+    private void RenderStoredChart(HidePlan? plan)
+    {
+        var towns = plan?.Towns ?? [];
+        StoredSeries = [new ColumnSeries<int> { Values = towns.Select(t => t.Stored).ToArray(), Fill = new SolidColorPaint(_silverColor) }];
+        StoredXAxes = [new Axis { Labels = towns.Select(t => t.Town.Name).ToArray() }];
+        StoredYAxes = [new Axis { MinLimit = 0, SeparatorsPaint = new SolidColorPaint(_separatorColor) }];
     }
 
     private void ShowToast(string message, NotificationType type)

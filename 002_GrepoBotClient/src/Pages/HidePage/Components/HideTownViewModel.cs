@@ -26,8 +26,8 @@ public class HideTownViewModel : ViewModelBase
         Plan = plan;
     }
 
-    /// <summary>The fill ratio as a percentage, 0-100 (100 when unknown).</summary>
-    public double FillPercent => Plan.FillRatio.GetValueOrDefault(1) * 100;
+    /// <summary>The fill ratio as a percentage, 0-100 (0 without a hide or for an unlimited one).</summary>
+    public double FillPercent => Plan.FillRatio.GetValueOrDefault() * 100;
 
     /// <summary>Whether the town has a hide.</summary>
     public bool HasHide => Plan.Level > 0;
