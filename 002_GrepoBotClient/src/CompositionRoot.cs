@@ -6,6 +6,8 @@ using GrepoBot.Client.Login;
 using GrepoBot.Client.Pages.AttackPage;
 using GrepoBot.Client.Pages.BanditCampPage;
 using GrepoBot.Client.Pages.BrowserPage;
+using GrepoBot.Client.Pages.BuildingPage;
+using GrepoBot.Client.Pages.BuildingPage.Components;
 using GrepoBot.Client.Pages.ConsolePage;
 using GrepoBot.Client.Pages.CulturePage;
 using GrepoBot.Client.Pages.HidePage;
@@ -84,6 +86,15 @@ public static class CompositionRoot
         services.AddSingleton<IBanditCampManager>(provider => provider.GetRequiredService<BanditCampManager>());
         services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<BanditCampManager>());
 
+        services.AddSingleton<BuildingManager>();
+        services.AddSingleton<IBuildingManager>(provider => provider.GetRequiredService<BuildingManager>());
+        services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<BuildingManager>());
+        services.AddSingleton<AutoCompleteManager>();
+        services.AddSingleton<IAutoCompleteManager>(provider => provider.GetRequiredService<AutoCompleteManager>());
+        services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<AutoCompleteManager>());
+        services.AddSingleton<AutoCompleteViewModel>();
+
+        AddPage<BuildingViewModel>(services, Resources.Nav_Building, MaterialIconKind.Hammer);
         AddPage<CultureViewModel>(services, Resources.Nav_Culture, MaterialIconKind.DramaMasks);
         AddPage<HideViewModel>(services, Resources.Nav_Hide, MaterialIconKind.Safe);
         AddPage<BanditCampViewModel>(services, Resources.Nav_Bandit, MaterialIconKind.SwordCross);

@@ -38,12 +38,16 @@ internal static class TestEnvironment
 }
 
 /// <summary>
-/// Stands in for the game: refreshes do nothing, reads return what the test set.
+/// Stands in for the game: refreshes do nothing, reads return what the test set, upgrades are
+/// recorded and accepted unless the building is rejected.
 /// </summary>
 internal sealed class FakeGameData : IGameDataManager
 {
     public Player Player { get; } = new();
     public int OrderRefreshes { get; private set; }
+    public int DataRefreshes { get; private set; }
+    public List<(Town Town, BuildingType Building, UpgradeType UpgradeType)> Upgrades { get; } = [];
+    public HashSet<BuildingType> Rejected { get; } = [];
     public Exception? Failure { get; set; }
 
     public Task UpdateBuildingOrdersAsync()
@@ -102,12 +106,23 @@ internal sealed class FakeGameData : IGameDataManager
     public Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type) => Celebrate($"{type} in {town.ID}", type, [town.ID]);
     public Task<VillageActionResult> UnlockVillageAsync(Village village, Town town) => throw new NotSupportedException();
     public Task UpdateAllTownsResourcesAsync() => Task.CompletedTask;
-    public Task UpdateBuildingDataAsync(bool manualRefresh) => Task.CompletedTask;
+    public Task UpdateBuildingDataAsync(bool manualRefresh)
+    {
+        DataRefreshes++;
+        return Task.CompletedTask;
+    }
+
     public Task UpdateBuildingsAsync() => Task.CompletedTask;
     public Task UpdateHeroesAsync() => Task.CompletedTask;
     public Task UpdatePlayerTownsAsync() => Task.CompletedTask;
     public Task UpdateVillagesAsync() => Task.CompletedTask;
-    public Task<bool> UpgradeBuildingAsync(Town town, Building building, UpgradeType upgradeType) => Task.FromResult(true);
+
+    public Task<bool> UpgradeBuildingAsync(Town town, Building building, UpgradeType upgradeType)
+    {
+        Upgrades.Add((town, building.Name, upgradeType));
+        return Task.FromResult(!Rejected.Contains(building.Name));
+    }
+
     public Task<VillageActionResult> UpgradeVillageAsync(Village village, Town town) => throw new NotSupportedException();
 
     /// <summary>

@@ -307,9 +307,20 @@ namespace GrepoBot.Client.Pages.BuildingPage
                 return;
             }
 
-            // The log entry and toast follow only after the manager call completes. Exceptions
-            // propagate to the caller.
-            await BuildingManager.AssignBuildingTemplateToTownsAsync(towns, template);
+            // The log entry and toast follow only after the manager call completes. A failed
+            // assignment is logged and shown instead, since the view's handlers cannot show it.
+            try
+            {
+                await BuildingManager.AssignBuildingTemplateToTownsAsync(towns, template);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Failed to assign building template [{template.Name}].", exception);
+                ShowErrorDialog(
+                    Resources.Building_Dialog_AssignTemplate_Failed_Title,
+                    string.Format(Resources.Building_Dialog_AssignTemplate_Failed_Content, template.Name, exception.Message));
+                return;
+            }
 
             _logger.Info($"Assigned building template [{template.Name}] to {towns.Count} towns.");
             ShowToast(
@@ -402,10 +413,10 @@ namespace GrepoBot.Client.Pages.BuildingPage
                 .WithContent(string.Format(Resources.Building_Dialog_ClearBotQueue_Content, totalOrdersCount))
                 .WithActionButton(
                     Resources.Common_Btn_Yes,
-                    _ => OnClearBotOrdersConfirmed(townsWithOrders))
+                    _ => OnClearBotOrdersConfirmed(townsWithOrders), true)
                 .WithActionButton(
                     Resources.Common_Btn_No,
-                    _ => { })
+                    _ => { }, true)
                 .Dismiss().ByClickingBackground()
                 .TryShow();
         }
@@ -439,10 +450,10 @@ namespace GrepoBot.Client.Pages.BuildingPage
                 .WithContent(content)
                 .WithActionButton(
                     Resources.Building_Menu_RemoveTemplate,
-                    _ => OnRemoveTemplateConfirmed(assignedTowns))
+                    _ => OnRemoveTemplateConfirmed(assignedTowns), true)
                 .WithActionButton(
                     Resources.Common_Btn_No,
-                    _ => { })
+                    _ => { }, true)
                 .Dismiss().ByClickingBackground()
                 .TryShow();
         }
@@ -451,7 +462,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
         {
             // Nothing is queued without a selected town, a building object and a non-blank
             // building name.
-            if (SelectedTown?.BuildingQueue?.BotBuildingOrders is null || building is null || string.IsNullOrWhiteSpace(building.Name))
+            if (SelectedTown?.BuildingQueue?.BotBuildingOrders is null || building is null || string.IsNullOrWhiteSpace(building.Name.ToString()))
             {
                 return;
             }
@@ -494,7 +505,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
                     .OfType(NotificationType.Error)
                     .WithTitle(Resources.Building_Toast_NoOrderSelected_Title)
                     .WithContent(Resources.Building_Toast_NoOrderSelected_Content)
-                    .WithActionButton(Resources.Common_Close, _ => { })
+                    .WithActionButton(Resources.Common_Btn_Close, _ => { }, true)
                     .Dismiss().ByClickingBackground()
                     .TryShow();
 
@@ -582,9 +593,8 @@ namespace GrepoBot.Client.Pages.BuildingPage
         }
 
         /// <summary>
-        /// This maps manager notifications onto the progress display. Error and Toast switch the
-        /// bar to indeterminate. Toast also clears the next-iteration time. Types not listed are
-        /// ignored.
+        /// This maps manager notifications onto the progress display. Error and Warning switch the
+        /// bar to indeterminate and clear the next-iteration time.
         /// </summary>
         void HandleBotNotification(BotNotification notification)
         {
@@ -601,38 +611,29 @@ namespace GrepoBot.Client.Pages.BuildingPage
 
                     break;
 
-                case BotNotificationType.Status:
-                    ProgressMessage = notification.Message;
-                    break;
-
+                // Progress -1 means the manager cannot tell how far it is; it shows as an
+                // indeterminate bar like 0.
                 case BotNotificationType.Progress:
                     OnProgressUpdated(
-                        progressIsIndeterminate: false,
-                        progressValue: notification.Progress,
-                        progressMessage: notification.Message,
+                        finished: false,
+                        progressPercentage: Math.Max(notification.Progress, 0),
+                        message: notification.Message,
                         nextIterationAt: BuildingManager.NextIterationAt);
                     break;
 
                 case BotNotificationType.Error:
+                case BotNotificationType.Warning:
                     OnProgressUpdated(
-                        progressIsIndeterminate: true,
-                        progressValue: default,
-                        progressMessage: notification.Message,
-                        nextIterationAt: BuildingManager.NextIterationAt);
-                    break;
-
-                case BotNotificationType.Toast:
-                    OnProgressUpdated(
-                        progressIsIndeterminate: true,
-                        progressValue: default,
-                        progressMessage: notification.Report?.Message,
+                        finished: false,
+                        progressPercentage: 0,
+                        message: notification.Report?.Message,
                         nextIterationAt: default);
 
                     _notificationService.ShowManagerNotification(NotificationCategory.Building, notification);
                     break;
 
-                // FinalToast can only clear the running flag, never set it.
-                case BotNotificationType.FinalToast:
+                // Success can only clear the running flag, never set it.
+                case BotNotificationType.Success:
                     if (!notification.IsRunning)
                     {
                         IsBuildingRunning = false;
@@ -641,7 +642,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
                     _notificationService.ShowManagerNotification(NotificationCategory.Building, notification);
                     break;
 
-                case BotNotificationType.Notification:
+                case BotNotificationType.Info:
                     _notificationService.ShowManagerNotification(NotificationCategory.Building, notification);
                     break;
             }
@@ -737,10 +738,10 @@ namespace GrepoBot.Client.Pages.BuildingPage
                 .WithContent(string.Format(Resources.Building_Dialog_DeleteTemplate_Content, template.Name))
                 .WithActionButton(
                     Resources.Common_Btn_Yes,
-                    _ => OnDeleteBuildingTemplateConfirmed(template))
+                    _ => OnDeleteBuildingTemplateConfirmed(template), true)
                 .WithActionButton(
                     Resources.Common_Btn_No,
-                    _ => { })
+                    _ => { }, true)
                 .Dismiss().ByClickingBackground()
                 .TryShow();
         }
@@ -890,7 +891,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
                 .OfType(NotificationType.Error)
                 .WithTitle(title)
                 .WithContent(content)
-                .WithActionButton(Resources.Common_Btn_Close, _ => { })
+                .WithActionButton(Resources.Common_Btn_Close, _ => { }, true)
                 .Dismiss().ByClickingBackground()
                 .TryShow();
         }

@@ -9,6 +9,21 @@ namespace GrepoBot.Client.Pages.BuildingPage.Dialogs;
 public class EditTemplateDialogViewModel : Common.ViewModelBase
 {
     private readonly ISukiDialog _sukiDialog;
+
+    /// <summary>
+    /// The editor works on <paramref name="template"/> itself; the caller passes a copy when the
+    /// original must stay as it is until the dialog is saved.
+    /// </summary>
+    public EditTemplateDialogViewModel(ISukiDialog sukiDialog, BuildingTemplate template, TemplateEditorMode mode)
+    {
+        _sukiDialog = sukiDialog;
+        Template = template;
+        Mode = mode;
+        Name = template.Name;
+        SaveTemplateCommand = ReactiveCommand.Create(SaveTemplate);
+        CancelCommand = ReactiveCommand.Create(_sukiDialog.Dismiss);
+    }
+
     public bool IsSaved { get; private set; }
 
     public TemplateEditorMode Mode { get; }
