@@ -302,12 +302,15 @@ public class BuildingPageTests : IDisposable
             _page.DisplayedBotOrders.Select(order => (order.Building, order.UpgradeType)));
         Assert.Empty(_game.Upgrades);
 
+        // The selection stays on the moved order, so it can be moved again.
         BuildingOrder farm = _page.DisplayedBotOrders[2];
         _page.SelectedBotOrder = farm;
-        _page.MoveBuildingOrderUpCommand.Execute("Up").Subscribe();
-        _page.MoveBuildingOrderUpCommand.Execute("Up").Subscribe();
-        _page.MoveBuildingOrderUpCommand.Execute("Up").Subscribe();
-        HeadlessApp.PumpUntil(() => _page.DisplayedBotOrders[0] == farm);
+        foreach (int position in new[] { 1, 0, 0 })
+        {
+            _page.MoveBuildingOrderUpCommand.Execute("Up").Subscribe();
+            HeadlessApp.PumpUntil(() => _page.DisplayedBotOrders[position] == farm && _page.SelectedBotOrder == farm);
+        }
+        Assert.Null(_dialogs.ActiveDialog);
         _page.DeleteBotOrderCommand.Execute(farm).Subscribe();
         HeadlessApp.PumpUntil(() => _page.DisplayedBotOrders.Count == 2);
 

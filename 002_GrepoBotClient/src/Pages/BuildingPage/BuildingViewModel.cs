@@ -44,6 +44,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
         };
 
         readonly ISukiDialogManager _dialogManager;
+        readonly IScheduler _mainThreadScheduler;
 
         ReadOnlyObservableCollection<BuildingOrder> _displayedBotOrders;
         ReadOnlyObservableCollection<BuildingTemplate> _displayedBuildingTemplates;
@@ -74,6 +75,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
             : base(mainThreadScheduler)
         {
             _dialogManager = dialogManager;
+            _mainThreadScheduler = mainThreadScheduler;
             _notificationService = notificationService;
             _logger = logger;
             _player = player;
@@ -685,8 +687,9 @@ namespace GrepoBot.Client.Pages.BuildingPage
             });
 
             // The captured order is reassigned so the selection stays on the moved order after the
-            // list edit.
-            SelectedBotOrder = botOrder;
+            // list edit. The bound list drops its selection when the move reaches it on the UI
+            // thread, so the reassignment is queued behind that move.
+            _mainThreadScheduler.Schedule(() => SelectedBotOrder = botOrder);
         }
 
         void OnSelectedTownChanged()
