@@ -1,7 +1,10 @@
 using Avalonia;
 using DynamicData;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -250,9 +253,16 @@ public class BuildingPageTests : IDisposable
         string broken = Path.Combine(_folder, "broken.gbtemplate");
         File.WriteAllText(broken, "{ not a template");
 
-        Wait(_page.ImportBuildingTemplatesAsync([LocalFile(exported), LocalFile(broken)]));
+        // Both files are dropped on the templates list.
+        var files = new DataTransfer();
+        files.Add(DataTransferItem.CreateFile(LocalFile(exported)));
+        files.Add(DataTransferItem.CreateFile(LocalFile(broken)));
+        Border zone = _window.GetVisualDescendants().OfType<Border>().Single(border => border.Name == "TemplatesDropZone");
+        Point middle = zone.TranslatePoint(new Point(zone.Bounds.Width / 2, zone.Bounds.Height / 2), _window)!.Value;
+        _window.DragDrop(middle, RawDragEventType.DragEnter, files, DragDropEffects.Copy);
+        _window.DragDrop(middle, RawDragEventType.Drop, files, DragDropEffects.Copy);
 
-        BuildingTemplate imported = _page.SelectedBuildingTemplate;
+        BuildingTemplate imported = Wait(() => _page.SelectedBuildingTemplate);
         Assert.Equal(("Academy (2)", 36), (imported.Name, imported.GetBuildingLevel(BuildingType.Academy)));
         Assert.Equal(2, StoredTemplates().Count);
         AssertToast(Resources.Building_Toast_ImportTemplate_Success_Title);
