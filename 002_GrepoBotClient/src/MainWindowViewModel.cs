@@ -118,8 +118,9 @@ public class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// After the login the scripts and the managers load their stored data; then the pages show,
-    /// GameFullyLoaded lets them load theirs and the update checks start.
+    /// After the login the scripts and the managers load their stored data and the towns' buildings
+    /// are read; then the pages show, GameFullyLoaded lets them load theirs and the update checks
+    /// start.
     /// </summary>
     private async Task LoadGameAsync()
     {
@@ -131,6 +132,7 @@ public class MainWindowViewModel : ViewModelBase
                 await buildingManager.InitializeAsync();
             if (_services.GetService<IBanditCampManager>() is { } banditCampManager)
                 await banditCampManager.InitializeAsync();
+            await _services.GetRequiredService<IGameDataManager>().UpdateBuildingDataAsync(true);
         }
         catch (Exception ex)
         {
