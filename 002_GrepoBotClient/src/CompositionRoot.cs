@@ -10,6 +10,8 @@ using GrepoBot.Client.Pages.BuildingPage;
 using GrepoBot.Client.Pages.BuildingPage.Components;
 using GrepoBot.Client.Pages.ConsolePage;
 using GrepoBot.Client.Pages.CulturePage;
+using GrepoBot.Client.Pages.FarmingPage;
+using GrepoBot.Client.Pages.FarmingPage.Components;
 using GrepoBot.Client.Pages.HidePage;
 using GrepoBot.Client.Pages.ScriptsPage;
 using GrepoBot.Client.Pages.SettingsPage;
@@ -79,6 +81,11 @@ public static class CompositionRoot
         services.AddSingleton<ICultureManager>(provider => provider.GetRequiredService<CultureManager>());
         services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<CultureManager>());
 
+        services.AddSingleton<FarmingManager>();
+        services.AddSingleton<IFarmingManager>(provider => provider.GetRequiredService<FarmingManager>());
+        services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<FarmingManager>());
+        services.AddSingleton<VillageUpgradeViewModel>();
+
         services.AddSingleton<HideManager>();
         services.AddSingleton<IHideManager>(provider => provider.GetRequiredService<HideManager>());
         services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<HideManager>());
@@ -94,6 +101,7 @@ public static class CompositionRoot
         services.AddSingleton<ManagerBase>(provider => provider.GetRequiredService<AutoCompleteManager>());
         services.AddSingleton<AutoCompleteViewModel>();
 
+        AddPage<FarmingViewModel>(services, Resources.Nav_Farming, MaterialIconKind.Barley);
         AddPage<BuildingViewModel>(services, Resources.Nav_Building, MaterialIconKind.Hammer);
         AddPage<CultureViewModel>(services, Resources.Nav_Culture, MaterialIconKind.DramaMasks);
         AddPage<HideViewModel>(services, Resources.Nav_Hide, MaterialIconKind.Safe);

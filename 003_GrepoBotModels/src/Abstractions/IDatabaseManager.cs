@@ -15,8 +15,14 @@ public interface IDatabaseManager
     Task AssignTemplateToTownsAsync(IEnumerable<int> townIds, int templateId);
     Task<bool> DeleteBuildingTemplateAsync(int templateId);
     Task<bool> DeleteCustomScriptAsync(int scriptId);
+    Task DeleteIslandNameAsync(int islandId);
     Task<(List<string>, List<int>)> GetBanditCampHistoryAggregatedAsync();
     Task<int> GetBanditCampStagesClearedForTodayAsync();
+
+    /// <summary>
+    /// The user's names of the given islands, by island id; islands without one are left out.
+    /// </summary>
+    Task<Dictionary<int, string>> GetCustomIslandNamesAsync(IEnumerable<int> islandIds);
 
     /// <summary>
     /// Finds or creates the user for the player's name, server and world and sets the player's
@@ -34,5 +40,6 @@ public interface IDatabaseManager
     Task<Dictionary<int, int>> LoadTownTemplateAssignmentsAsync();
     Task<BuildingTemplate> SaveBuildingTemplateAsync(BuildingTemplate template);
     Task<CustomScript> SaveCustomScriptAsync(CustomScript script);
+    Task SaveIslandNameAsync(int islandId, string islandName);
     Task UnassignTemplateFromTownsAsync(IEnumerable<int> townIds);
 }

@@ -15,7 +15,7 @@ using GrepoBot.Models.Bot;
 using GrepoBot.Models.Enums;
 using GrepoBot.Models.Utilities;
 using ReactiveUI;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using SukiUI.Dialogs;
 
 namespace GrepoBot.Client.Pages.FarmingPage.Components;
@@ -95,7 +95,7 @@ public class VillageUpgradeViewModel : ProgressViewModelBase
     {
         switch (notification.Type)
         {
-            case BotNotificationType.StatusChanged:
+            case BotNotificationType.State:
                 IsRunning = notification.IsRunning;
                 // On stop, progress goes back to the start prompt.
                 if (!notification.IsRunning)
@@ -104,21 +104,20 @@ public class VillageUpgradeViewModel : ProgressViewModelBase
                 }
                 break;
 
-            case BotNotificationType.ProgressChanged:
-                OnProgressUpdated(isRunning: false, progress: notification.Progress, progressMessage: notification.Message, nextIteration: VillageUpgradeManager.NextIterationAt);
+            case BotNotificationType.Progress:
+                // -1 (indeterminate) is passed as 0, which the base shows as an indeterminate bar;
+                // 100 ends an iteration, which counts down to the next one.
+                OnProgressUpdated(notification.Progress >= 100, Math.Max(notification.Progress, 0), notification.Message, VillageUpgradeManager.NextIterationAt);
                 break;
 
-            case BotNotificationType.ActionTriggered:
-                OnProgressUpdated(isRunning: true, progressMessage: notification.Message, nextIteration: VillageUpgradeManager.NextIterationAt);
-                break;
-
-            case BotNotificationType.ReportCreated:
-                OnProgressUpdated(isRunning: true, progress: null, progressMessage: notification.Report?.Message);
+            case BotNotificationType.Success:
+            case BotNotificationType.Warning:
+                OnProgressUpdated(true, message: notification.Report?.Message);
                 _notificationService.ShowManagerNotification(NotificationCategory.VillageUpgrade, notification);
                 break;
 
-            case BotNotificationType.ErrorOccurred:
-            case BotNotificationType.ManagerCompleted:
+            case BotNotificationType.Info:
+            case BotNotificationType.Error:
                 _notificationService.ShowManagerNotification(NotificationCategory.VillageUpgrade, notification);
                 break;
 

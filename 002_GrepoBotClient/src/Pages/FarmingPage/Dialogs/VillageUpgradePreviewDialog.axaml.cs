@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using GrepoBot.Client.Common;
-using GrepoBot.Client.Theme;
 using GrepoBot.Lang;
 using GrepoBot.Models.Bot;
 using ReactiveUI;
