@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Avalonia.Data.Converters;
@@ -8,20 +9,18 @@ using GrepoBot.Models.Entities;
 namespace GrepoBot.Client.Common.Converters;
 
 /// <summary>
-/// An island's owned farm villages: their number and their levels, e.g. "3 (4, 4, 2)".
+/// An island's owned farm villages: their number and their levels, e.g. "3 (4, 4, 2)". The second
+/// value (the number of owned villages) is bound only so that the text follows it.
 /// </summary>
-public class IslandToVillagesOverviewConverter : IValueConverter
+public class IslandToVillagesOverviewConverter : IMultiValueConverter
 {
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
     {
-        if (value is not Island island)
+        if (values.Count == 0 || values[0] is not Island island)
             return Resources.Common_Lbl_NA;
 
         return island.OwnedVillages.Count == 0
             ? "0"
             : $"{island.OwnedVillages.Count} ({string.Join(", ", island.OwnedVillages.Select(village => village.ExpansionStage))})";
     }
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
 }

@@ -76,7 +76,7 @@ public class FarmingViewModel : ProgressViewModelBase
                 (values.Property1, values.Property2, values.Property3, values.Property4, values.Property5, values.Property6));
         farmingManager.Notifications.ObserveOn(mainThreadScheduler).Subscribe(notification => HandleBotNotification(notification));
 
-        MainWindowViewModel.GameFullyLoaded += OnGameFullyLoaded;
+        MainWindowViewModel.GameFullyLoaded += () => OnGameFullyLoadedAsync().FireAndForget();
     }
 
     public IConfigurationManager Settings { get; }
@@ -160,7 +160,7 @@ public class FarmingViewModel : ProgressViewModelBase
         }
     }
 
-    private async void OnGameFullyLoaded()
+    private async Task OnGameFullyLoadedAsync()
     {
         // The login has read the towns and villages; the page adds the user's island names and the charts.
         await LoadAsync(readGame: false);
@@ -215,6 +215,8 @@ public class FarmingViewModel : ProgressViewModelBase
             CreateResourceSeries(Resources.Farming_Chart_Iron, towns, Resource.Iron, SKColors.Silver)
         ];
         ResourceXAxes = [new Axis { Labels = towns.Select(town => town.Name).ToList(), LabelsPaint = _labelsPaint, SeparatorsPaint = _separatorsPaint }];
+        // Both charts take new amount axes: an axis first measured without values shows no labels later.
+        this.RaisePropertyChanged(nameof(YAxes));
     }
 
     private static ColumnSeries<int> CreateResourceSeries(string name, List<Town> towns, Resource resource, SKColor color) =>
