@@ -1,14 +1,17 @@
+using System.Runtime.CompilerServices;
+
 namespace GrepoBot.Engine.Interfaces;
 
 /// <summary>
-/// <paramref name="source"/> names the calling member and is shown as the entry's caller.
+/// <paramref name="source"/> names the calling member and is shown as the entry's caller; the entry's
+/// category follows the name of the file that wrote it (<paramref name="callerFilePath"/>).
 /// </summary>
 public interface ILogger
 {
-    void Trace(string message, Exception? exception = null, string? source = null);
-    void Debug(string message, Exception? exception = null, string? source = null);
-    void Info(string message, Exception? exception = null, string? source = null);
-    void Warn(string message, Exception? exception = null, string? source = null);
-    void Error(string message, Exception? exception = null, string? source = null);
-    void Success(string message, Exception? exception = null, string? source = null);
+    void Trace(string message, Exception? exception = null, string? source = null, [CallerFilePath] string callerFilePath = "");
+    void Debug(string message, Exception? exception = null, string? source = null, [CallerFilePath] string callerFilePath = "");
+    void Info(string message, Exception? exception = null, string? source = null, [CallerFilePath] string callerFilePath = "");
+    void Warn(string message, Exception? exception = null, string? source = null, [CallerFilePath] string callerFilePath = "");
+    void Error(string message, Exception? exception = null, string? source = null, [CallerFilePath] string callerFilePath = "");
+    void Success(string message, Exception? exception = null, string? source = null, [CallerFilePath] string callerFilePath = "");
 }

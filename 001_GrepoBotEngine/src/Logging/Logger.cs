@@ -13,6 +13,19 @@ public sealed class Logger : ILogger, ILogService, IDisposable
     private const string CATEGORY = "General";
     private const int REPLAYED_ENTRIES = 500;
 
+    /// <summary>
+    /// The console's categories by a part of the writing file's name, the first match wins.
+    /// </summary>
+    private static readonly (string FileNamePart, string Category)[] CATEGORIES =
+    [
+        ("Settings", "Settings"), ("Configuration", "Settings"),
+        ("Farming", "Farming"), ("VillageUpgrade", "Farming"),
+        ("Building", "Building"), ("AutoComplete", "Building"),
+        ("BanditCamp", "BanditCamp"), ("Attack", "Attack"), ("Culture", "Culture"), ("Hide", "Hide"), ("Script", "Scripts"),
+        ("Login", "Session"), ("GameState", "Session"), ("Browser", "Browser"), ("GameData", "Network"), ("Database", "Database"),
+        ("Update", "System"), ("MainWindow", "System")
+    ];
+
     private readonly Lock _sync = new();
     private readonly ReplaySubject<LogEntry> _entries = new(REPLAYED_ENTRIES);
     private readonly string _logFilePath;
@@ -32,12 +45,12 @@ public sealed class Logger : ILogger, ILogService, IDisposable
 
     public string GetActiveLogFilePath() => _logFilePath;
 
-    public void Trace(string message, Exception? exception = null, string? source = null) => Write(LogSeverity.Trace, message, exception, source);
-    public void Debug(string message, Exception? exception = null, string? source = null) => Write(LogSeverity.Debug, message, exception, source);
-    public void Info(string message, Exception? exception = null, string? source = null) => Write(LogSeverity.Information, message, exception, source);
-    public void Warn(string message, Exception? exception = null, string? source = null) => Write(LogSeverity.Warning, message, exception, source);
-    public void Error(string message, Exception? exception = null, string? source = null) => Write(LogSeverity.Error, message, exception, source);
-    public void Success(string message, Exception? exception = null, string? source = null) => Write(LogSeverity.Success, message, exception, source);
+    public void Trace(string message, Exception? exception = null, string? source = null, string callerFilePath = "") => Write(LogSeverity.Trace, message, exception, source, callerFilePath);
+    public void Debug(string message, Exception? exception = null, string? source = null, string callerFilePath = "") => Write(LogSeverity.Debug, message, exception, source, callerFilePath);
+    public void Info(string message, Exception? exception = null, string? source = null, string callerFilePath = "") => Write(LogSeverity.Information, message, exception, source, callerFilePath);
+    public void Warn(string message, Exception? exception = null, string? source = null, string callerFilePath = "") => Write(LogSeverity.Warning, message, exception, source, callerFilePath);
+    public void Error(string message, Exception? exception = null, string? source = null, string callerFilePath = "") => Write(LogSeverity.Error, message, exception, source, callerFilePath);
+    public void Success(string message, Exception? exception = null, string? source = null, string callerFilePath = "") => Write(LogSeverity.Success, message, exception, source, callerFilePath);
 
     public void Dispose()
     {
@@ -46,10 +59,12 @@ public sealed class Logger : ILogger, ILogService, IDisposable
         _entries.OnCompleted();
     }
 
-    private void Write(LogSeverity severity, string message, Exception? exception, string? source)
+    private void Write(LogSeverity severity, string message, Exception? exception, string? source, string callerFilePath)
     {
         string text = exception is null ? message : $"{message}{Environment.NewLine}{exception}";
-        var entry = new LogEntry(DateTime.Now, severity, CATEGORY, text, source);
+        string fileName = callerFilePath[(callerFilePath.LastIndexOfAny(['/', '\\']) + 1)..];
+        string category = CATEGORIES.FirstOrDefault(c => fileName.Contains(c.FileNamePart, StringComparison.OrdinalIgnoreCase)).Category ?? CATEGORY;
+        var entry = new LogEntry(DateTime.Now, severity, category, text, source);
 
         // One lock keeps file lines whole and gives subscribers one entry at a time.
         using var scope = _sync.EnterScope();

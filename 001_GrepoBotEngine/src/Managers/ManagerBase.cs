@@ -43,14 +43,14 @@ public abstract class ManagerBase(ILogger logger) : ReactiveObject
 
         if (!AutomationLock.Instance.TryEnter(this, Start))
         {
-            _logger.Info($"{ManagerName} starts once automation is unlocked.");
+            _logger.Info($"{ManagerName} starts once automation is unlocked.", callerFilePath: ManagerName);
             return;
         }
 
         var run = new CancellationTokenSource();
         _run = run;
         IsRunning = true;
-        _logger.Info($"{ManagerName} started.");
+        _logger.Info($"{ManagerName} started.", callerFilePath: ManagerName);
         Publish(BotNotificationType.State);
         _ = RunAsync(run);
     }
@@ -119,7 +119,7 @@ public abstract class ManagerBase(ILogger logger) : ReactiveObject
         }
         catch (Exception ex)
         {
-            _logger.Error($"{ManagerName} stopped after an error.", ex);
+            _logger.Error($"{ManagerName} stopped after an error.", ex, callerFilePath: ManagerName);
             if (ReferenceEquals(_run, run))
                 Publish(BotNotificationType.Error, ex.Message, 0, CurrentAction, showToast: true);
         }
@@ -143,7 +143,7 @@ public abstract class ManagerBase(ILogger logger) : ReactiveObject
         IsBusy = false;
         NextIterationAt = null;
         CurrentAction = null;
-        _logger.Info($"{ManagerName} stopped.");
+        _logger.Info($"{ManagerName} stopped.", callerFilePath: ManagerName);
         Publish(BotNotificationType.State, summary);
     }
 

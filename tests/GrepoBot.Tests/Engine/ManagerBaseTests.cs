@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using GrepoBot.Engine.Logging;
 using GrepoBot.Engine.Managers;
 using GrepoBot.Engine.Utils;
@@ -103,5 +104,19 @@ public class ManagerBaseTests : IDisposable
         Assert.Equal("The game page is gone.", error.Message);
         Assert.True(error.Report.ShowToast);
         Assert.Equal((BotNotificationType.State, false), (_notifications[^1].Type, _notifications[^1].IsRunning));
+    }
+
+    [Fact]
+    public void Log_entries_carry_the_category_of_the_part_that_wrote_them()
+    {
+        var entries = new ConcurrentQueue<LogEntry>();
+        using IDisposable subscription = _logger.Entries.Subscribe(entries.Enqueue);
+
+        AutoCompleteManager manager = CreateAutoComplete();
+        manager.Start();
+        manager.Stop();
+
+        Assert.Equal("Settings", entries.First(entry => entry.Message == "Loading User's Configuration...").Category);
+        Assert.Equal("Building", entries.First(entry => entry.Message == "AutoCompleteManager started.").Category);
     }
 }
