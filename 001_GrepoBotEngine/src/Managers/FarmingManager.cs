@@ -159,6 +159,7 @@ public class FarmingManager : ManagerBase, IFarmingManager
         {
             await _database.AllotFarmedResourcesAsync(farmed);
             await LoadFarmedAsync();
+            await _gameData.RefreshMapFarmTownsAsync();
             SuccessfulRuns++;
             summary = $"Farmed {farmed.ToKiloFormat()} resources.";
             _logger.Success($"Farmed {farmed} resources for {ready.Count} towns.");
@@ -214,7 +215,7 @@ public class FarmingManager : ManagerBase, IFarmingManager
             town.StoreSilverInHide(amount);
     }
 
-    private async Task LoadFarmedAsync()
+    public async Task LoadFarmedAsync()
     {
         FarmedToday = await _database.GetTotalFarmsSentByUserTodayAsync();
         TotalFarmed = await _database.GetTotalFarmsSentByUserAsync();

@@ -345,6 +345,8 @@ public class GameDataManager(ILogger logger, IBrowserManager browserManager, ISc
         return (FarmingParser.ParseClaimableResources(reply, option), FarmingParser.ParseNextLootTime(reply));
     }
 
+    public Task RefreshMapFarmTownsAsync() => _browserManager.EvaluateScriptAsync<string>(DefaultScript.RefreshMapFarmTowns.GetJavascript());
+
     /// <summary>
     /// Reloads the game page, waits for the towns and injects the enabled scripts again.
     /// </summary>

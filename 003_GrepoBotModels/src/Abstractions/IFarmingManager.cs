@@ -2,6 +2,7 @@ namespace GrepoBot.Models.Abstractions;
 
 using System;
 using System.ComponentModel;
+using System.Threading.Tasks;
 using GrepoBot.Models.Utilities;
 
 /// <summary>
@@ -16,6 +17,12 @@ public interface IFarmingManager : INotifyPropertyChanged
     IObservable<BotNotification> Notifications { get; }
     int SuccessfulRuns { get; }
     long TotalFarmed { get; }
+
+    /// <summary>
+    /// Reads FarmedToday and TotalFarmed from the database.
+    /// </summary>
+    Task LoadFarmedAsync();
+
     void Start();
     void Stop();
 }

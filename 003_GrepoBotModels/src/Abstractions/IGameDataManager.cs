@@ -49,6 +49,11 @@ public interface IGameDataManager
     /// </summary>
     Task<(int Claimable, DateTime NextLootAt)> GetTownFarmVillagesAsync(Town town, int option);
 
+    /// <summary>
+    /// Redraws the map's farm villages and their loot timers on the game page.
+    /// </summary>
+    Task RefreshMapFarmTownsAsync();
+
     Task ReloadGameAsync();
     Task<CelebrationStartResult> StartAllCelebrationsAsync(CelebrationType type);
     Task<CelebrationStartResult> StartCelebrationAsync(Town town, CelebrationType type);

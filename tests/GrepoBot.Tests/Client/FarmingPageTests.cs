@@ -70,18 +70,22 @@ public class FarmingPageTests : IDisposable
         new(_dialogs, _toasts, _logger, _config, manager, AvaloniaDispatcherScheduler.Instance);
 
     [AvaloniaFact]
-    public void Islands_show_the_user_s_stored_names_and_a_rename_is_stored_or_given_back()
+    public void Islands_show_the_user_s_stored_names_and_farmed_totals_and_a_rename_is_stored_or_given_back()
     {
         var earlierSession = new Player();
         earlierSession.SetPlayerCredentials("anna", "secret", new World("en", 1));
-        OpenDatabase(earlierSession).SaveIslandNameAsync(2, "Olive coast").GetAwaiter().GetResult();
+        DatabaseManager earlierDatabase = OpenDatabase(earlierSession);
+        earlierDatabase.SaveIslandNameAsync(2, "Olive coast").GetAwaiter().GetResult();
+        earlierDatabase.AllotFarmedResourcesAsync(300).GetAwaiter().GetResult();
         DatabaseManager database = OpenDatabase(_game.Player);
-        var page = new FarmingViewModel(_logger, _toasts, _dialogs, _config, database, _game, new FarmingManager(_logger, _game, _config, database),
+        var farming = new FarmingManager(_logger, _game, _config, database);
+        var page = new FarmingViewModel(_logger, _toasts, _dialogs, _config, database, _game, farming,
             CreateVillageUpgrade(new VillageUpgradeManager(_logger, _game, _config)), AvaloniaDispatcherScheduler.Instance);
         Island olives = _game.Player.Islands.Lookup(2).Value;
 
         page.RefreshCommand.Execute("Refresh").Subscribe(_ => { });
         HeadlessApp.PumpUntil(() => olives.Name == "Olive coast" && page.SelectedIsland?.ID == 1);
+        Assert.Equal((300, 300), (farming.FarmedToday, farming.TotalFarmed));
         Assert.Equal(["Athens"], page.Towns!.Select(town => town.Name));
 
         page.SelectedIsland = olives;

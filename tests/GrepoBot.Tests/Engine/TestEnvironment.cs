@@ -144,6 +144,8 @@ internal sealed class FakeGameData : IGameDataManager
         return Record($"claim village {village.ID} for {town.ID} option {option}", Task.FromResult(new VillageActionResult(null)));
     }
 
+    public Task RefreshMapFarmTownsAsync() => Record("refresh map", Task.CompletedTask);
+
     private T Record<T>(string call, T result)
     {
         FarmingCalls.Add(call);

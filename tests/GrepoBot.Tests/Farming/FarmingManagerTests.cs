@@ -106,7 +106,7 @@ public class FarmingManagerTests : IDisposable
         TimeSpan wait = RunOnce(manager);
 
         // Athens is full, so Sparta claims for island 1; Delphi's island has no owned village.
-        Assert.Equal(["overview", "loads 12 option 2", "claim 12 option 2"], _game.FarmingCalls);
+        Assert.Equal(["overview", "loads 12 option 2", "claim 12 option 2", "refresh map"], _game.FarmingCalls);
         Assert.Equal((300, 1300, 1), (manager.FarmedToday, manager.TotalFarmed, manager.SuccessfulRuns));
         // The hide takes 50 more, so 50 of the 100 farmed silver go there.
         Assert.Equal((2950 + 50, 50), (_game.Hides[12].Stored, _sparta.EspionageStorage));
@@ -124,7 +124,7 @@ public class FarmingManagerTests : IDisposable
 
         TimeSpan wait = RunOnce(await CreateAsync());
 
-        Assert.Equal(["claim village 1 for 12 option 2", "claim village 3 for 12 option 2"], _game.FarmingCalls);
+        Assert.Equal(["claim village 1 for 12 option 2", "claim village 3 for 12 option 2", "refresh map"], _game.FarmingCalls);
         Assert.InRange(wait, TimeSpan.FromSeconds(9), TimeSpan.FromSeconds(20));
         Assert.Equal(300, (await new DatabaseManager(_logger, _db, _game.Player).GetFarmingHistoryAggregatedAsync()).Item2.Single());
     }

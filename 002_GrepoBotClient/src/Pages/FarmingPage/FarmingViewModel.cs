@@ -185,6 +185,7 @@ public class FarmingViewModel : ProgressViewModelBase
                     island.UpdateCustomName(name);
             }
 
+            await _farmingManager.LoadFarmedAsync();
             await LoadChartsAsync();
         }
         catch (Exception ex)
