@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using GrepoBot.Engine.Interfaces;
 using GrepoBot.Engine.Managers;
@@ -248,7 +249,15 @@ public class BrowserManager(ILogger logger, IGameStateManager gameStateManager) 
 
     public void Copy() => _webView?.TryGetCommandManager()?.Copy();
 
-    public void Paste() => _webView?.TryGetCommandManager()?.Paste();
+    /// <summary>
+    /// Inserts the clipboard's text at the caret of the page's focused field through the page, as
+    /// WebKitGTK refuses the command manager's paste (a paste the page asks for).
+    /// </summary>
+    public async Task PasteAsync()
+    {
+        if (_webView is not null && TopLevel.GetTopLevel(_webView)?.Clipboard is { } clipboard && await clipboard.TryGetTextAsync() is { } text)
+            await _webView.InvokeScript($"document.execCommand('insertText', false, {JsonSerializer.Serialize(text)})");
+    }
 
     public void ResetZoom()
     {

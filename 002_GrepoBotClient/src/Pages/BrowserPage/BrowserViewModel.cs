@@ -80,7 +80,7 @@ public class BrowserViewModel : ViewModelBase
         RefreshCommand = CreateCommand(_logger, RefreshAsync);
         CutCommand = CreateCommand(_logger, _browserManager.Cut);
         CopyCommand = CreateCommand(_logger, _browserManager.Copy);
-        PasteCommand = CreateCommand(_logger, _browserManager.Paste);
+        PasteCommand = CreateCommand(_logger, _browserManager.PasteAsync);
         ResetZoomCommand = CreateCommand(_logger, _browserManager.ResetZoom);
         ShowDevToolsCommand = CreateCommand(_logger, _browserManager.ShowDeveloperTools);
 
