@@ -17,9 +17,10 @@ using Xunit;
 namespace GrepoBot.Tests.Client;
 
 /// <summary>
-/// The settings pages write the run's configuration file, so these share the AppData collection.
+/// The settings pages write the run's configuration file and the language choice switches every
+/// text, so these run apart from the parallel tests, as LangTests do.
 /// </summary>
-[Collection("AppData")]
+[Collection(nameof(GrepoBot.Tests.Models.LangTests))]
 public class SettingsTests : IDisposable
 {
     private readonly Logger _logger = TestEnvironment.CreateLogger();
