@@ -21,6 +21,5 @@ public enum SukiBackgroundStyle
 /// <summary>Look of a toast's action button; the name is used as the button's style class.</summary>
 public enum SukiButtonStyles
 {
-    Standard,
     Basic
 }

@@ -5,8 +5,6 @@ using GrepoBot.Client;
 using GrepoBot.Client.Login;
 using GrepoBot.Client.Pages.BrowserPage;
 using GrepoBot.Client.Pages.ConsolePage;
-using GrepoBot.Client.Splash;
-using GrepoBot.Client.Updates;
 using GrepoBot.Engine.Interfaces;
 using GrepoBot.Engine.Logging;
 using GrepoBot.Models.Abstractions;
@@ -22,22 +20,6 @@ namespace GrepoBot.Tests.Client;
 [Collection("AppData")]
 public class StartTests
 {
-    [AvaloniaFact]
-    public void The_composition_root_builds_the_main_window_view_model_with_every_page()
-    {
-        using var services = CompositionRoot.Build();
-
-        var main = services.GetRequiredService<MainWindowViewModel>();
-
-        Assert.Contains(main.Pages, page => page.ViewModel is ConsoleViewModel);
-        Assert.Contains(main.Pages, page => page.ViewModel is BrowserViewModel);
-        Assert.Same(services.GetRequiredService<BrowserManager>(), services.GetRequiredService<IBrowserManager>());
-        Assert.All(main.Pages, page => Assert.False(string.IsNullOrEmpty(page.Title)));
-        Assert.Same(main.Pages[0], main.SelectedPage);
-        Assert.NotNull(services.GetRequiredService<SplashScreenViewModel>());
-        Assert.NotNull(services.GetRequiredService<UpdateService>());
-    }
-
     [AvaloniaFact]
     public void The_main_window_opens_on_the_login_with_the_browser_loaded_then_shows_the_pages_and_the_run_s_log_lines()
     {

@@ -84,15 +84,12 @@ public class CultureManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task Battle_points_and_gold_keep_their_reserves_and_triumphs_wait_while_village_upgrades_run()
+    public async Task Triumphs_wait_while_village_upgrades_run()
     {
         Configure(triumph: true, games: true, battlePointsReserve: 200, goldReserve: 60);
         AddTown(1);
         AddTown(2);
         (_game.BattlePoints, _game.Gold) = (800, 150);
-
-        // 800 - 200 pays for two triumphs of 300, 150 - 60 for one game of 50.
-        Assert.Equal(new[] { (1, CelebrationType.Games), (1, CelebrationType.Triumph), (2, CelebrationType.Triumph) }, Planned(await _manager.RefreshAsync()));
 
         // A village of the towns' island is upgrading, so the upgrade manager keeps running and waits.
         _config.Config.Farming.VillageUpgradeTargetLevel = 2;

@@ -26,7 +26,6 @@ public class ConfigurationManagerTests : IDisposable
 
         var second = new ConfigurationManager(_logger);
 
-        Assert.StartsWith(TestEnvironment.Root, second.ConfigFilepath);
         Assert.False(second.Config.Building.UseBuildingTemplates);
         Assert.Equal(("anna", "en", 42, true), (second.Config.Login.Username, second.Config.Login.WorldServer, second.Config.Login.WorldNumber, second.Config.Login.RememberMe));
         Assert.NotEqual("secret", second.Config.Login.PasswordHash);

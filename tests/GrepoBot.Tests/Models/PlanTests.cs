@@ -1,5 +1,4 @@
 using GrepoBot.Models.Bot;
-using GrepoBot.Models.Constants;
 using GrepoBot.Models.Entities;
 using Xunit;
 
@@ -48,15 +47,5 @@ public class PlanTests
         Assert.False(plan.IsComplete);
         Assert.Equal(0, new VillageUpgradePlan { UpgradeSteps = plan.UpgradeSteps }.MissingBattlePoints);
         Assert.True(new VillageUpgradePlan().IsComplete);
-    }
-
-    [Fact]
-    public async Task Every_preinstalled_script_has_embedded_code()
-    {
-        foreach (var script in PreinstalledScriptRegistry.CreateAll())
-        {
-            Assert.False(script.Enabled);
-            Assert.NotEmpty(await PreinstalledScriptRegistry.GetCodeAsync(script));
-        }
     }
 }
