@@ -16,15 +16,12 @@ URLs
                                  login sets the session cookie `sid`, fills `Login.worlds` and adds
                                  #worlds (links to the game page).
     POST /login                  {"identifier", "password"} (JSON) -> {"worlds": [...]} or {"error"}.
-    GET  /logout                 ends the session, back to /.
     GET  /game?world=en1         game page of that world (needs the session; else back to /). A player
                                  marked "deleted" in world.json is sent back to / as well.
     GET  /game/page_state        the player's current state as the game page reads it (see Page).
-    GET|POST /game/{controller}?action={action}&town_id={id}&h={csrfToken}
+    POST /game/{controller}?action={action}&town_id={id}&h={csrfToken}
                                  game request. Parameters: a JSON object in the form field `json`
-                                 (POST, application/x-www-form-urlencoded), or the whole POST body
-                                 as JSON (application/json), or the query parameter `json` (GET).
-                                 `town_id` may also be given inside the parameters. A missing session
+                                 (POST, application/x-www-form-urlencoded). A missing session
                                  or a wrong `h` answers 403 {"error"}.
 
 Login.worlds entries (WorldParser): id ("en1" = server + number), name, description, best,
@@ -34,7 +31,7 @@ alliance_limit, new_players_protection_days, morale_activated, starting_towns, n
 
 Page (the game page defines these; `invokeCSharpAction` comes from the embedding browser)
     Game        {player_id, player_name, world_id, csrfToken, townId (current town), world_start (unix)}
-    ITowns      getTowns() -> {id: town}, getTown(id), getCurrentTown(), setCurrentTown(id).
+    ITowns      getTowns() -> {id: town}, getTown(id), getCurrentTown().
                 town: id, name, getIslandCoordinateX(), getIslandCoordinateY(),
                 researches().attributes {id, <research>: bool}, resources() {wood, stone, iron,
                 storage, population (free)}, getProduction() {wood, stone, iron per hour},
@@ -52,8 +49,6 @@ a done action's body has "success": text. Model fragments ride in body.notificat
 {"param_str": "<JSON text of {ModelName: {...}}>"}. Times are unix seconds.
 
 Records (keys as the parsers read them)
-    Towns            {id, name, player_id, island_id, island_x, island_y, sea_id, god, points}
-    TownResearches   {id (town id), LootCaverns, TradeAgreement, DolabraPottery, MasterColonists: bool}
     Units            {id, home_town_id, current_town_id, <UnitType name>: count}; names: Sword, Slinger,
                      Archer, Hoplite, Rider, Chariot, Catapult, Big_Transporter, Bireme, Attack_ship,
                      Demolition_ship, Small_Transporter, Trireme, Colonize_Ship, Sea_Monster, Manticore
@@ -66,10 +61,9 @@ Records (keys as the parsers read them)
                      trade_ratio, expansion_at (0 = none), upgrade_cost (battle points to unlock or to
                      reach the next stage; null at the top stage), upgrade_time (seconds),
                      lootable_at, last_looted_at}
-    BuildingOrders / BuildingOrder
-                     {id, town_id, building_type ("main", ...), tear_down (bool), created_at,
+    BuildingOrder    {id, town_id, building_type ("main", ...), tear_down (bool), created_at,
                      to_be_completed_at}
-    BuildingBuildDatas / BuildingBuildData
+    BuildingBuildData
                      {id (town id), is_building_order_queue_full, max_orders, building_data:
                      {<building>: {level, next_level, max_level, has_max_level, special, can_upgrade,
                      can_tear_down, enough_resources, enough_storage, enough_population,
@@ -77,12 +71,10 @@ Records (keys as the parsers read them)
                      pop_tear_down (population a tear-down frees), build_time, tear_down_time
                      (seconds), missing_dependencies {<building>: level}}}}. Levels are current; the
                      "next" values count the queued orders.
-    Celebrations     {id, town_id, celebration_type, started_at, finished_at} (running ones)
-    MovementsUnits   always empty
     models: PlayerLedger {id, gold}; PlayerKillpoints {id, att, def, used} (battle points =
             att + def - used); PremiumFeatures {id, curator, trader, priest, commander, captain}
             (expiry, null = none); PlayerGods {id, fury, max_favor, max_fury, production_overview
-            {<god>: {current, production}}}; Player {id, name, villages (owned)}
+            {<god>: {current, production}}}
 
 Controllers and actions (params -> reply body)
   frontend_bridge
@@ -118,8 +110,7 @@ Controllers and actions (params -> reply body)
                   [FarmTownPlayerRelation...]}; error when no village was ready.
   map_data
     get_chunks    {chunks (ignored)} -> {islands: [{id, x, y, sea_id, type, is_rock, res_rare,
-                  res_plenty}], towns: [{id, name, player_id, player_name, island_x, island_y, points}],
-                  farm_towns: [{id, name, island_x, island_y, number_on_island}]}
+                  res_plenty}]}
   town_overviews  (curator needed)
     culture_overview -> {culture_level, culture_points, culture_points_next_level, celebrations:
                   [{town_id, celebration_type, finished_at}], towns: [{id, name, startable: [types]}]}
@@ -134,12 +125,10 @@ Controllers and actions (params -> reply body)
     index         -> {town_id, level, stored, capacity (null = unlimited), iron}
     store_iron    {iron_to_store} -> {success, town_id, level, stored, capacity, iron}
   bandit_camp
-    index         -> {camp_id, stage (next to beat), max_stage, completed, strength_needed,
-                  units_needed {<land unit>: count that alone wins}, reward {wood, stone, iron},
-                  battle_points, pending_reward, stored_rewards, stages_cleared_today,
-                  battle_points_today}
-    attack        (town_id) {units: {<land unit>: count}} -> {success, won, stage_attacked, stage,
-                  battle_points_gained, units_lost, reward, notifications: [PlayerKillpoints]}
+    index         -> {stage (next to beat), completed, units_needed {<land unit>: count that
+                  alone wins}, pending_reward, battle_points_today}
+    attack        (town_id) {units: {<land unit>: count}} -> {success, won, stage,
+                  battle_points_gained, notifications: [PlayerKillpoints]}
     claim_reward  (town_id for "collect") {mode: "collect" | "store"} -> {success, pending_reward
                   (null), stored_rewards, resources {wood, stone, iron} (null when stored)}
 
@@ -251,8 +240,7 @@ class Game:
             "gods": dict({"fury": 0, "max_favor": 500, "max_fury": 1000, "favor": {}}, **p.get("gods", {})),
             "culture": dict({"level": 1, "points": 0}, **p.get("culture", {})),
             "heroes": [], "celebrations": [], "towns": [], "relations": {}, "logged_in_at": None, "deleted": p.get("deleted", False),
-            "bandit": {"camp_id": f"{self.world['id']}-bandits-{p['id']}", "stage": 1, "pending_reward": None,
-                       "stored_rewards": [], "day": day(), "stages_today": 0, "bp_today": 0},
+            "bandit": {"stage": 1, "pending_reward": None, "stored_rewards": [], "day": day(), "bp_today": 0},
         }
         player["bandit"].update(p.get("bandit_camp", {}))
         for fid in self.farm_towns:
@@ -298,7 +286,7 @@ class Game:
                     rel["expansion_at"] = 0
             p["celebrations"] = [c for c in p["celebrations"] if c["finished_at"] > now]
             if p["bandit"]["day"] != day():
-                p["bandit"].update(day=day(), stages_today=0, bp_today=0)
+                p["bandit"].update(day=day(), bp_today=0)
 
     def grow(self, t, until):
         dt = until - t["last"]
@@ -441,8 +429,7 @@ class Game:
             t["res"][r] -= n
         p["killpoints"]["used"] += bp
         p["gold"] -= gold
-        c = {"id": self.new_id(), "town_id": t["id"], "celebration_type": kind, "started_at": self.now,
-             "finished_at": self.now + self.celebration_seconds[kind]}
+        c = {"town_id": t["id"], "celebration_type": kind, "finished_at": self.now + self.celebration_seconds[kind]}
         p["celebrations"].append(c)
         cul = p["culture"]
         cul["points"] += 1
@@ -461,10 +448,6 @@ class Game:
     def collection(self, p, name):
         towns = [self.towns[tid] for tid in p["towns"]]
         islands = {t["island_id"] for t in towns}
-        if name == "Towns":
-            return [self.town_record(t) for t in towns]
-        if name == "TownResearches":
-            return [dict({r: r in t["researches"] for r in RESEARCHES}, id=t["id"]) for t in towns]
         if name == "Units":
             return [dict(t["units"], id=t["id"], home_town_id=t["id"], current_town_id=t["id"]) for t in towns]
         if name == "PlayerHeroes":
@@ -474,14 +457,6 @@ class Game:
                     for f in self.farm_towns.values() if f["island_id"] in islands]
         if name == "FarmTownPlayerRelations":
             return [self.relation(p, r) for r in p["relations"].values() if self.farm_towns[r["farm_town_id"]]["island_id"] in islands]
-        if name == "BuildingOrders":
-            return [dict(o) for t in towns for o in t["orders"]]
-        if name == "BuildingBuildDatas":
-            return [self.building_data(t) for t in towns]
-        if name == "Celebrations":
-            return [dict(c) for c in p["celebrations"]]
-        if name == "MovementsUnits":
-            return []
         raise GameError(f"Unknown collection '{name}'")
 
     def model(self, p, name):
@@ -495,9 +470,6 @@ class Game:
             g = p["gods"]
             return {"id": p["id"], "fury": g["fury"], "max_favor": g["max_favor"], "max_fury": g["max_fury"],
                     "production_overview": {k: {"current": v, "production": 0} for k, v in g["favor"].items()}}
-        if name == "Player":
-            return {"id": p["id"], "name": p["name"],
-                    "villages": sum(1 for r in p["relations"].values() if r["relation_status"] == 1)}
         raise GameError(f"Unknown model '{name}'")
 
     # ---- actions: (player, town or None, params) -> body ---------------------------------------
@@ -644,14 +616,7 @@ class Game:
         return {"success": f"Looted {total} villages", "towns": towns, "notifications": notes}
 
     def get_chunks(self, p, t, a):
-        return {"islands": list(self.islands.values()),
-                "towns": [{"id": x["id"], "name": x["name"], "player_id": x["player_id"],
-                           "player_name": self.players[x["player_id"]]["name"], "island_x": self.islands[x["island_id"]]["x"],
-                           "island_y": self.islands[x["island_id"]]["y"], "points": self.town_record(x)["points"]}
-                          for x in self.towns.values()],
-                "farm_towns": [{"id": f["id"], "name": f["name"], "island_x": self.islands[f["island_id"]]["x"],
-                                "island_y": self.islands[f["island_id"]]["y"], "number_on_island": f["number_on_island"]}
-                               for f in self.farm_towns.values()]}
+        return {"islands": list(self.islands.values())}
 
     def culture_overview(self, p, t, a):
         self.need_adviser(p, "curator")
@@ -700,10 +665,9 @@ class Game:
     def bandit_index(self, p, t, a):
         b, s = p["bandit"], p["bandit"]["stage"]
         need = 100 * s
-        return {"camp_id": b["camp_id"], "stage": s, "max_stage": BANDIT_STAGES, "completed": s > BANDIT_STAGES,
-                "strength_needed": need, "units_needed": {u: math.ceil(need / at) for u, (at, _) in UNITS.items() if at and u not in NAVAL},
-                "reward": dict.fromkeys(RES, 200 * s), "battle_points": 10 * s, "pending_reward": b["pending_reward"],
-                "stored_rewards": b["stored_rewards"], "stages_cleared_today": b["stages_today"], "battle_points_today": b["bp_today"]}
+        return {"stage": s, "completed": s > BANDIT_STAGES,
+                "units_needed": {u: math.ceil(need / at) for u, (at, _) in UNITS.items() if at and u not in NAVAL},
+                "pending_reward": b["pending_reward"], "battle_points_today": b["bp_today"]}
 
     def bandit_attack(self, p, t, a):
         t, b = self.need_town(t), p["bandit"]
@@ -717,15 +681,14 @@ class Game:
         if any(t["units"].get(u, 0) < n for u, n in units.items()):
             raise GameError("Not enough units in this town")
         won = sum(UNITS[u][0] * n for u, n in units.items()) >= 100 * s
-        body = {"success": "Attack done", "won": won, "stage_attacked": s, "battle_points_gained": 0, "units_lost": {}, "reward": None}
+        body = {"success": "Attack done", "won": won, "battle_points_gained": 0}
         if won:
-            b.update(stage=s + 1, pending_reward=dict.fromkeys(RES, 200 * s), stages_today=b["stages_today"] + 1, bp_today=b["bp_today"] + 10 * s)
+            b.update(stage=s + 1, pending_reward=dict.fromkeys(RES, 200 * s), bp_today=b["bp_today"] + 10 * s)
             p["killpoints"]["att"] += 10 * s
-            body.update(battle_points_gained=10 * s, reward=b["pending_reward"])
+            body["battle_points_gained"] = 10 * s
         else:
             for u, n in units.items():
                 t["units"][u] -= n
-            body["units_lost"] = units
         return dict(body, stage=b["stage"], notifications=[note("PlayerKillpoints", dict(p["killpoints"], id=p["id"]))])
 
     def bandit_claim(self, p, t, a):
@@ -833,7 +796,7 @@ document.getElementById('page_login_always-visible_button_login').addEventListen
 
 GAME_PAGE = """<!DOCTYPE html>
 <html><head><meta charset="utf-8"><title>Game (stand-in)</title>
-<style>body{font-family:sans-serif} td,th{padding:2px 8px;text-align:left} .town{cursor:pointer;text-decoration:underline}</style>
+<style>body{font-family:sans-serif} td,th{padding:2px 8px;text-align:left}</style>
 </head><body>
 <h1>Game (local stand-in): <span id="title"></span></h1>
 <div id="message"></div>
@@ -863,8 +826,7 @@ function makeTown(t) {
 var ITowns = {
   getTowns: function () { var r = {}; pageState().towns.forEach(function (t) { r[t.id] = makeTown(t); }); return r; },
   getTown: function (id) { return this.getTowns()[id]; },
-  getCurrentTown: function () { return this.getTown(Game.townId); },
-  setCurrentTown: function (id) { Game.townId = id; render(); }
+  getCurrentTown: function () { return this.getTown(Game.townId); }
 };
 var MM = {
   getModels: function () {
@@ -894,7 +856,7 @@ function render() {
       var orders = t.orders.map(function (o) {
         return esc(o.building_type) + (o.tear_down ? ' (tear down)' : '') + ' ' + new Date(o.to_be_completed_at * 1000).toLocaleTimeString();
       }).join(', ');
-      rows += '<tr><td class="town" onclick="ITowns.setCurrentTown(' + t.id + ')">' + (t.id == Game.townId ? '&#9656; ' : '') + esc(t.name) + '</td><td>' +
+      rows += '<tr><td>' + esc(t.name) + '</td><td>' +
         t.resources.wood + '</td><td>' + t.resources.stone + '</td><td>' + t.resources.iron + '</td><td>' + t.resources.storage + '</td><td>' +
         t.resources.population + '</td><td>' + t.espionage_storage + '</td><td>' + orders + '</td></tr>';
     });
@@ -926,12 +888,10 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    def redirect(self, to, headers=()):
+    def redirect(self, to):
         self.send_response(302)
         self.send_header("Location", to)
         self.send_header("Content-Length", "0")
-        for k, v in headers:
-            self.send_header(k, v)
         self.end_headers()
 
     def session(self):
@@ -972,9 +932,6 @@ class Handler(BaseHTTPRequestHandler):
             return self.send(200, {"worlds": worlds}, headers=[("Set-Cookie", f"sid={sid}; Path=/; HttpOnly")])
         if url.path == "/favicon.ico":
             return self.send(204, "", "text/plain")
-        if url.path == "/logout":
-            self.sessions.pop(sid, None)
-            return self.redirect("/", [("Set-Cookie", "sid=; Path=/; Max-Age=0")])
         if session is None:
             return self.redirect("/") if url.path == "/game" else self.send(403, {"error": "Not logged in"})
         with g.lock:
@@ -996,21 +953,15 @@ class Handler(BaseHTTPRequestHandler):
             if query.get("h", [""])[0] != session["csrf"]:
                 return self.send(403, {"error": "Invalid CSRF token"})
             try:
-                params = self.params(query)
-                town_id = query.get("town_id", [params.get("town_id")])[0]
+                params = self.params()
+                town_id = query.get("town_id", [None])[0]
                 reply = g.call(p, controller, query.get("action", [""])[0], town_id, params)
             except (GameError, ValueError, TypeError) as e:
                 reply = {"error": str(e)}
             return self.send(200, {"json": reply})
 
-    def params(self, query):
-        text = query.get("json", [None])[0]
-        if self.command == "POST":
-            body = self.body()
-            if "application/json" in self.headers.get("Content-Type", ""):
-                text = body or text
-            else:
-                text = parse_qs(body).get("json", [text])[0]
+    def params(self):
+        text = parse_qs(self.body()).get("json", [None])[0] if self.command == "POST" else None
         params = json.loads(text) if text else {}
         if not isinstance(params, dict):
             raise ValueError("Parameters must be a JSON object")
