@@ -856,7 +856,7 @@ function render() {
       var orders = t.orders.map(function (o) {
         return esc(o.building_type) + (o.tear_down ? ' (tear down)' : '') + ' ' + new Date(o.to_be_completed_at * 1000).toLocaleTimeString();
       }).join(', ');
-      rows += '<tr><td>' + esc(t.name) + '</td><td>' +
+      rows += '<tr><td>' + (t.id == Game.townId ? '&#9656; ' : '') + esc(t.name) + '</td><td>' +
         t.resources.wood + '</td><td>' + t.resources.stone + '</td><td>' + t.resources.iron + '</td><td>' + t.resources.storage + '</td><td>' +
         t.resources.population + '</td><td>' + t.espionage_storage + '</td><td>' + orders + '</td></tr>';
     });
