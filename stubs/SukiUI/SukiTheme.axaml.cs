@@ -95,11 +95,7 @@ public class SukiTheme : Styles
         return new HslColor(hsl.A, hsl.H, hsl.S, lightness).ToRgb();
     }
 
-    /// <summary>
-    /// The key suffix N is the alpha as a percentage (1 gives 0.005, 0 is fully transparent); the dark
-    /// colour halves each RGB channel and keeps alpha.
-    /// </summary>
-    public static void SetPrimaryResources(IResourceDictionary resources, Color primary)
+    private static void SetPrimaryResources(IResourceDictionary resources, Color primary)
     {
         resources["SukiPrimaryColor"] = primary;
         foreach (var opacity in PrimaryOpacities)

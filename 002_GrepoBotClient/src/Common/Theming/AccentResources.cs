@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Media;
 using SukiUI;
+using SukiUI.Extensions;
 using SukiUI.Models;
 
 namespace GrepoBot.Client.Common.Theming;
@@ -16,6 +17,7 @@ public sealed class AccentResources
 
     private readonly Application _app;
     private readonly SukiTheme _theme;
+    private static readonly int[] PrimaryOpacities = [75, 50, 25, 20, 15, 10, 7, 5, 3, 1, 0];
 
     public const string TextKey = "GrepoAccentText";
     public const string SurfaceKey = "GrepoAccentSurface";
@@ -77,5 +79,22 @@ public sealed class AccentResources
         StatusPalette.Apply(_app.Resources, isDark);
     }
 
-    private void SetPrimaryResources(Color primary) => SukiTheme.SetPrimaryResources(_app.Resources, primary);
+    private void SetPrimaryResources(Color primary)
+    {
+        _app.Resources["SukiPrimaryColor"] = primary;
+
+        // The key suffix is the alpha as a percentage, so SukiPrimaryColor50 gets 0.5. The suffix
+        // 1 maps to 0.005 rather than 0.01, and 0 is fully transparent.
+        foreach (var opacity in PrimaryOpacities)
+        {
+            _app.Resources[$"SukiPrimaryColor{opacity}"] =
+                primary.WithAlpha(opacity == 1 ? 0.005 : opacity / 100d);
+        }
+
+        _app.Resources["SukiPrimaryColor120"] = SukiTheme.Lighten(primary, 0.7);
+        _app.Resources["SukiPrimaryColor150"] = SukiTheme.Lighten(primary, 1.0);
+        // Halves each RGB channel and keeps alpha, so (200, 100, 50) becomes (100, 50, 25).
+        _app.Resources["SukiPrimaryDarkColor"] =
+            Color.FromArgb(primary.A, (byte)(primary.R / 2), (byte)(primary.G / 2), (byte)(primary.B / 2));
+    }
 }
