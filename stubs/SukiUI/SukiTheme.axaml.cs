@@ -70,14 +70,18 @@ public class SukiTheme : Styles
 
     /// <summary>
     /// Writes the primary resources into the theme and into the application's resources (so a value
-    /// someone wrote there before is replaced), then raises <see cref="OnColorThemeChanged"/>.
+    /// someone wrote there before is replaced), makes the primary colour the Fluent controls' accent
+    /// (a selected list item), then raises <see cref="OnColorThemeChanged"/>.
     /// </summary>
     public void ChangeColorTheme(SukiColorTheme colorTheme)
     {
         ActiveColorTheme = colorTheme;
         SetPrimaryResources(Resources, colorTheme.Primary);
         if (Application.Current is { } app)
+        {
             SetPrimaryResources(app.Resources, colorTheme.Primary);
+            app.Resources["SystemAccentColor"] = colorTheme.Primary;
+        }
         OnColorThemeChanged?.Invoke(colorTheme);
     }
 
