@@ -11,11 +11,17 @@ namespace GrepoBot.Engine.Managers
 {
     /// <summary>
     /// Owns the user's Configuration. After construction Config is never null, because every failed
-    /// load path replaces it with a new default that is saved straight away.
+    /// load path replaces it with a new default, saved straight away unless the file could not be read.
     /// </summary>
     public class ConfigurationManager : IConfigurationManager
     {
         private readonly ILogger _logger;
+
+        /// <summary>
+        /// Set when the file exists but could not be read (e.g. locked by another process), so the
+        /// defaults of this session are never written over it.
+        /// </summary>
+        private bool _configFileUnreadable;
 
       
         public string BrowserCacheDirPath => AppPaths.BrowserCacheDirectory;
@@ -52,7 +58,7 @@ namespace GrepoBot.Engine.Managers
 
         /// <summary>
         /// A missing, blank, unparsable or incomplete file falls back to a new default
-        /// configuration, which overwrites the file on disk.
+        /// configuration, which overwrites the file on disk. A file that cannot be read keeps its content.
         /// </summary>
         public void LoadOrCreateConfiguration()
         {
@@ -87,6 +93,12 @@ namespace GrepoBot.Engine.Managers
                 Config = loadedConfig;
                 _logger.Debug("Configuration loaded successfully.");
             }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger.Error("Failed to read the configuration file. It is left as it is.", exception: ex);
+                Config = new Configuration();
+                _configFileUnreadable = true;
+            }
             catch (Exception ex)
             {
                 _logger.Error("Failed to load configuration.", exception: ex);
@@ -95,11 +107,17 @@ namespace GrepoBot.Engine.Managers
 
         }
         /// <summary>
-        /// Errors are logged and swallowed, so callers cannot tell whether the write succeeded.
+        /// Errors are logged and swallowed, so callers cannot tell whether the write succeeded. Nothing
+        /// is written over a file that could not be read.
         /// </summary>
         public void SaveConfiguration()
         {
             _logger.Debug("Saving User's Configuration...");
+            if (_configFileUnreadable)
+            {
+                _logger.Warn("The configuration file could not be read, so it is not overwritten.");
+                return;
+            }
             try
             {
                 var jsonString = JsonSerializer.Serialize(Config, new JsonSerializerOptions
@@ -118,6 +136,11 @@ namespace GrepoBot.Engine.Managers
         public async Task SaveConfigurationAsync()
         {
             _logger.Debug("Saving User's Configuration Async...");
+            if (_configFileUnreadable)
+            {
+                _logger.Warn("The configuration file could not be read, so it is not overwritten.");
+                return;
+            }
             try
             {
                 var jsonString = JsonSerializer.Serialize(Config, new JsonSerializerOptions

@@ -15,6 +15,11 @@ public abstract class ProgressViewModelBase : ViewModelBase
     private readonly IScheduler mainThreadScheduler;
     private IDisposable? _progressTimerSubscription;
 
+    /// <summary>
+    /// The message a countdown shows before its " | " suffix, kept until the next update.
+    /// </summary>
+    private string? _countdownMessage;
+
     protected ProgressViewModelBase(IScheduler mainThreadScheduler)
     {
         this.mainThreadScheduler = mainThreadScheduler;
@@ -52,15 +57,17 @@ public abstract class ProgressViewModelBase : ViewModelBase
         _progressTimerSubscription?.Dispose();
         _progressTimerSubscription = null;
 
-        // Omitted values keep the current bar value and message.
+        // Omitted values keep the current bar value and message, without a countdown's suffix.
         progressPercentage ??= ProgressBarValue;
-        message ??= ProgressMessage;
+        message ??= _countdownMessage ?? ProgressMessage;
+        _countdownMessage = null;
 
         // A countdown runs only for a future time. A past or missing time falls through to a plain
         // update.
         if (nextIterationAt.HasValue && nextIterationAt > DateTime.Now)
         {
             var nextIteration = nextIterationAt.Value;
+            _countdownMessage = message;
             var totalDuration = (nextIteration - DateTime.Now).TotalSeconds;
 
             // A one-second floor keeps the percent division away from very small divisors.
@@ -90,8 +97,10 @@ public abstract class ProgressViewModelBase : ViewModelBase
                     // With totalDuration 60 s and 15 s remaining, this gives 100 − 15/60·100 = 75.
                     var percent = 100 - remaining.TotalSeconds / totalDuration * 100;
                     ProgressBarValue = Math.Clamp((int)percent, 0, 100);
+                    // Hours, where there are any, come first: 2 h 5 min 3 s gives 2:05:03.
+                    var countdown = (remaining.TotalHours >= 1 ? $"{(int)remaining.TotalHours}:" : "") + remaining.ToString(@"mm\:ss");
                     ProgressMessage =
-                        $"{message} | {string.Format(Resources.Common_Status_NextActionIn, remaining.ToString(@"mm\:ss"))}";
+                        $"{message} | {string.Format(Resources.Common_Status_NextActionIn, countdown)}";
                 });
 
             IsProgressIndeterminate = false;
@@ -108,6 +117,7 @@ public abstract class ProgressViewModelBase : ViewModelBase
     {
         _progressTimerSubscription?.Dispose();
         _progressTimerSubscription = null;
+        _countdownMessage = null;
 
         ProgressBarValue = 0;
         IsProgressIndeterminate = false;

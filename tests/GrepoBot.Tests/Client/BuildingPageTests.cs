@@ -340,6 +340,7 @@ public class BuildingPageTests : IDisposable
         _page.RefreshDataCommand.Execute("Refresh").Subscribe();
         HeadlessApp.PumpUntil(() => _game.DataRefreshes == 1);
         AssertToast(Resources.Building_Toast_Refresh_Header);
+        _services.GetRequiredService<IConfigurationManager>().Config.Building.IterationWaitDuration = new TimeSpanRange(TimeSpan.FromHours(2), TimeSpan.FromHours(2));
 
         _page.ToggleBuildingCommand.Execute("Toggle").Subscribe();
         HeadlessApp.PumpUntil(() => _page.IsBuildingRunning && _page.ProgressMessage?.Contains(" | ") == true);
@@ -347,6 +348,7 @@ public class BuildingPageTests : IDisposable
         Assert.Equal(new[] { (_athens, BuildingType.Main, UpgradeType.Upgrade), (_athens, BuildingType.Main, UpgradeType.Upgrade) }, _game.Upgrades);
         Assert.Equal(2, _athens.BuildingQueue.InGameBuildingOrders.Count);
         Assert.StartsWith(string.Format(Resources.Building_Summary_Enqueued, 2), _page.ProgressMessage);
+        Assert.Contains(string.Format(Resources.Common_Status_NextActionIn, "1:59:"), _page.ProgressMessage);
         AssertToast(Resources.Common_Status_Started);
 
         _page.ToggleBuildingCommand.Execute("Toggle").Subscribe();

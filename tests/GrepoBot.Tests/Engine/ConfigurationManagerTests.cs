@@ -40,6 +40,20 @@ public class ConfigurationManagerTests : IDisposable
         Assert.Equal(manager.Config.Building.UseBuildingTemplates, new ConfigurationManager(_logger).Config.Building.UseBuildingTemplates);
     }
 
+    [Fact]
+    public void A_file_that_cannot_be_read_is_not_overwritten_by_the_defaults()
+    {
+        new ConfigurationManager(_logger).SavePlayerData("anna", "secret", new World("en", 42), rememberMe: true);
+        ConfigurationManager unread;
+        using (new FileStream(AppPaths.ConfigFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            unread = new ConfigurationManager(_logger);
+
+        unread.SavePlayerData("bob", "secret", new World("de", 7), rememberMe: false);
+
+        Assert.Equal("bob", unread.Config.Login.Username);
+        Assert.Equal("anna", new ConfigurationManager(_logger).Config.Login.Username);
+    }
+
     [Theory]
     [InlineData("{ this is not json")]
     [InlineData("   ")]

@@ -154,6 +154,11 @@ namespace GrepoBot.Client.Pages.ConsolePage
 				.ObserveOn(mainThreadScheduler)
 				.Bind(out this._displayedEntries, 25)
 				.Subscribe(_ => this.UpdateCounters());
+			// A batch that the filter hides entirely emits no change set above, so the counters
+			// also follow the total.
+			var totalCountSubscription = this._sourceList.CountChanged
+				.ObserveOn(mainThreadScheduler)
+				.Subscribe(_ => this.UpdateCounters());
 
 			var consolePreciseTimeSubscription = configurationManager.Config.General
 				.WhenAnyValue(general => general.IsConsolePreciseTimeEnabled)
@@ -164,7 +169,7 @@ namespace GrepoBot.Client.Pages.ConsolePage
 			this.IsPreciseTimeEnabled = configurationManager.Config.General.IsConsolePreciseTimeEnabled;
 
 			// The source list is part of this composite, so Dispose also disposes it.
-			this._subscriptions = new CompositeDisposable(inputSubscription, displayedEntriesSubscribe, consolePreciseTimeSubscription, this._sourceList);
+			this._subscriptions = new CompositeDisposable(inputSubscription, displayedEntriesSubscribe, totalCountSubscription, consolePreciseTimeSubscription, this._sourceList);
 			// Sets the banner and empty state without waiting for the first change set.
 			this.UpdateCounters();
 		}
