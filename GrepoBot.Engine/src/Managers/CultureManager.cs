@@ -34,7 +34,7 @@ namespace GrepoBot.Engine.Managers
         private const int START_DELAY_MAX_MS = 3000;
 
         private IGameDataManager _gameData;
-        private IConfigurationManager _config;
+        private IConfigurationManager _configManager;
         private IVillageUpgradeManager _villageUpgrade;
         private Player _player;
 
@@ -45,13 +45,13 @@ namespace GrepoBot.Engine.Managers
         public CultureManager(
             ILogger logger,
             IGameDataManager gameData,
-            IConfigurationManager config,
+            IConfigurationManager configManager,
             IVillageUpgradeManager villageUpgrade,
             Player player)
             : base(logger)
         {
             _gameData = gameData;
-            _config = config;
+            _configManager = configManager;
             _villageUpgrade = villageUpgrade;
             _player = player;
         }
@@ -114,7 +114,7 @@ namespace GrepoBot.Engine.Managers
 
         private async Task<CulturePlan> LoadPlanAsync()
         {
-            CultureConfiguration config = _config.Config.Culture;
+            CultureConfiguration config = _configManager.Config.Culture;
 
             // Town resources and buildings are refreshed only when a town celebration type is
             // enabled, and heroes only when an Orpheus focus is set. The overview and battle

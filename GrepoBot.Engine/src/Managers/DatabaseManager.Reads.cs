@@ -15,7 +15,7 @@ namespace GrepoBot.Engine.Managers;
 
 public partial class DatabaseManager : IDatabaseManager
 {
-    public async Task<long> GetTotalFarmsSentByUserTodayAsync()
+    public async Task<long> GetFarmedResourcesTodayAsync()
     {
         // Compares the date part only, against the local date. Only the first matching row is
         // read; with no row for today, 0 is returned.
@@ -28,7 +28,7 @@ public partial class DatabaseManager : IDatabaseManager
         return farmsToday;
     }
 
-    public async Task<long> GetTotalFarmsSentByUserAsync()
+    public async Task<long> GetTotalFarmedResourcesAsync()
     {
         // With no rows for this player the sum is 0.
         var farms = await DbContext

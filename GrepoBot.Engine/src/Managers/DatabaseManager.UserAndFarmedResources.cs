@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace GrepoBot.Engine.Managers
 {
     /// <summary>
-    /// Provides concrete database access services using the Entity Framework recordContext.
+    /// Provides concrete database access services using the Entity Framework context.
     /// </summary>
     public partial class DatabaseManager : IDatabaseManager
     {

@@ -217,7 +217,7 @@ public class FarmingManager : ManagerBase, IFarmingManager
 
     public async Task LoadFarmedAsync()
     {
-        FarmedToday = await _database.GetTotalFarmsSentByUserTodayAsync();
-        TotalFarmed = await _database.GetTotalFarmsSentByUserAsync();
+        FarmedToday = await _database.GetFarmedResourcesTodayAsync();
+        TotalFarmed = await _database.GetTotalFarmedResourcesAsync();
     }
 }

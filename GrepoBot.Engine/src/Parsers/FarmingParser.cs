@@ -52,11 +52,11 @@ public static class FarmingParser
                 continue;
             }
 
-            if (raw["PlayerKillpoints"] is JObject forge)
+            if (raw["PlayerKillpoints"] is JObject killpoints)
             {
                 // When several notifications carry killpoints, the last one wins. Without any, the
                 // result keeps null.
-                availableBattlePoints = PlayerParser.CalculateAvailableBattlePoints(forge);
+                availableBattlePoints = PlayerParser.CalculateAvailableBattlePoints(killpoints);
             }
         }
 

@@ -43,10 +43,10 @@ public static class PlayerParser
         {
             // Production entries are keyed by the lower-cased god name. Gods without one are left
             // out of favor rather than set to 0.
-            var production_ = production?[god.ToString().ToLower()];
-            if (production_ != null)
+            var godProduction = production?[god.ToString().ToLower()];
+            if (godProduction != null)
             {
-                favor[god] = production_.Value<int>("current");
+                favor[god] = godProduction.Value<int>("current");
             }
         }
 
@@ -104,9 +104,9 @@ public static class PlayerParser
 
         // The models map is consulted only when no notification carried killpoints. Among
         // notifications, the last one wins.
-        if (!points.HasValue && body["models"]?["PlayerKillpoints"]?["data"] is JObject killpoints_)
+        if (!points.HasValue && body["models"]?["PlayerKillpoints"]?["data"] is JObject modelKillpoints)
         {
-            points = CalculateAvailableBattlePoints(killpoints_);
+            points = CalculateAvailableBattlePoints(modelKillpoints);
         }
 
         return points;

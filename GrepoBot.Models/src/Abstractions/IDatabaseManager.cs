@@ -32,8 +32,8 @@ public interface IDatabaseManager
 
     Task<List<CustomScript>> GetEnabledCustomScriptsAsync();
     Task<(List<string>, List<long>)> GetFarmingHistoryAggregatedAsync();
-    Task<long> GetTotalFarmsSentByUserAsync();
-    Task<long> GetTotalFarmsSentByUserTodayAsync();
+    Task<long> GetTotalFarmedResourcesAsync();
+    Task<long> GetFarmedResourcesTodayAsync();
     Task InitializeAsync();
     Task<List<BuildingTemplate>> LoadBuildingTemplatesAsync();
     Task<List<CustomScript>> LoadCustomScriptsAsync();

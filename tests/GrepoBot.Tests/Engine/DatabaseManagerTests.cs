@@ -115,7 +115,7 @@ public class DatabaseManagerTests : IDisposable
         Assert.Equal(new[] { DateTime.Today.ToString("dd.MM.yyyy") }, days);
         Assert.Equal(new[] { 5 }, stages);
         Assert.Equal(new long[] { 800 }, (await anna.GetFarmingHistoryAggregatedAsync()).Item2);
-        Assert.Equal(800, await anna.GetTotalFarmsSentByUserTodayAsync());
+        Assert.Equal(800, await anna.GetFarmedResourcesTodayAsync());
         Assert.Equal(7, await bert.GetBanditCampStagesClearedForTodayAsync());
         Assert.Empty(await anna.LoadBuildingTemplatesAsync());
         Assert.False(await anna.DeleteBuildingTemplateAsync(bertTemplate.ID));
