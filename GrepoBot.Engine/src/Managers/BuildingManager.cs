@@ -351,12 +351,10 @@ public class BuildingManager : ManagerBase, IBuildingManager
             return baseName;
         }
 
-        const int maxNameLength = 100;
-
         for (int suffixNumber = 2; ; suffixNumber++)
         {
             string suffix = $" ({suffixNumber})";
-            int maximumBaseLength = maxNameLength - suffix.Length;
+            int maximumBaseLength = BuildingTemplate.MAX_NAME_LENGTH - suffix.Length;
 
             // Shortens the base so the name with its suffix stays within 100 characters. For
             // example, a 100-character base with " (2)" is cut to 96 characters, trailing spaces

@@ -19,23 +19,20 @@ public partial class DatabaseManager : IDatabaseManager
     {
         // Compares the date part only, against the local date. Only the first matching row is
         // read; with no row for today, 0 is returned.
-        var farmsToday = await DbContext
+        return await DbContext
             .FarmingHistory
             .Where(record => record.UserID == Player.UserID && record.Date.Date == DateTime.Today.Date)
             .Select(record => record.FarmedResources)
             .FirstOrDefaultAsync();
-
-        return farmsToday;
     }
 
     public async Task<long> GetTotalFarmedResourcesAsync()
     {
         // With no rows for this player the sum is 0.
-        var farms = await DbContext
+        return await DbContext
             .FarmingHistory
             .Where(record => record.UserID == Player.UserID)
             .SumAsync(record => record.FarmedResources);
-        return farms;
     }
 
     public async Task<BuildingTemplate?> LoadBuildingTemplateAsync(int templateId)
@@ -75,8 +72,7 @@ public partial class DatabaseManager : IDatabaseManager
         {
             try
             {
-                var buildingTemplate = template.ConvertToTemplate();
-                result.Add(buildingTemplate);
+                result.Add(template.ConvertToTemplate());
             }
             catch (Exception ex)
             {

@@ -32,13 +32,13 @@ public static class GameJson
     /// Returns a model's data, or null when the response does not contain it.
     /// </summary>
     public static JToken? GetModelData(JObject root, string modelName) =>
-        GetBody(root)["models"]?[modelName]?["data"] ?? null;
+        GetBody(root)["models"]?[modelName]?["data"];
 
     /// <summary>
     /// Returns a model's data, treating its absence as a malformed response.
     /// </summary>
     public static JToken RequireModelData(JObject root, string modelName) =>
-        GetModelData(root, modelName) ?? throw new JsonDataException($"{GetPath(GetBody(root), "models." + modelName + ".data")}");
+        GetModelData(root, modelName) ?? throw new JsonDataException(GetPath(GetBody(root), "models." + modelName + ".data"));
 
     /// <summary>
     /// Checks whether a collection is present in the response.

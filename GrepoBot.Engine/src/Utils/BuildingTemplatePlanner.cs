@@ -1,3 +1,4 @@
+using GrepoBot.Models.Bot;
 using GrepoBot.Models.Entities;
 using GrepoBot.Models.Enums;
 
@@ -42,7 +43,7 @@ public static class BuildingTemplatePlanner
     {
         foreach (var (buildingType, targetLevel) in templateLevels)
         {
-            if (targetLevel == 0 ||
+            if (targetLevel == BuildingTemplate.NotSetLevel ||
                 !buildings.TryGetValue(buildingType, out var building) ||
                 building.Level < 0)
                 continue;
@@ -65,7 +66,7 @@ public static class BuildingTemplatePlanner
         var candidates = new List<BuildingType>();
         foreach (var (buildingType, targetLevel) in templateLevels)
         {
-            if (targetLevel == 0 || !buildings.TryGetValue(buildingType, out var building) || building.Level <= 0)
+            if (targetLevel == BuildingTemplate.NotSetLevel || !buildings.TryGetValue(buildingType, out var building) || building.Level <= 0)
                 continue;
 
             if (GetEffectiveLevel(building, inGameOrders) > targetLevel)
