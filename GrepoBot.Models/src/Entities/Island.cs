@@ -72,7 +72,7 @@ public class Island : ReactiveObject, IDisposable
         _subscriptions.Add(player.Villages.Connect()
             .Filter(village => village.Island.ID == ID && village.Owned)
             .ObserveOn(AvaloniaDispatcherScheduler.Instance)
-            .Bind(OwnedVillages, 25)
+            .Bind(OwnedVillages, BindingOptions.DefaultResetThreshold)
             .Subscribe());
     }
 

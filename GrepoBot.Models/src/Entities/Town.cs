@@ -276,9 +276,7 @@ public class Town : ReactiveObject
     {
         if (value >= 1000)
         {
-            var num = (double)value / 1000;
-
-            return num.ToString("0.#", CultureInfo.InvariantCulture) + "k";
+            return ((double)value / 1000).ToString("0.#", CultureInfo.InvariantCulture) + "k";
         }
 
         return value.ToString();

@@ -313,7 +313,7 @@ public static class ExtensionMethods
         _ => throw new NotImplementedException($"Request string for `{action}` not implemented!")
     };
 
-    public static string ToRequestString(this InGameCollection obj) => obj switch
+    public static string ToRequestString(this InGameCollection collection) => collection switch
     {
         InGameCollection.Towns => "Towns",
         InGameCollection.BuildingData => "BuildingBuildDatas",
@@ -324,7 +324,7 @@ public static class ExtensionMethods
         InGameCollection.Units => "Units",
         InGameCollection.Celebrations => "Celebrations",
         InGameCollection.PlayerHeroes => "PlayerHeroes",
-        _ => throw new NotImplementedException($"Request string for collection `{obj}` not implemented!")
+        _ => throw new NotImplementedException($"Request string for collection `{collection}` not implemented!")
     };
 
     public static string ToRequestString(this CelebrationType type) => type switch
