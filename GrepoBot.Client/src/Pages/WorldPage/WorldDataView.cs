@@ -9,13 +9,13 @@ using System.Reactive.Linq;
 namespace GrepoBot.Client.Pages.WorldPage;
 
 /// <summary>
-/// Interaction logic for WorldDataView.xaml
+/// Interaction logic for WorldDataView
 /// </summary>
 public partial class WorldDataView : UserControl
 {
     public WorldDataView()
     {
-        // Builds the controls declared in the paired AXAML file; named elements stay null until
+        // Builds the controls in code (WorldDataView.Layout.cs); named elements stay null until
         // this call completes.
         InitializeComponent();
     }
