@@ -665,8 +665,8 @@ namespace GrepoBot.Client.Pages.BuildingPage
             // The order and queue are captured before CanMoveBotOrder runs, so the edit below
             // works on the same instances that were checked.
             var botOrder = SelectedBotOrder;
-            var testBotOrders = SelectedTown?.BuildingQueue.BotBuildingOrders;
-            if (!CanMoveBotOrder() || botOrder is null || testBotOrders is null)
+            var botOrders = SelectedTown?.BuildingQueue.BotBuildingOrders;
+            if (!CanMoveBotOrder() || botOrder is null || botOrders is null)
             {
                 return;
             }
@@ -676,7 +676,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
             // moving index 2 down gives target 3, which is not below Count, so nothing moves.
             // Moving index 0 up gives -1. An order that is no longer in the queue has index -1 and
             // is left alone.
-            testBotOrders.Edit(list =>
+            botOrders.Edit(list =>
             {
                 var index = list.IndexOf(botOrder);
                 var target = index + offset;

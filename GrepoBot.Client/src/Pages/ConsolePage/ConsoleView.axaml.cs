@@ -207,7 +207,7 @@ public partial class ConsoleView : UserControl
 
                 // Each animation alternates opacity between 0.5 and 1 over 12 one-second
                 // iterations, which is 12 s in total.
-                var anim = new Avalonia.Animation.Animation
+                var badgeBlink = new Avalonia.Animation.Animation
                 {
                     Duration = TimeSpan.FromMilliseconds(1000),
                     Children =
@@ -234,7 +234,7 @@ public partial class ConsoleView : UserControl
                 };
 
 
-                var anim2 = new Avalonia.Animation.Animation
+                var labelBlink = new Avalonia.Animation.Animation
                 {
                     Duration = TimeSpan.FromMilliseconds(1000),
                     Children =
@@ -263,11 +263,11 @@ public partial class ConsoleView : UserControl
                 // The badge starts only after the label run completes plus a further 500 × 12 =
                 // 6000 ms. It is invoked through the UI dispatcher because the continuation is not
                 // bound to the UI thread.
-                _ = anim2.RunAsync(LabelCounter).ContinueWith(async t =>
+                _ = labelBlink.RunAsync(LabelCounter).ContinueWith(async t =>
                 {
                     await Task.Yield();
                     await Task.Delay(500 * 12);
-                    await Dispatcher.UIThread.InvokeAsync(() => anim.RunAsync(BorderCounterBadge));
+                    await Dispatcher.UIThread.InvokeAsync(() => badgeBlink.RunAsync(BorderCounterBadge));
                 });
                 
                 // The pending flag is cleared only after the scroll to the end has been issued.

@@ -389,12 +389,12 @@ namespace GrepoBot.Client.Pages.ConsolePage
 				}
 			}
 
-			var operationalToDrop = Math.Max(0, diagnosticCount - MAX_DIAGNOSTIC_ENTRIES);
-			// operationalToDrop holds how many diagnostic entries exceed their cap and
-			// diagnosticToDrop how many operational entries exceed theirs; the scan below spends
+			var diagnosticToDrop = Math.Max(0, diagnosticCount - MAX_DIAGNOSTIC_ENTRIES);
+			// diagnosticToDrop holds how many diagnostic entries exceed their cap and
+			// operationalToDrop how many operational entries exceed theirs; the scan below spends
 			// each on the matching kind. Example: 530 diagnostic and 520 operational give 30 and
 			// 20, so the oldest 30 diagnostic and the oldest 20 operational entries go.
-			var diagnosticToDrop = Math.Max(0, list.Count - diagnosticCount - MAX_OPERATIONAL_ENTRIES);
+			var operationalToDrop = Math.Max(0, list.Count - diagnosticCount - MAX_OPERATIONAL_ENTRIES);
 
 			if (operationalToDrop == 0 && diagnosticToDrop == 0)
 			{
@@ -408,18 +408,18 @@ namespace GrepoBot.Client.Pages.ConsolePage
 			{
 				if (IsDiagnostic(list[i]))
 				{
-					if (operationalToDrop > 0)
-					{
-						indexesToDrop.Add(i);
-						operationalToDrop -= 1;
-					}
-				}
-				else
-				{
 					if (diagnosticToDrop > 0)
 					{
 						indexesToDrop.Add(i);
 						diagnosticToDrop -= 1;
+					}
+				}
+				else
+				{
+					if (operationalToDrop > 0)
+					{
+						indexesToDrop.Add(i);
+						operationalToDrop -= 1;
 					}
 				}
 			}

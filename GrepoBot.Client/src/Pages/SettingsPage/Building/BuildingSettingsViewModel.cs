@@ -56,9 +56,9 @@ namespace GrepoBot.Client.Pages.SettingsPage.Building
 
             _logger.Info("Saving timings and wait durations for building...");
             // For example, "300" and "3600" give a range from 5 minutes to 1 hour.
-            TimeSpanRange waitFrom5MinutesToAnHour = new TimeSpanRange(TimeSpan.FromSeconds(lowerBoundSeconds), TimeSpan.FromSeconds(upperBoundSeconds));
+            TimeSpanRange iterationWait = new TimeSpanRange(TimeSpan.FromSeconds(lowerBoundSeconds), TimeSpan.FromSeconds(upperBoundSeconds));
             // Assigned before saving so that the persisted file includes the new range.
-            _configurationManager.Config.Building.IterationWaitDuration = waitFrom5MinutesToAnHour;
+            _configurationManager.Config.Building.IterationWaitDuration = iterationWait;
             _configurationManager.SaveConfiguration();
             _logger.Info("Saved timings and wait durations for building.");
         }
