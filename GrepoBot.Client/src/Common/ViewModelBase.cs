@@ -20,9 +20,7 @@ public abstract class ViewModelBase : ReactiveObject
     {
         return ReactiveCommand.Create<string>(buttonName =>
         {
-            var clickMessage = "Button clicked: " + buttonName;
-
-            logger.Trace(clickMessage);
+            logger.Trace("Button clicked: " + buttonName);
             action();
         });
     }
@@ -43,9 +41,7 @@ public abstract class ViewModelBase : ReactiveObject
     {
         return ReactiveCommand.CreateFromTask<string>(async (buttonName) =>
         {
-            var clickMessage = "Button clicked: " + buttonName;
-
-            logger.Trace(clickMessage);
+            logger.Trace("Button clicked: " + buttonName);
             await asyncAction();
         });
     }

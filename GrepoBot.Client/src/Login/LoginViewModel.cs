@@ -322,7 +322,7 @@ public class LoginViewModel :
     /// </summary>
     private void UpdateLoginStatus(LoginStatus status)
     {
-        var statusString = status switch
+        LoginStatusText = status switch
         {
             LoginStatus.OpeningPage => Resources.Login_Status_OpeningPage,
             LoginStatus.LoggingIntoGame => string.Format(Resources.Login_Status_LoggingIntoGame, Username),
@@ -330,8 +330,6 @@ public class LoginViewModel :
             LoginStatus.LoadingData => Resources.Login_Status_LoadingData,
             _ => throw new ArgumentOutOfRangeException(nameof(status), status, null)
         };
-
-        LoginStatusText = statusString;
     }
 
     /// <summary>

@@ -694,7 +694,7 @@ namespace GrepoBot.Client.Pages.BuildingPage
 
         void OnSelectedTownChanged()
         {
-            BuildingGridVm.ChangeTown(SelectedTown ?? null);
+            BuildingGridVm.ChangeTown(SelectedTown);
         }
 
         async Task RefreshDataAsync()

@@ -71,7 +71,6 @@ public partial class ConsoleView : UserControl
         // A DataContext that is not a ConsoleViewModel yields null, and then nothing is attached.
         _consoleModel = DataContext as ConsoleViewModel;
 
-        if (this.FindControl<ListBox>("ConsoleListBox") is not { } filteredListBox) return;
         if (_consoleModel is null) return;
 
         _consoleModel.PropertyChanged += OnModelPropertyChanged;
@@ -79,7 +78,7 @@ public partial class ConsoleView : UserControl
         if (_consoleModel.DisplayedEntries is INotifyCollectionChanged entries)
             entries.CollectionChanged += OnEntriesCollectionChanged;
 
-        filteredListBox.AddHandler(ScrollViewer.ScrollChangedEvent, ListBoxOnScrollChanged);
+        listBox.AddHandler(ScrollViewer.ScrollChangedEvent, ListBoxOnScrollChanged);
 
         // This is posted at Loaded priority so the scroll runs after layout has measured the new
         // items.
@@ -128,7 +127,7 @@ public partial class ConsoleView : UserControl
         // A non-zero ExtentDelta means the content height changed, for example when entries are
         // added or removed. The counter badge pulses, and the list jumps to the end if it follows
         // the tail; that is decided now, before the deferred scroll runs.
-        var contentChanged = e.ExtentDelta != new Vector(0, 0);
+        var contentChanged = e.ExtentDelta != Vector.Zero;
         if (contentChanged)
         {
             var followTail = _consoleModel is { IsAutoScrollEnabled: true } && IsAtBottom;

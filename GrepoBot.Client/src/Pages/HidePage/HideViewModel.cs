@@ -336,11 +336,11 @@ public partial class HideViewModel : ProgressViewModelBase
         // The manager's own state decides whether to stop or start, not the page's IsRunning.
         if (HideManager.IsRunning) {
             HideManager.Stop();
-            _notificationService.ShowToggled(NotificationCategory.Hide, false, null);
+            _notificationService.ShowToggled(NotificationCategory.Hide, false);
         }
         else {
             HideManager.Start();
-            _notificationService.ShowToggled(NotificationCategory.Hide, true, null);
+            _notificationService.ShowToggled(NotificationCategory.Hide, true);
         }
     }
 

@@ -6,7 +6,7 @@ namespace GrepoBot.Client.Pages.SettingsPage
         public SettingsView()
         {
             // Builds the XAML controls and bindings; named controls stay null before this.
-            InitializeComponent(true);
+            InitializeComponent();
         }
     }
 }

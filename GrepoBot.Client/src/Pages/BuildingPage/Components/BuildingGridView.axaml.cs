@@ -11,6 +11,6 @@ public partial class BuildingGridView : UserControl
     public BuildingGridView()
     {
         // Loads the XAML; named controls and bindings exist only after this.
-        InitializeComponent(true);
+        InitializeComponent();
     }
 }

@@ -8,7 +8,6 @@ using GrepoBot.Models.Utilities;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using SukiUI.Dialogs;
-using FluentSukiDialogBuilder = SukiUI.Dialogs.FluentSukiDialogBuilder;
 
 namespace GrepoBot.Client.Pages.SettingsPage.Farming;
 
@@ -92,13 +91,13 @@ public class FarmingSettingsViewModel : SettingsPageViewModelBase
             || iterLower > iterUpper || villLower > villUpper)
         {
             // The error dialog can be closed with its button or by clicking the background.
-            FluentSukiDialogBuilder.ByClickingBackground(FluentSukiDialogBuilder.Dismiss(FluentSukiDialogBuilder.WithActionButton(FluentSukiDialogBuilder.WithContent(FluentSukiDialogBuilder.WithTitle(FluentSukiDialogBuilder.OfType(FluentSukiDialogBuilder.CreateDialog(_dialogManager), Avalonia.Controls.Notifications.NotificationType.Error), Resources.Common_Error_InvalidInput_Header), Resources.Common_Error_InvalidInput_Msg), Resources.Common_Btn_Close, _ => { }, true))).TryShow();
+            _dialogManager.CreateDialog().OfType(Avalonia.Controls.Notifications.NotificationType.Error).WithTitle(Resources.Common_Error_InvalidInput_Header).WithContent(Resources.Common_Error_InvalidInput_Msg).WithActionButton(Resources.Common_Btn_Close, _ => { }, true).Dismiss().ByClickingBackground().TryShow();
             // Returning early leaves the configuration unchanged and keeps the user's entries in
             // the fields.
             return;
         }
 
-        _logger.Info("Saving timings and wait durations for farming...", null);
+        _logger.Info("Saving timings and wait durations for farming...");
 
         TimeSpanRange iterationWait = new TimeSpanRange(TimeSpan.FromSeconds(iterLower),
             TimeSpan.FromSeconds(iterUpper));
@@ -114,6 +113,6 @@ public class FarmingSettingsViewModel : SettingsPageViewModelBase
 
         // TimeSpan values print in their default format, so 30 seconds is logged as 00:00:30.
         _logger.Info($"Save timings and wait durations for farming iteration: [{iterationWait.LowerBound} - {iterationWait.UpperBound}], " +
-                     $"villages: [{villagesWait.LowerBound} - {villagesWait.UpperBound}]", null);
+                     $"villages: [{villagesWait.LowerBound} - {villagesWait.UpperBound}]");
     }
 }
